@@ -1,0 +1,168 @@
+using System;
+using System.Threading;
+using System.Collections.Generic;
+using System.Configuration;
+using Brimerel.ApiClientBase;
+using Brimerel.Agent.DeviceIdentity;
+using Brimerel.Agent.Service.Contracts;
+using Brimerel.Agent.Service.Contracts.DeviceCommunication;
+using Brimerel.Agent.Service.Contracts.Logic;
+using Brimerel.Agent.Service.Contracts.SqLite;
+
+namespace Brimerel.Agent.InstrumentConfigReporter.DIClients.CM
+{
+
+    /// <summary>
+    /// Chromeleon client. It is structured the same as the gas chromatography client but uses its
+    /// own config key, service ID and log source.
+    /// </summary>
+    public class ChromoleonDIClient : IChromoleonDIClient
+    {
+        readonly IProgressNotifier _progressNotifier;
+        DICommunicationBase _diCommunicationBase;
+        private List<HeaderValue> Headers;
+        private bool _isRegistered;
+        Timer _tokenTimer;
+        Timer _deviceTimer;
+        string serviceId = "CMDI";
+
+        const string sigProcessingManager = "CMSignature";
+        readonly ITokenUtilityWrapper _tokenUtilityWrapper;
+
+        private readonly TimeSpan _dueTime = TimeSpan.FromSeconds(10);
+        private readonly TimeSpan _period = TimeSpan.FromMinutes(1);
+        string EventSourceCM = "CMDI Event Logger";
+        string BaseUri = ConfigurationManager.AppSettings["CMSecureUrl"];
+
+        private readonly ISignatureManager _signatureManager;
+        private readonly ISignatureDb _signatureDb;
+        private readonly ISignatureEventSource _signatureEventSource;
+
+        public ChromoleonDIClient(ISignatureEventSource signatureEventSource, IProgressNotifier progressNotifier,
+            ISignatureManager signatureManager, ITokenUtilityWrapper tokenUtilityWrapper, ISignatureDb signatureDb)
+        {
+            _signatureEventSource = signatureEventSource;
+            _progressNotifier = progressNotifier;
+            _signatureManager = signatureManager;
+            _signatureDb = signatureDb;
+            _tokenUtilityWrapper = tokenUtilityWrapper;
+        }
+
+        public void CMDIRegistration()
+        {
+            _progressNotifier.RaiseNotifyLogOnly(EventSourceCM, "CMDIRegistration started");
+            Headers = new List<HeaderValue>();
+            _diCommunicationBase = CreateBaseURI();
+            // A zero due time fires right away on a pool thread, and the direct call below also
+            // runs. Both can run together, and the lock on Headers serializes them.
+            _tokenTimer = new Timer(RenewTokenTimer, null, 0, Timeout.Infinite);
+            RenewTokenTimer(null);
+            // First check after 10 s, then every minute until registration happens.
+            _deviceTimer = new Timer(RunDeviceTimer, null, _dueTime, _period);
+
+        }
+        private DICommunicationBase CreateBaseURI()
+        {
+            _progressNotifier.RaiseNotifyLogOnly(EventSourceCM, "CreateBaseURI: " + BaseUri);
+            return new DICommunicationBase(_progressNotifier, BaseUri, serviceId, _signatureEventSource,
+                _signatureManager, _signatureDb, _tokenUtilityWrapper);
+        }
+
+        public void RunDeviceTimer(object state)
+        {
+            // _isRegistered is set even when registration fails or throws partway, so the startup
+            // sequence is attempted at most once.
+            if (_diCommunicationBase.Ping())
+            {
+                _progressNotifier.RaiseNotifyLogOnly(EventSourceCM, "CMDIRegistration Ping successful");
+                if (!_isRegistered)
+                {
+                    _progressNotifier.RaiseNotifyLogOnly(EventSourceCM, "Calling RegisterGCDIOnStartup");
+                    RegisterCMDIOnStartup();
+                    _isRegistered = true;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Registration failure does not stop the startup sequence; the listener is still attached
+        /// and the full signature is still fetched and sent.
+        /// </summary>
+        public void RegisterCMDIOnStartup()
+        {
+            _progressNotifier.RaiseNotifyLogOnly(EventSourceCM, "RegisterCMDIOnStartup: function started");
+            // Signature ON
+            var result = _diCommunicationBase.RegisterForSignature(Headers);
+            _progressNotifier.RaiseNotifyLogOnly(EventSourceCM, $"RegisterCMDIOnStartup: {result.IsSuccess}");
+            if (!result.IsSuccess)
+            {
+                _progressNotifier.RaiseNotifyLogOnly(EventSourceCM, $"Registering with signature failed, check if 3.4+ is running");
+            }
+
+            // Attached before the full signature is fetched, so webhook events that arrive during
+            // the fetch are still handled.
+            InitializeSignatureEventListener();
+
+            //Get Full Signature Packet on Startup 
+            var fullSignatureResponse = _diCommunicationBase.GetSystemFullSignature(Headers);
+            _progressNotifier.RaiseNotifyLogOnly(EventSourceCM, $"GetSystemFullSignature: {fullSignatureResponse}");
+            if (fullSignatureResponse.Data == null)
+            {
+                _progressNotifier.RaiseNotifyLogOnly(EventSourceCM, $"Retriving signature data failed");
+                return;
+            }
+            _diCommunicationBase.SendSignature(fullSignatureResponse);
+
+        }
+        /// <summary>
+        /// Replaces the single Authorization header under the lock. It blocks on the token task
+        /// with .Result.
+        /// </summary>
+        private void RenewTokenTimer(object state)
+        {
+            _progressNotifier.RaiseNotify("RenewTokenTimer function : ", "");
+            lock (Headers)
+            {
+                //tenant and resource will pickup defaults if not given
+
+                string jwt = Factory.GetJsonWebTokenAsync().Result;
+                _progressNotifier.RaiseNotify("RenewTokenTimer function : Jwt Token fetched", "");
+                if (Headers.Count > 0)
+                {
+                    Headers.RemoveAll((x) => x.Name == "Authorization");
+                }
+                Headers.Add(new HeaderValue("Authorization", $"Bearer {jwt}"));
+                // Example: 3600 s until expiry re-arms the timer for 3540 s, which renews 60 s
+                // early. At 60 s or less the timer is not re-armed and renewal stops.
+                int timeUntilNext = Factory.GetJwtExpireInSeconds(jwt);
+                //have it be the expiration time - 1 minute
+                if (timeUntilNext > 60)
+                {
+                    _tokenTimer.Change((timeUntilNext - 60) * 1000, Timeout.Infinite); //60 seconds left on jwt now - do again at 59 seconds early
+                }
+            }
+        }
+
+        private void InitializeSignatureEventListener()
+        {
+            // Removing before adding keeps a single subscription if this runs again.
+            _signatureEventSource.OnSignatureEvent -= OnServerEventReceived;
+            _signatureEventSource.OnSignatureEvent += OnServerEventReceived;
+        }
+
+        private void OnServerEventReceived(object sender, ServerEventArgs serverEventArgs)
+        {
+            var eventName = serverEventArgs.ServerEventDetail.EventName;
+
+            if (eventName == "SignatureComplete")
+            {
+                _progressNotifier.RaiseNotifyLogOnly(EventSourceCM, "OnServerEventReceived function started");
+                // A hard cast, so a ServerResponse of another type throws here.
+                _diCommunicationBase.SendSignature((TngSignatureResponse)serverEventArgs.ServerEventDetail.ServerResponse);
+                _progressNotifier.RaiseNotifyLogOnly(sigProcessingManager, "Received response from webhook  ");
+            }
+
+        }
+
+    }
+}
