@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Agent.InstrumentConfigReporter.Chromeleon_SII;
 using Brimerel.Agent.InstrumentConfigReporter.ChromeleonManager;
 using Brimerel.Agent.InstrumentConfigReporter.FoundationManager;
@@ -105,6 +106,14 @@ namespace Agent.InstrumentConfigReporter
             {
                 _cmUpdateInstrumentStatusOnCloud.UpdateDeviceStatusAndAcqDetail();
             }
+        }
+
+        /// <summary>
+        /// The configured instruments are those the last configuration scan stored.
+        /// </summary>
+        public override List<LocalInstrumentConfiguration> QueryConfiguredInstruments()
+        {
+            return _localAgentDb.LocalInstrumentConfigurationDal.Get();
         }
 
         /// <summary>

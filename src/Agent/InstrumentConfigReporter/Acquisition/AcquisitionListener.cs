@@ -303,7 +303,7 @@ namespace Agent.InstrumentConfigReporter.Acquisition
             try
             {
                 bool isRunning = IsRunstateActive(e.RunState.RunState);
-                _instrumentStatusTimer.Change(enabled: isRunning);
+                _instrumentStatusTimer.Change(instrumentIsRunning: isRunning);
 
                 RecordInstrumentStateError(e);
                 RecordAbort(e);
@@ -583,7 +583,7 @@ namespace Agent.InstrumentConfigReporter.Acquisition
                     else
                     {
                         // leaving this here in case SDMS team wants metadata in dictionary format                        
-                        Dictionary<string, string> acquiredMetaDataDictionary = acquiredMetaData.ToDictionary();
+                        Dictionary<string, object> acquiredMetaDataDictionary = acquiredMetaData.ToDictionary();
                     }
                 }
             }

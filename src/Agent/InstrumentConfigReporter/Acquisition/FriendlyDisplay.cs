@@ -19,7 +19,7 @@ namespace Agent.InstrumentConfigReporter.Acquisition
         /// <summary>
         /// States not listed here fall back to the formatted enum name.
         /// </summary>
-        public static string GetRunManagerRunStateDisplay(RunState runState)
+        public static string GetRunManagerRunStateDisplay(this RunState runState)
         {
             string s = EnumFormat.ToString(runState);
             switch (runState)
@@ -90,7 +90,7 @@ namespace Agent.InstrumentConfigReporter.Acquisition
         /// Null or blank input returns an empty string. A " - Orbitrap MS" suffix is stripped and
         /// returned straight away, so the switch entries that end in that suffix are never reached.
         /// </summary>
-        public static string GetInstrumentDescriptionDisplay(string foundationDescription)
+        public static string GetInstrumentDescriptionDisplay(this string foundationDescription)
         {
             if (string.IsNullOrWhiteSpace(foundationDescription))
             {
@@ -162,7 +162,7 @@ namespace Agent.InstrumentConfigReporter.Acquisition
         /// <summary>
         /// Statuses not listed here fall back to the formatted enum name.
         /// </summary>
-        public static string GetDeviceStatusDisplay(DeviceStatus status)
+        public static string GetDeviceStatusDisplay(this DeviceStatus status)
         {
             string s = EnumFormat.ToString(status);
             switch (status)

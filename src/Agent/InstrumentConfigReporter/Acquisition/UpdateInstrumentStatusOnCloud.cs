@@ -94,7 +94,7 @@ namespace Agent.InstrumentConfigReporter.Acquisition
                 if (_dcClientProvider.IsConnected == false)
                 {
                     // set the status for grid
-                    _progressNotifier.RaiseNotifyConnectionStatusEvent(ConnectionType.GWDCConnectionType, false);
+                    _progressNotifier.RaiseNotifyConnectionStatusEvent(ConnectionType.GWDCConnectionType, ConnectionStatus.Disconnected);
                     _progressNotifier.RaiseNotify("Agent", $"Temporarily unable to connect to Device Connect", ProgressNotifyColor.Error);
                     // While Device Connect is down, the commands returned by the gateway are
                     // dropped for this cycle.
@@ -102,7 +102,7 @@ namespace Agent.InstrumentConfigReporter.Acquisition
                 }
             }
 
-            _progressNotifier.RaiseNotifyConnectionStatusEvent(ConnectionType.GWDCConnectionType, apiResult.IsSuccess);
+            _progressNotifier.RaiseNotifyConnectionStatusEvent(ConnectionType.GWDCConnectionType, apiResult.IsSuccess ? ConnectionStatus.Connected : ConnectionStatus.Disconnected);
             if (apiResult.IsSuccess)
             {
                 _dcInstrumentState.UpdateDCInstrumentStateToDashboard(updateState, false);

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Threading;
-using Brimerel.Adapt.Health.Contracts.Signature;
+using Brimerel.Adapt.Signature.Contracts.Signature;
 using Brimerel.Agent.Service.Contracts;
 using Brimerel.Agent.Service.Contracts.SqLite;
 

@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Linq;
-using Brimerel.Adapt.Health.Contracts.SerializationHelper;
-using Brimerel.Adapt.Health.Contracts.Signature;
+using Brimerel.Adapt.Signature.Contracts.SerializationHelper;
+using Brimerel.Adapt.Signature.Contracts.Signature;
 
 namespace Agent.InstrumentConfigReporter.Chromeleon_SII
 {

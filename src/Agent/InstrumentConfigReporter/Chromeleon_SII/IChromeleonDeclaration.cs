@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Brimerel.Adapt.Health.Contracts.Signature;
+using Brimerel.Adapt.Signature.Contracts.Signature;
 
 namespace Agent.InstrumentConfigReporter.Chromeleon_SII
 {

@@ -135,8 +135,8 @@ namespace Agent.InstrumentConfigReporter.FoundationManager
                 // The event is buffered locally first, so a failed sync attempt still leaves it
                 // stored for a later attempt.
                 _localAgentDb.BufferedMessageDal.InsertMessage(detail);
-                // forceAttempt false lets the synchronizer decide whether to send now.
-                _localAgentDb.SynchronizeManager.TrySynchronize(forceAttempt: false);
+                // Fire and forget: the synchronizer sends in the background.
+                _localAgentDb.SynchronizeManager.TrySynchronize(waitUntilFinished: false);
             }
         }
     }

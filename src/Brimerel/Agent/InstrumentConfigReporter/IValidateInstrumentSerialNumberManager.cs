@@ -5,8 +5,8 @@ namespace Brimerel.Agent.InstrumentConfigReporter
 {
     public interface IValidateInstrumentSerialNumberManager
     {
-        (List<LocalInstrumentConfiguration>, string error) ValidateSerialNumber(List<LocalInstrumentConfiguration> instConfigs, bool isTriggeredFromUi = false);
+        (List<LocalInstrumentConfiguration> instConfigs, string Error) ValidateSerialNumber(List<LocalInstrumentConfiguration> instConfigs, bool isTriggeredFromUi = false);
 
-        (List<LocalInstrumentConfiguration>, string error) ValidateSiiSerialNumber(List<LocalInstrumentConfiguration> instConfigs);
+        (List<LocalInstrumentConfiguration> instConfigs, string Error) ValidateSiiSerialNumber(List<LocalInstrumentConfiguration> instConfigs);
     }
 }

@@ -589,7 +589,7 @@ namespace Agent.InstrumentConfigReporter.Acquisition.ConfiguredInstruments
 
                         if (changedSii != null)
                         {
-                            instrumentChanges.Add(changedSii.ToChanged(InstrumentChangeType.Replaced));
+                            instrumentChanges.Add(changedSii.ToChanged(InstrumentChangeType.InstrumentConfigurationChanged));
                             skipSII.Add(previous.SerialNumber);
                             ifSiiSkipped = true;
                         }
@@ -599,7 +599,7 @@ namespace Agent.InstrumentConfigReporter.Acquisition.ConfiguredInstruments
                     if (!ifSiiSkipped && currentInstConfigSiiLatest.FirstOrDefault(m => (m.Type == previous.Type
                     && previous.SIIModule == m.SIIModule && previous.Description == m.Description)) == null)
                     {
-                        instrumentChanges.Add(previous.ToChanged(InstrumentChangeType.Removed));
+                        instrumentChanges.Add(previous.ToChanged(InstrumentChangeType.InstrumentConfigurationChangedRemoveConfiguration));
                     }
                 }
             }
@@ -613,7 +613,7 @@ namespace Agent.InstrumentConfigReporter.Acquisition.ConfiguredInstruments
                     // Replacement is skipped by serial number, not by module. A replaced unit
                     // whose new module has a different serial number is also reported as Added.
                     if (!skipSII.Contains(item.SerialNumber))
-                        instrumentChanges.Add(item.ToChanged(InstrumentChangeType.Added));
+                        instrumentChanges.Add(item.ToChanged(InstrumentChangeType.InstrumentConfigurationChangedAdd));
                 }
             });
 

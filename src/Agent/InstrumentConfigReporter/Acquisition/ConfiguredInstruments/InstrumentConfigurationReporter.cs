@@ -259,7 +259,7 @@ namespace Agent.InstrumentConfigReporter.Acquisition.ConfiguredInstruments
         {
             if (_firstReport
                 && AgentServiceConfiguration.TfcEnvironment ==
-                Brimerel.ICSCommon.ApiClient.TfcEnvironmentType.Local)
+                TfcEnvironment.Local)
             {
                 for (var i = 0; i < 6; i++)
                 {

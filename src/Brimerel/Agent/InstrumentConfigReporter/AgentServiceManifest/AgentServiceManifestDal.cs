@@ -31,7 +31,7 @@ namespace Brimerel.Agent.InstrumentConfigReporter.AgentServiceManifest
             try
             {
                 // Environments ordered after official in the enum get no manifest file at all.
-                if (AgentServiceConfiguration.TfcEnvironment > Model.TfcEnvironment.official)
+                if (AgentServiceConfiguration.TfcEnvironment > TfcEnvironment.official)
                 {
                     return;
                 }

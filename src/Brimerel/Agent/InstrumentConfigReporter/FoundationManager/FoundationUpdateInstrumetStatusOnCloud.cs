@@ -355,7 +355,8 @@ namespace Brimerel.Agent.InstrumentConfigReporter.FoundationManager
           {
             Id = sample.Id.ToString(),
             RawFileName = acqQueueSequence.IsAnonymousSampleMode ? $"{anonymousSampleIndex++}" : sample.RawFileName,
-            Status = sample.Status,
+            Status = sample.Status == SampleStatus.Completed ? AcqQueueSampleStatus.Ended
+              : sample.Status == SampleStatus.Acquiring || sample.Status == SampleStatus.Convoluting ? AcqQueueSampleStatus.RUNNING : AcqQueueSampleStatus.WAITING,
             InstMethodFileName = sample.InstrumentMethodFileName
           };
 

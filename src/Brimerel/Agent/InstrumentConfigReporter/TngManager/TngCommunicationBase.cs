@@ -13,6 +13,7 @@ using System.Net.Security;
 using Brimerel.Agent.Service.Model.Util;
 using Brimerel.Adapt.BaseModel;
 using Brimerel.AgentApiClient;
+using Brimerel.ApiClientBase;
 
 namespace Brimerel.Agent.InstrumentConfigReporter.TngManager
 {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Agent.InstrumentConfigReporter;
 using Brimerel.Agent.Service.Contracts;
 using Brimerel.Agent.Service.Contracts.DeviceCommunication;
@@ -36,6 +37,11 @@ namespace Brimerel.Agent.InstrumentConfigReporter.TngManager
 
         public override void UpdateDeviceStatusAndAcqDetail()
         {
+        }
+
+        public override List<LocalInstrumentConfiguration> QueryConfiguredInstruments()
+        {
+            return new List<LocalInstrumentConfiguration>();
         }
 
         public override void SetChroDataReader()

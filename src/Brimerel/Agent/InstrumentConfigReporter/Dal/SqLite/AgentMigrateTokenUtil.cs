@@ -68,7 +68,7 @@ namespace Brimerel.Agent.InstrumentConfigReporter.Dal.SqLite
         {
             try
             {
-                if (_localAgentDb == null) _localAgentDb.InitializeInstance();
+                if (_localAgentDb.SQLiteConnection == null) _localAgentDb.InitializeInstance();
                 // With no legacy row there is nothing to send, but the table is still archived so
                 // the check above stops reporting that migration is needed.
                 var legacyInstrumentRegistration = GetLegacyInstrumentRegistration();

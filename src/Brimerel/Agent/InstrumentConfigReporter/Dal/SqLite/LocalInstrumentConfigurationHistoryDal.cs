@@ -31,18 +31,17 @@ namespace Brimerel.Agent.InstrumentConfigReporter.Dal.SqLite
         public List<LocalInstrumentConfigurationHistory> GetInstrumentConfigurationHistoryBySerialNumberAndModel(string serialNumber,
             string instrumentNameDisplay)
         {
-            // Dapper binds the anonymous object's members to the parameters without regard to
-            // case, so serialNumber fills @SerialNumber.
+            // The members are named as the parameters: SQLite matches parameter names by case.
             var sqlCommand = "SELECT * FROM " + InstrumentConfigurationHistoryTable+ " WHERE SerialNumber = @SerialNumber AND InstrumentNameDisplay=@InstrumentNameDisplay";
 
-            return _sqliteConn.Query<LocalInstrumentConfigurationHistory>(sqlCommand, new { serialNumber, instrumentNameDisplay}, buffered: true).ToList();
+            return _sqliteConn.Query<LocalInstrumentConfigurationHistory>(sqlCommand, new { SerialNumber = serialNumber, InstrumentNameDisplay = instrumentNameDisplay }, buffered: true).ToList();
         }
 
         public int DeleteInstrumentConfigurationHistoryBySerialNumberAndModel(string serialNumber, string instrumentNameDisplay)
         {
             var sqlCommand = "DELETE FROM " + InstrumentConfigurationHistoryTable + " WHERE SerialNumber = @SerialNumber AND InstrumentNameDisplay=@InstrumentNameDisplay";
 
-            return _sqliteConn.Execute(sqlCommand, new { serialNumber, instrumentNameDisplay });
+            return _sqliteConn.Execute(sqlCommand, new { SerialNumber = serialNumber, InstrumentNameDisplay = instrumentNameDisplay });
         }
 
         /// <summary>

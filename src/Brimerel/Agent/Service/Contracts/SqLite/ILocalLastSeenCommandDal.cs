@@ -1,0 +1,14 @@
+using Brimerel.Agent.Service.Model.General;
+using Brimerel.Agent.Service.Model.SqliteModel;
+using Brimerel.Agent.Service.Model.Util;
+
+namespace Brimerel.Agent.Service.Contracts.SqLite
+{
+    /// <summary>Persistence of LocalLastSeenCommandDal.</summary>
+    public interface ILocalLastSeenCommandDal
+    {
+        void Save(long commandId);
+        LastReceivedCommand Load();
+        void ArchiveLastReceivedCommandFile();
+    }
+}

@@ -1,0 +1,17 @@
+using System;
+using Brimerel.Agent.InstrumentConfigReporter.Dal.SqLiteModels;
+using Brimerel.Agent.Service.Model.Util;
+using BaseModel = Brimerel.Adapt.BaseModel;
+
+namespace Brimerel.Agent.Service.Contracts.SqLite
+{
+    /// <summary>Persistence of LocalUserSettingsDal.</summary>
+    public interface ILocalUserSettingsDal
+    {
+        void InsertDefaultSettingsForNewuser(string userName);
+        ICAgentUserSettings Load(string userName);
+        int Update(string userName, ICAgentUserSettings settings);
+        int DeleteSettingsforUser(string userName);
+        int DeleteSettingsforAllUsers();
+    }
+}

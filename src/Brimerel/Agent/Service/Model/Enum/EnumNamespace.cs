@@ -1,0 +1,7 @@
+namespace Brimerel.Agent.Service.Model.Enum
+{
+    // TngConfigurationManager.cs imports this namespace but uses none of its types; a namespace needs a type to exist.
+    internal static class EnumNamespace
+    {
+    }
+}

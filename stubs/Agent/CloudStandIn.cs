@@ -1,0 +1,120 @@
+// Stand-in for the cloud (gateway, Adapt inventory, dashboard, Device Connect, signature upload; a server that commands other machines): records each call and answers from a data file; see README.md.
+using System;
+using System.Collections.Generic;
+using Brimerel.Adapt.BaseModel;
+using Brimerel.Adapt.BaseModel.DataImport.Types;
+using Brimerel.Agent.DeviceConnect;
+using Brimerel.Agent.Service.Contracts;
+using Brimerel.Agent.Service.Contracts.DeviceConnect;
+using Brimerel.Agent.Service.Contracts.Logic;
+using Brimerel.ICSCommon.Model.Inst;
+using Brimerel.ICSCommon.Model.Security;
+using Brimerel.ICSCommon.Model.ServiceRequest;
+using Newtonsoft.Json.Linq;
+
+namespace Brimerel.Agent.Service.Stubs
+{
+    /// <summary>
+    /// The agent's cloud clients. Method calls are recorded; property reads are answered from the data
+    /// without a record. A missing entry answers success with an empty result.
+    /// </summary>
+    public class CloudStandIn : IGwClientFactory, IAdaptGwClient, IDashboardInstrumentStatusWebInternal,
+        ISignatureManager, IDeviceConnectClientProviderBase
+    {
+        public bool IsCloudConnectAllowed => CloudRecorder.Answer(nameof(IsCloudConnectAllowed))?.Value<bool>() ?? true;
+
+        public BaseResult<string> GetHealthCheck()
+        {
+            CloudRecorder.Record(nameof(GetHealthCheck), null);
+            return Reply<string>(nameof(GetHealthCheck));
+        }
+
+        public BaseResult<UpdateInstrumentStateResponse> Update(UpdateInstrumentState updateState)
+        {
+            CloudRecorder.Record(nameof(Update), updateState);
+            return Reply<UpdateInstrumentStateResponse>(nameof(Update));
+        }
+
+        public BaseResult<UpdateInstConfiguredResult> UpdateConfiguredInstruments(UpdateInstConfiguredRequest request)
+        {
+            CloudRecorder.Record(nameof(UpdateConfiguredInstruments), request);
+            return Reply<UpdateInstConfiguredResult>(nameof(UpdateConfiguredInstruments));
+        }
+
+        public BaseResult<InstSecurityAdapt> Security_ListInstrumentUsersFromCloud(AdaptUserNameInstrumentToken instrumentToken)
+        {
+            CloudRecorder.Record(nameof(Security_ListInstrumentUsersFromCloud), instrumentToken);
+            return Reply<InstSecurityAdapt>(nameof(Security_ListInstrumentUsersFromCloud));
+        }
+
+        public BaseResult<AdaptUserNameInstrumentToken> MigrateIconTokenToAdapt(MigrateInstrumentToken migrateInstrumentToken)
+        {
+            CloudRecorder.Record(nameof(MigrateIconTokenToAdapt), migrateInstrumentToken);
+            return Reply<AdaptUserNameInstrumentToken>(nameof(MigrateIconTokenToAdapt));
+        }
+
+        public BaseResult<string> AddInstrumentEvent(AddInstrumentEvent instrumentEvent)
+        {
+            CloudRecorder.Record(nameof(AddInstrumentEvent), instrumentEvent);
+            return Reply<string>(nameof(AddInstrumentEvent));
+        }
+
+        public BaseResult<List<InventoryTargetResponse>> ValidateSerialNumber(List<InventoryTableModel> inventoryTableModels)
+        {
+            CloudRecorder.Record(nameof(ValidateSerialNumber), inventoryTableModels);
+            return Reply<List<InventoryTargetResponse>>(nameof(ValidateSerialNumber));
+        }
+
+        public void UpdateInstrumentState(InstrumentStateForDeviceConnect instrumentState)
+        {
+            CloudRecorder.Record(nameof(UpdateInstrumentState), instrumentState);
+        }
+
+        public bool SendSignaturePacket(string signaturePacketJson, string deviceId)
+        {
+            CloudRecorder.Record(nameof(SendSignaturePacket), new { signaturePacketJson, deviceId });
+            return CloudRecorder.Answer(nameof(SendSignaturePacket))?.Value<bool>() ?? true;
+        }
+
+        public bool IsConnected => DeviceConnect()?["IsConnected"]?.Value<bool>() ?? true;
+
+        public string DeviceId => DeviceConnect()?["DeviceId"]?.Value<string>() ?? "";
+
+        public void Renew(bool force, string deviceId)
+        {
+            // IsConnected is read from the data on each use, so after this it shows the data's value.
+            CloudRecorder.Record(nameof(Renew), new { force, deviceId });
+        }
+
+        private static JToken DeviceConnect()
+        {
+            return CloudRecorder.Answer("DeviceConnect");
+        }
+
+        /// <summary>The data entry as a result; an entry without IsSuccess counts as success.</summary>
+        private static BaseResult<T> Reply<T>(string call)
+        {
+            var entry = CloudRecorder.Answer(call);
+            var result = entry?.ToObject<BaseResult<T>>() ?? new BaseResult<T> { IsSuccess = true };
+            if (entry != null && entry["IsSuccess"] == null)
+            {
+                result.IsSuccess = true;
+            }
+            if (result.IsSuccess && result.Result == null)
+            {
+                result.Result = Empty<T>();
+            }
+            return result;
+        }
+
+        /// <summary>An empty string, a new T (an empty list) or default(T).</summary>
+        private static T Empty<T>()
+        {
+            if (typeof(T) == typeof(string))
+            {
+                return (T)(object)"";
+            }
+            return typeof(T).GetConstructor(Type.EmptyTypes) != null ? Activator.CreateInstance<T>() : default(T);
+        }
+    }
+}
