@@ -86,7 +86,7 @@ namespace Agent.InstrumentConfigReporter.Tests
 
                 var factory = new SQLiteConnFactory();
                 factory.ArchiveLocalDb();
-                Assert.Single(Directory.GetFiles(Path.Combine(env.Folder, "Settings"), "agent_settings_local.db_*.archive"));
+                Assert.Single(Directory.GetFiles(Path.Combine(env.Folder, "Settings"), "agent_settings_stage.db_*.archive"));
                 using (var fresh = factory.CreateSQLiteConnection())
                 {
                     Assert.Equal(0, fresh.ExecuteScalar<int>("SELECT Count(*) FROM InstrumentConfiguration6"));

@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Configuration;
 using System.IO;
 using System.Reflection;
 using Brimerel.Agent.InstrumentConfigReporter.Dal.AppConfig;
 using Microsoft.Win32;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -22,7 +25,7 @@ namespace Agent.InstrumentConfigReporter.Tests
 
         public string Folder { get; } = Path.Combine(Path.GetTempPath(), "icr-test-" + Guid.NewGuid().ToString("N"));
 
-        public TestEnvironment(string sysadexEnvironment = "LOCAL", string platform = "DEVICECONNECT")
+        public TestEnvironment(string sysadexEnvironment = "STAGE", string platform = "DEVICECONNECT")
         {
             Directory.CreateDirectory(Folder);
             Environment.CurrentDirectory = Folder;
@@ -44,6 +47,23 @@ namespace Agent.InstrumentConfigReporter.Tests
             var configSystem = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static)?.GetValue(null);
             configSystem?.GetType().GetField("cfg", BindingFlags.NonPublic | BindingFlags.Instance)?.SetValue(configSystem, null);
         }
+
+        /// <summary>Gives the cloud stand-in the answers of its data file.</summary>
+        public void WriteCloudData(string json)
+        {
+            File.WriteAllText(Path.Combine(Folder, "cloud-data.json"), json);
+        }
+
+        /// <summary>The calls the cloud stand-in recorded, oldest first.</summary>
+        public List<JObject> CloudCalls(string call)
+        {
+            var file = Path.Combine(Folder, "cloud-record.jsonl");
+            return (File.Exists(file) ? File.ReadAllLines(file) : new string[0])
+                .Select(JObject.Parse).Where(line => (string)line["Call"] == call).ToList();
+        }
+
+        /// <summary>The text the module logged so far.</summary>
+        public string Log => File.ReadAllText(Path.Combine(Folder, "Settings", "agent.log"));
 
         public RegistryKey CreateKey(string path)
         {

@@ -6,7 +6,7 @@ using Brimerel.Agent.Service.Contracts;
 using Brimerel.Agent.Service.Model.Util;
 
 namespace Agent.InstrumentConfigReporter {
-  public class InstrumentConfigurationBootstrap:IInstrumentConfigurationBootstrap {
+  public class InstrumentConfigurationBootstrap:IInstrumentConfigurationBootstrap, ICMConfigurationManager {
     private const string EventSource = "InstrumentConfigurationBootstrap";
     private readonly IFileManager _fileManager;
     private readonly IPathManager _pathManager;
@@ -19,6 +19,15 @@ namespace Agent.InstrumentConfigReporter {
       _fileManager = fileManager;
       _pathManager = pathManager;
       _progressNotifier = progressNotifier;
+    }
+
+    /// <summary>
+    /// Records which acquisition software is installed in the agent settings.
+    /// </summary>
+    public void DetectInstalledSystems() {
+      IsCmSystemDetected = IsChromeleonConfigured();
+      ICAgentSettingsInstance.IsChromeleonInstalled = IsCmSystemDetected;
+      ICAgentSettingsInstance.IsFoundationInstalled = IsFoundationInstalled();
     }
 
     /// <summary>

@@ -1,5 +1,7 @@
 using System;
 using Autofac;
+using Brimerel.Agent.InstrumentConfigReporter.AgentServiceManifest;
+using Brimerel.Agent.InstrumentConfigReporter.ChromeleonManager;
 using Brimerel.Agent.InstrumentConfigReporter.Dal.AppConfig;
 using Brimerel.Agent.InstrumentConfigReporter.Dal.SqLite;
 using Brimerel.Agent.Service.Contracts;
@@ -9,9 +11,9 @@ using Brimerel.Agent.Service.Stubs;
 
 namespace Agent.InstrumentConfigReporter {
   /// <summary>
-  /// Starts the module as the agent service does: settings, local database, the container with the
-  /// agent's registrations and this module's, then platform detection; runs until Enter or the end
-  /// of input.
+  /// Starts the module as the agent service does: settings, local databases, the container with the
+  /// agent's registrations and this module's, the start-up housekeeping, platform detection and the
+  /// platform's reporter; runs until Enter or the end of input.
   /// </summary>
   public static class Program {
     private const string EventSource = "Agent";
@@ -19,37 +21,68 @@ namespace Agent.InstrumentConfigReporter {
     public static void Main() {
       AgentConfigurationManager.LoadConfigurationSettings();
       using (var container = BuildContainer()) {
-        InstrumentConfigurationModule.DIContainer = container;
-        var notifier = container.Resolve<IProgressNotifier>();
-        container.Resolve<ILocalAgentDb>().InitializeInstance();
-
-        container.Resolve<IInstrumentConfigurationBootstrap>().LoadInstrumentSystemType();
-        notifier.RaiseNotify(EventSource, "Detected platform: " + (InstrumentConfigSystem.InstrumentSystemType?.ToString() ?? "none"));
-        try {
-          notifier.RaiseNotify(EventSource, "TNG: " + container.Resolve<ITngConfigurationBootstrap>().LoadTngDeviceInfo());
-        }
-        catch (Exception ex) {
-          notifier.RaiseNotify(EventSource, "TNG not detected: " + ex.Message);
-        }
-
-        notifier.RaiseNotify(EventSource, "Running; press Enter to stop.");
+        Start(container);
         Console.ReadLine();
       }
     }
 
     /// <summary>
-    /// The agent's own registrations, then the module's.
+    /// The agent's own registrations and stand-ins, then the module's.
     /// </summary>
     public static IContainer BuildContainer() {
       var builder = new ContainerBuilder();
       builder.RegisterType<ProgressNotifier>().AsSelf().As<IProgressNotifier>().SingleInstance();
       builder.RegisterType<FileManager>().As<IFileManager>().As<IPathManager>().SingleInstance();
       builder.RegisterType<LocalAgentDb>().As<ILocalAgentDb>().SingleInstance();
+      builder.RegisterType<AgentSettingsManager>().AsSelf().AsImplementedInterfaces().SingleInstance();
+      builder.RegisterType<InstalledSoftwareManager>().As<IInstalledSoftwareManager>().SingleInstance();
+      builder.Register(c => (ICMConfigurationManager)c.Resolve<IInstrumentConfigurationBootstrap>());
+      builder.RegisterType<CMServiceClient>().As<ICMServiceClient>().SingleInstance();
+      builder.RegisterType<AgentServiceManifestDal>().As<IAgentServiceManifestDal>().SingleInstance();
       builder.RegisterType<CloudStandIn>().AsImplementedInterfaces().SingleInstance();
       builder.RegisterType<AgentModulesStandIn>().AsImplementedInterfaces().SingleInstance();
       builder.RegisterModule(new InstrumentConfigurationModule());
       builder.RegisterModule(new TngConfigurationModule());
-      return builder.Build();
+      var container = builder.Build();
+      InstrumentConfigurationModule.DIContainer = container;
+      return container;
+    }
+
+    /// <summary>
+    /// What the agent service does at start for this module.
+    /// </summary>
+    public static void Start(IContainer container) {
+      var notifier = container.Resolve<IProgressNotifier>();
+      container.Resolve<ILocalAgentDb>().InitializeInstance();
+      container.Resolve<ISignatureDb>().InitializeInstance(notifier);
+      container.Resolve<AgentSettingsManager>().LoadSettings();
+
+      var migrateTokenUtil = container.Resolve<IAgentMigrateTokenUtil>();
+      if (migrateTokenUtil.MigrateIconTokenToAdaptIsNeeded() && !migrateTokenUtil.MigrateIconTokenToAdapt()) {
+        migrateTokenUtil.MigrateIconTokenToAdaptFailedSoUnregister();
+      }
+      container.Resolve<IAgentServiceManifestDal>().Save();
+      DataCleanupManager.CleanupOldSqliteRecords();
+      DataCleanupManager.CleanupOldSignatureRecords();
+
+      container.Resolve<ICMConfigurationManager>().DetectInstalledSystems();
+      container.Resolve<IInstrumentConfigurationBootstrap>().LoadInstrumentSystemType();
+      try {
+        notifier.RaiseNotify(EventSource, "TNG: " + container.Resolve<ITngConfigurationBootstrap>().LoadTngDeviceInfo());
+      }
+      catch (Exception ex) {
+        notifier.RaiseNotify(EventSource, "TNG not detected: " + ex.Message);
+      }
+
+      var platform = InstrumentConfigSystem.InstrumentSystemType;
+      if (platform == null) {
+        notifier.RaiseNotify(EventSource, "No acquisition platform detected (Foundation or Chromeleon)");
+        return;
+      }
+      notifier.RaiseNotify(EventSource, "Detected platform: " + platform);
+      var reporter = container.Resolve<Func<InstrumentSystemDiType, IInstrumentConfigReporter>>()(platform.Value);
+      reporter.InitializeInstrumentConfigurationSystems();
+      reporter.SetChroDataReader();
     }
   }
 }

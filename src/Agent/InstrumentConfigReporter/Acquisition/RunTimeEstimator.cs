@@ -384,7 +384,7 @@ namespace Agent.InstrumentConfigReporter.Acquisition
         private void InitHistoricalRuntimes()
         {
             // DeviceId comes from the agent token, so history is kept per device.
-            var historicalMethodRuntimesFetch = _localMethodRunTimeLogic.GetByDeviceId(IcAgentSettings.Instance.Token.DeviceId);
+            var historicalMethodRuntimesFetch = _localMethodRunTimeLogic.GetByDeviceId(IcAgentSettings.Instance.Token?.DeviceId);
             if (!historicalMethodRuntimesFetch.IsSuccess)
             {
                 // On failure the previous dictionary is kept, so estimates go on using the last
