@@ -7,6 +7,7 @@ using Brimerel.Agent.InstrumentConfigReporter.Dal.SqLite;
 using Brimerel.Agent.Service.Contracts;
 using Brimerel.Agent.Service.Contracts.SqLite;
 using Brimerel.Agent.Service.Host;
+using Brimerel.Agent.Service.Model.SqliteModel;
 using Brimerel.Agent.Service.Stubs;
 
 namespace Agent.InstrumentConfigReporter {
@@ -18,12 +19,34 @@ namespace Agent.InstrumentConfigReporter {
   public static class Program {
     private const string EventSource = "Agent";
 
-    public static void Main() {
+    /// <summary>
+    /// Runs the module; with "register DEVICEID MASTERTOKEN USERNAME PRINCIPALID INSTRUMENTNAME" it
+    /// stores the instrument's registration instead, as the agent does when a user registers it.
+    /// </summary>
+    public static void Main(string[] args) {
       AgentConfigurationManager.LoadConfigurationSettings();
       using (var container = BuildContainer()) {
+        if (args.Length == 6 && args[0] == "register") {
+          Register(container, args[1], args[2], args[3], args[4], args[5]);
+          return;
+        }
         Start(container);
         Console.ReadLine();
       }
+    }
+
+    private static void Register(IContainer container, string deviceId, string masterToken, string userName, string principalId, string instrumentName) {
+      var db = container.Resolve<ILocalAgentDb>();
+      db.InitializeInstance();
+      new LocalInstrumentRegistrationDal(db.SQLiteConnection).EncryptAndInsert(new LocalInstrumentRegistration {
+        DeviceId = deviceId,
+        MasterTokenUnencrypted = masterToken,
+        PrivKeyUnencrypted = string.Empty,
+        RegisteredByUserName = userName,
+        RegisteredByPrincipalId = principalId,
+        InstrumentName = instrumentName
+      });
+      Console.WriteLine("Instrument '" + instrumentName + "' registered as device " + deviceId);
     }
 
     /// <summary>
