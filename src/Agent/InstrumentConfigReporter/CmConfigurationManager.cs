@@ -63,22 +63,23 @@ namespace Agent.InstrumentConfigReporter
             _chromeleonAccessorSignature.InitializeSiiCmWatcher();
             _chromeleonAccessorSignature.LoadConfiguration();
 
+            _instrumentStatusTimer.Initialize();
             // Only one handler is attached to the timer: Foundation when it is installed,
             // otherwise CM.
             if (ICAgentSettingsInstance.IsFoundationInstalled)
             {
                 _progressNotifier.RaiseNotifyLogOnly(EventSource, "Initiating timer for Foundation");
-                _instrumentConfigurationReporter.InitializeHandlerForAcqServerConnection();
-                // The handler is subscribed before Initialize and TriggerNow, so the immediate
-                // trigger already reaches it.
+                // The handler is subscribed before TriggerNow, so the immediate trigger already
+                // reaches it.
                 _instrumentStatusTimer.OnInstrumentStatusTimerTrigger += (sender, args) =>
                 {
                     _foundationUpdateInstrumetStatusOnCloud.UpdateDeviceStatusAndAcqDetail();
                 };
 
-                // The listener is started without awaiting, so it may still be connecting when the
-                // first tick fires.
+                // The listener holds its acquisition client before the connection check, which
+                // then waits for the first connection and reports the configured instruments on it.
                 _acquisitionListener.InitializeAsync();
+                _instrumentConfigurationReporter.InitializeHandlerForAcqServerConnection();
             }
 
             else
@@ -90,7 +91,6 @@ namespace Agent.InstrumentConfigReporter
                 };
             }
 
-            _instrumentStatusTimer.Initialize();
             _progressNotifier.RaiseNotifyLogOnly(EventSource, "OnInstrumentStatusTimerTrigger initialized from CM");
             // Forces a first report right away instead of waiting a full timer interval.
             _instrumentStatusTimer.TriggerNow();

@@ -40,17 +40,17 @@ namespace Agent.InstrumentConfigReporter
         /// </summary>
         public override void InitializeInstrumentConfigurationSystems()
         {
-            _instrumentConfigurationReporter.InitializeHandlerForAcqServerConnection();
-
             _instrumentStatusTimer.OnInstrumentStatusTimerTrigger += (sender, args) =>
             {
                 _foundationUpdateInstrumetStatusOnCloud.UpdateDeviceStatusAndAcqDetail();
             };
 
-            // Started without awaiting, so QueryConfiguredInstruments and IsConnected may reflect
-            // a listener that is not yet connected.
-            _acquisitionListener.InitializeAsync();
+            // The timer is ready and the listener holds its acquisition client before the
+            // connection check, which then waits for the first connection and reports the
+            // configured instruments on it.
             _instrumentStatusTimer.Initialize();
+            _acquisitionListener.InitializeAsync();
+            _instrumentConfigurationReporter.InitializeHandlerForAcqServerConnection();
             _instrumentStatusTimer.TriggerNow();
             _progressNotifier.RaiseNotifyLogOnly(EventSource, "OnInstrumentStatusTimerTrigger initialized from Foundation");
         }
