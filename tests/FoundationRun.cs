@@ -31,7 +31,7 @@ namespace Agent.InstrumentConfigReporter.Tests
         public TestEnvironment Env { get; } = new TestEnvironment();
         public IContainer Container { get; }
         public ILocalAgentDb Db => Container.Resolve<ILocalAgentDb>();
-        public string StateFile => Path.Combine(Env.Folder, "foundation-state.json");
+        public string StateFile => TestEnvironment.FoundationStateFile;
 
         public FoundationRun()
         {
@@ -69,6 +69,7 @@ namespace Agent.InstrumentConfigReporter.Tests
 
         public void Dispose()
         {
+            WriteState(IdleState);
             Container.Dispose();
             Env.Dispose();
         }

@@ -44,7 +44,7 @@ namespace Agent.InstrumentConfigReporter.Tests
 
                 // A Foundation executable whose file version (Autofac's, 4.9.x) is recent enough.
                 File.Copy(typeof(ContainerBuilder).Assembly.Location, @"Brimerel\Foundation\BrimerelFisher.Foundation.AcquisitionService.exe");
-                File.WriteAllText("foundation-state.json", @"{""InstrumentName"": ""Orbitrap""}");
+                File.WriteAllText(TestEnvironment.FoundationStateFile, FoundationRun.IdleState);
                 using (StartProgram())
                 {
                     Assert.True(ICAgentSettingsInstance.IsFoundationInstalled);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Configuration;
+using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using Brimerel.Agent.InstrumentConfigReporter.Dal.AppConfig;
@@ -23,13 +24,20 @@ namespace Agent.InstrumentConfigReporter.Tests
         private static readonly string[] RegistryRoots = { @"SOFTWARE\Wow6432Node", @"SYSTEM\CurrentControlSet\Services" };
         private readonly string _previousDirectory = Environment.CurrentDirectory;
 
+        /// <summary>
+        /// The Foundation stand-in's state file. The acquisition client is one per process, so the
+        /// file is too: it outlives each test, and a test that runs Foundation leaves it idle.
+        /// </summary>
+        public static readonly string FoundationStateFile = Path.Combine(Path.GetTempPath(), $"icr-foundation-state-{Process.GetCurrentProcess().Id}.json");
+
         public string Folder { get; } = Path.Combine(Path.GetTempPath(), "icr-test-" + Guid.NewGuid().ToString("N"));
 
         public TestEnvironment(string sysadexEnvironment = "STAGE", string platform = "DEVICECONNECT")
         {
             Directory.CreateDirectory(Folder);
             Environment.CurrentDirectory = Folder;
-            SetAppSettings(("SettingsPath", Path.Combine(Folder, "Settings")), ("SysadexEnvironment", sysadexEnvironment), ("SysadexDevicePlatform", platform));
+            SetAppSettings(("SettingsPath", Path.Combine(Folder, "Settings")), ("SysadexEnvironment", sysadexEnvironment), ("SysadexDevicePlatform", platform),
+                ("FoundationStateFile", FoundationStateFile));
             AgentConfigurationManager.LoadConfigurationSettings();
         }
 
@@ -54,16 +62,41 @@ namespace Agent.InstrumentConfigReporter.Tests
             File.WriteAllText(Path.Combine(Folder, "cloud-data.json"), json);
         }
 
-        /// <summary>The calls the cloud stand-in recorded, oldest first.</summary>
+        /// <summary>
+        /// The calls the cloud stand-in recorded, oldest first. Read with the file shared for writing,
+        /// so a read never makes a record of the running module fail; a line still being written is
+        /// left for the next read.
+        /// </summary>
         public List<JObject> CloudCalls(string call)
         {
             var file = Path.Combine(Folder, "cloud-record.jsonl");
-            return (File.Exists(file) ? File.ReadAllLines(file) : new string[0])
-                .Select(JObject.Parse).Where(line => (string)line["Call"] == call).ToList();
+            if (!File.Exists(file))
+            {
+                return new List<JObject>();
+            }
+            using (var record = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (var reader = new StreamReader(record))
+            {
+                var lines = reader.ReadToEnd().Split('\n');
+                return lines.Take(lines.Length - 1).Select(JObject.Parse).Where(line => (string)line["Call"] == call).ToList();
+            }
         }
 
-        /// <summary>The text the module logged so far.</summary>
-        public string Log => File.ReadAllText(Path.Combine(Folder, "Settings", "agent.log"));
+        /// <summary>
+        /// The text the module logged so far. Read with the file shared for writing, so a read never
+        /// makes a log write of the running module fail.
+        /// </summary>
+        public string Log
+        {
+            get
+            {
+                using (var log = new FileStream(Path.Combine(Folder, "Settings", "agent.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                using (var reader = new StreamReader(log))
+                {
+                    return reader.ReadToEnd();
+                }
+            }
+        }
 
         public RegistryKey CreateKey(string path)
         {

@@ -1,4 +1,4 @@
-// Stand-in for the agent's service bundle, service contact and symptom code modules (outside this program): records each call and does nothing else; see README.md.
+// Stand-in for the agent's service bundle, service contact, symptom code, TNG event logic and signature processing modules (outside this program): records each call and does nothing else; see README.md.
 using Brimerel.Agent.Service.Contracts;
 using Brimerel.Agent.Service.Contracts.Logic;
 using Brimerel.Agent.Service.Contracts.ServiceBundle;
@@ -6,9 +6,12 @@ using Brimerel.Agent.Service.Model.General;
 
 namespace Brimerel.Agent.Service.Stubs
 {
-    /// <summary>Records each call to the file of the cloud stand-in.</summary>
+    /// <summary>
+    /// Records each call to the file of the cloud stand-in. The TNG event logic and the signature
+    /// processing modules have no member this module calls.
+    /// </summary>
     public class AgentModulesStandIn : IServiceBundleManager, IServiceBundleLogbookManager,
-        IServiceContactInfoManager, ISymptomCodeManager
+        IServiceContactInfoManager, ISymptomCodeManager, ITNGEventLogic, ISignatureProcessingManager
     {
         public void GenerateServiceBundleRequest(ServiceBundleArgs serviceBundleArgs, string requestedByUserName,
             string requestedByPrincipalId, string serviceRequestNumber, string comment, bool isRequestedLocally,

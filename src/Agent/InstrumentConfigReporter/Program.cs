@@ -4,7 +4,13 @@ using Brimerel.Agent.InstrumentConfigReporter.AgentServiceManifest;
 using Brimerel.Agent.InstrumentConfigReporter.ChromeleonManager;
 using Brimerel.Agent.InstrumentConfigReporter.Dal.AppConfig;
 using Brimerel.Agent.InstrumentConfigReporter.Dal.SqLite;
+using Brimerel.Agent.InstrumentConfigReporter.DIClients.CM;
+using Brimerel.Agent.InstrumentConfigReporter.DIClients.GC;
+using Brimerel.Agent.InstrumentConfigReporter.TngManager;
 using Brimerel.Agent.Service.Contracts;
+using Brimerel.Agent.Service.Contracts.ConfiguredInstruments;
+using Brimerel.Agent.Service.Contracts.DeviceCommunication;
+using Brimerel.Agent.Service.Contracts.InstrumentConfigReporter;
 using Brimerel.Agent.Service.Contracts.SqLite;
 using Brimerel.Agent.Service.Host;
 using Brimerel.Agent.Service.Model.SqliteModel;
@@ -14,7 +20,8 @@ namespace Agent.InstrumentConfigReporter {
   /// <summary>
   /// Starts the module as the agent service does: settings, local databases, the container with the
   /// agent's registrations and this module's, the start-up housekeeping, platform detection and the
-  /// platform's reporter; runs until Enter or the end of input.
+  /// platform's reporter; runs until Enter or the end of input, taking the local acquisition
+  /// controls (pause, resume, stop) as input lines meanwhile.
   /// </summary>
   public static class Program {
     private const string EventSource = "Agent";
@@ -31,7 +38,25 @@ namespace Agent.InstrumentConfigReporter {
           return;
         }
         Start(container);
-        Console.ReadLine();
+        string control;
+        while (!string.IsNullOrEmpty(control = Console.ReadLine())) {
+          Control(container, control.Trim());
+        }
+        Stop(container);
+      }
+    }
+
+    /// <summary>
+    /// The agent's local acquisition controls, one input line each: "pause", "resume" or "stop" the
+    /// Foundation run.
+    /// </summary>
+    private static void Control(IContainer container, string control) {
+      var listener = container.Resolve<IAcquisitionListener>();
+      switch (control) {
+        case "pause": listener.Pause(); break;
+        case "resume": listener.Resume(); break;
+        case "stop": listener.Stop(); break;
+        default: Console.WriteLine("Unknown control '" + control + "': pause, resume or stop; Enter stops"); break;
       }
     }
 
@@ -64,11 +89,23 @@ namespace Agent.InstrumentConfigReporter {
       builder.RegisterType<AgentServiceManifestDal>().As<IAgentServiceManifestDal>().SingleInstance();
       builder.RegisterType<CloudStandIn>().AsImplementedInterfaces().SingleInstance();
       builder.RegisterType<AgentModulesStandIn>().AsImplementedInterfaces().SingleInstance();
+      builder.RegisterType<DIClientFactory>().As<IDIClientFactory>().SingleInstance();
+      builder.RegisterType<AgentEndPointListener>().AsSelf().SingleInstance();
+      builder.RegisterType<TngConfigurationManager>().AsSelf().SingleInstance();
+      builder.RegisterType<ChromoleonDIClient>().As<IChromoleonDIClient>().SingleInstance();
+      builder.RegisterType<GasChromatographyDIClient>().As<IGasChromatographyDIClient>().SingleInstance();
       builder.RegisterModule(new InstrumentConfigurationModule());
       builder.RegisterModule(new TngConfigurationModule());
       var container = builder.Build();
       InstrumentConfigurationModule.DIContainer = container;
       return container;
+    }
+
+    /// <summary>
+    /// What the agent service does at shutdown for this module: it ends the Chromeleon monitor process.
+    /// </summary>
+    public static void Stop(IContainer container) {
+      container.Resolve<ICmSiiIntrumentConfigurationResponse>().KillChromeleonProcess();
     }
 
     /// <summary>
@@ -90,12 +127,21 @@ namespace Agent.InstrumentConfigReporter {
 
       container.Resolve<ICMConfigurationManager>().DetectInstalledSystems();
       container.Resolve<IInstrumentConfigurationBootstrap>().LoadInstrumentSystemType();
+      container.Resolve<AgentEndPointListener>().Start();
+      var tngDetected = false;
       try {
         notifier.RaiseNotify(EventSource, "TNG: " + container.Resolve<ITngConfigurationBootstrap>().LoadTngDeviceInfo());
+        tngDetected = true;
       }
       catch (Exception ex) {
         notifier.RaiseNotify(EventSource, "TNG not detected: " + ex.Message);
       }
+      if (tngDetected) {
+        // Creates the TNG communication manager of the detected communication type.
+        container.Resolve<TngConfigurationManager>();
+      }
+      container.Resolve<IChromoleonDIClient>().CMDIRegistration();
+      container.Resolve<IGasChromatographyDIClient>().GCDIRegistration();
 
       var platform = InstrumentConfigSystem.InstrumentSystemType;
       if (platform == null) {

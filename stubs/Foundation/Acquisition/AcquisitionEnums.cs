@@ -33,8 +33,7 @@ namespace BrimerelFisher.Foundation.Acquisition
     }
 
     /// <summary>
-    /// Run event codes, 0 to 0x0B as listed in the agent's AcquisitionListener; SampleStarted and
-    /// SampleComplete are separate events that follow them.
+    /// Run event codes, 0 to 0x0B as listed in the agent's AcquisitionListener.
     /// </summary>
     public enum RunEvent
     {
@@ -49,9 +48,7 @@ namespace BrimerelFisher.Foundation.Acquisition
         SampleQueued = 8,
         SampleUnqueued = 9,
         SamplePositionAdded = 10,
-        SamplePositionRemoved = 11,
-        SampleStarted = 12,
-        SampleComplete = 13
+        SamplePositionRemoved = 11
     }
 
     /// <summary>Status of a sample of a sequence; 0 (no name) is a sample not started yet.</summary>

@@ -98,9 +98,9 @@ namespace Agent.InstrumentConfigReporter.Acquisition
 
                 int numberOfMethods = rawFile.InstrumentMethodsCount;
 
-                // The pattern has no capture group, so Groups[1] is an unmatched group and a match
-                // returns an empty string.
-                Regex rx = new Regex("\\nMethod Duration{1}");
+                // Groups[1] is the number that follows "Method Duration" on its line, so
+                // "\nMethod Duration (min): 12.00" gives "12.00".
+                Regex rx = new Regex("\\nMethod Duration[^\\d\\n]*([\\d.]+)");
 
                 for (int i = 0; i < numberOfMethods; ++i)
                 {

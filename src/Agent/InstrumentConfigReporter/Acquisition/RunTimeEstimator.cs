@@ -37,7 +37,7 @@ namespace Agent.InstrumentConfigReporter.Acquisition
         /// </summary>
         private Dictionary<string, SampleMethodHash> _sampleMethodHashes;
         /// <summary>
-        /// One entry per SampleStarted event for the current acquisition; cleared only when an
+        /// One entry per DataStart event for the current acquisition; cleared only when an
         /// empty queue is seen.
         /// </summary>
         private readonly List<AcqQueueSampleMeasurement> _sampleRunTimeMeasurements = new List<AcqQueueSampleMeasurement>();
@@ -158,7 +158,7 @@ namespace Agent.InstrumentConfigReporter.Acquisition
                     EstimatedRunTimeByHistory = historicalMethodRuntime?.MedianRuntime,
                 };
                 var sampleMeasurement = _sampleRunTimeMeasurements.FirstOrDefault(m => m.Id == acqQueueSample.Id);
-                // Zero when no SampleStarted was recorded for this sample.
+                // Zero when no DataStart was recorded for this sample.
                 acqQueueSample.SampleRunTimeEstimate.MeasuredRunTime = sampleMeasurement?.MeasuredOrCurrentRunTime() ?? 0;
 
                 // This literal matches DefaultEstimateWhenNoHistory.
@@ -245,7 +245,7 @@ namespace Agent.InstrumentConfigReporter.Acquisition
 
         public void RecordSampleRuntimeOnSampleStart(RunEventEventArgs runEventArgs)
         {
-            if (runEventArgs.RunEvent.RunEvent != RunEvent.SampleStarted)
+            if (runEventArgs.RunEvent.RunEvent != RunEvent.DataStart)
             {
                 return;
             }
@@ -273,7 +273,7 @@ namespace Agent.InstrumentConfigReporter.Acquisition
 
         public void RecordSampleRuntimeOnSampleComplete(RunEventEventArgs runEventArgs, AcquisitionServiceClient acquisitionClient)
         {
-            if (runEventArgs.RunEvent.RunEvent != RunEvent.SampleComplete)
+            if (runEventArgs.RunEvent.RunEvent != RunEvent.DataComplete)
             {
                 return;
             }

@@ -37,13 +37,11 @@ namespace Brimerel.Agent.InstrumentConfigReporter.TngManager
             this.Headers = new List<HeaderValue>();
             _progressNotifier.RaiseNotify("TngSecureCommunicationManager Cctor ", "", ProgressNotifyColor.Silver, null);
 
-            // Due time 0 with period -1 fires the callback once on a pool thread right away and
-            // never repeats on its own; each later firing is scheduled only by RenewTokenTimer
-            // itself.
-            _tokenTimer = new System.Threading.Timer(new TimerCallback(RenewTokenTimer), null, 0, -1);
-            // This also renews the token synchronously, so Headers holds an Authorization entry
-            // before the constructor returns; it may run at the same time as the timer's first
-            // callback, which the lock on Headers serializes.
+            // Not armed here (a due time 0 could fire before _tokenTimer is assigned); each firing
+            // is scheduled only by RenewTokenTimer itself.
+            _tokenTimer = new System.Threading.Timer(new TimerCallback(RenewTokenTimer), null, -1, -1);
+            // This renews the token synchronously, so Headers holds an Authorization entry before
+            // the constructor returns.
             RenewTokenTimer(null);
         }
 

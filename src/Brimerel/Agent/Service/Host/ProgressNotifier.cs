@@ -13,7 +13,8 @@ namespace Brimerel.Agent.Service.Host
     /// </summary>
     public class ProgressNotifier : IProgressNotifier
     {
-        private readonly object _logLock = new object();
+        // One lock for every notifier of the process: they append to the same log file.
+        private static readonly object LogLock = new object();
 
         public event Action<ConnectionType, ConnectionStatus> ConnectionStatusChanged;
         public event Action<List<LocalInstrumentConfiguration>> InstConfigChanged;
@@ -67,14 +68,22 @@ namespace Brimerel.Agent.Service.Host
         private void Write(string line, bool toConsole)
         {
             line = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {line}";
-            lock (_logLock)
+            lock (LogLock)
             {
                 if (toConsole)
                 {
                     Console.WriteLine(line);
                 }
-                Directory.CreateDirectory(ICAgentPaths.SettingsPath());
-                File.AppendAllText(Path.Combine(ICAgentPaths.SettingsPath(), "agent.log"), line + Environment.NewLine);
+                try
+                {
+                    Directory.CreateDirectory(ICAgentPaths.SettingsPath());
+                    File.AppendAllText(Path.Combine(ICAgentPaths.SettingsPath(), "agent.log"), line + Environment.NewLine);
+                }
+                catch (IOException)
+                {
+                    // The line is dropped (e.g. the file is open elsewhere): notifications come from
+                    // timer threads too, where an exception would end the program.
+                }
             }
         }
     }

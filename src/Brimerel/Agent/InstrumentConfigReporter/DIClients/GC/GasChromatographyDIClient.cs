@@ -59,9 +59,9 @@ namespace Brimerel.Agent.InstrumentConfigReporter.DIClients.GC
             _progressNotifier.RaiseNotifyLogOnly(EventSourceGC, "GCDIRegistration started");
             Headers = new List<HeaderValue>();
             _diCommunicationBase = CreateBaseURI();
-            // A zero due time fires right away on a pool thread, and the direct call below also
-            // runs. Both can run together, and the lock on Headers serializes them.
-            _tokenTimer = new Timer(RenewTokenTimer, null, 0, Timeout.Infinite);
+            // The timer is armed by the direct call below (a zero due time could fire before
+            // _tokenTimer is assigned, and RenewTokenTimer would throw on it).
+            _tokenTimer = new Timer(RenewTokenTimer, null, Timeout.Infinite, Timeout.Infinite);
             RenewTokenTimer(null);
 
             // First check after 10 s, then every minute until registration happens.

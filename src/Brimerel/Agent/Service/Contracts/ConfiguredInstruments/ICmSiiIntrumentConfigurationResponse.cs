@@ -4,5 +4,8 @@ namespace Brimerel.Agent.Service.Contracts.ConfiguredInstruments
     public interface ICmSiiIntrumentConfigurationResponse
     {
         void InitializeEvent();
+
+        /// <summary>Ends the Chromeleon monitor process when the agent stops.</summary>
+        void KillChromeleonProcess();
     }
 }
