@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Autofac;
 using Brimerel.Agent.InstrumentConfigReporter.Dal.SqLite;
@@ -55,6 +56,18 @@ namespace Agent.InstrumentConfigReporter.Tests
         {
             File.WriteAllText(StateFile + ".tmp", json);
             File.Copy(StateFile + ".tmp", StateFile, true);
+        }
+
+        /// <summary>
+        /// Leaves the service idle with an empty queue and waits until the listener has seen the
+        /// empty queue, which clears the sequences it remembers from the test before.
+        /// </summary>
+        public void Reset()
+        {
+            const string emptyQueueSeen = "RecordSequenceQueuedEvent-0-";
+            var seen = Regex.Matches(Env.Log, emptyQueueSeen).Count;
+            WriteState(IdleState.Replace(@"""Queue"": [] }", @"""Queue"": [], ""Events"": [ { ""Event"": ""SequenceListChanged"" }, { ""Event"": ""RunStateChanged"" } ] }"));
+            WaitFor(() => Regex.Matches(Env.Log, emptyQueueSeen).Count > seen);
         }
 
         public static void WaitFor(Func<bool> condition, int seconds = 30)

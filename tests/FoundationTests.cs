@@ -46,7 +46,7 @@ namespace Agent.InstrumentConfigReporter.Tests
             _notifier.AcquisitionStatusChanged -= OnAcquisitionStatus;
             _notifier.InstConfigChanged -= OnInstConfigChanged;
             File.Delete(Path.Combine(_run.Env.Folder, "cloud-data.json"));
-            _run.WriteState(FoundationRun.IdleState);
+            _run.Reset();
         }
 
         [Fact]

@@ -26,13 +26,18 @@ namespace Agent.InstrumentConfigReporter.Tests
     /// Foundation stand-in with raw-file and method stand-in files.
     /// </summary>
     [Collection(FoundationCollection.Name)]
-    public class RawFileAndEstimateTests
+    public class RawFileAndEstimateTests : IDisposable
     {
         private readonly FoundationRun _run;
 
         public RawFileAndEstimateTests(FoundationRun run)
         {
             _run = run;
+        }
+
+        public void Dispose()
+        {
+            _run.Reset();
         }
 
         [Fact]
