@@ -25,44 +25,37 @@ namespace Brimerel.Agent.Service.Stubs
 
         public BaseResult<string> GetHealthCheck()
         {
-            CloudRecorder.Record(nameof(GetHealthCheck), null);
-            return Reply<string>(nameof(GetHealthCheck));
+            return Reply<string>(nameof(GetHealthCheck), null);
         }
 
         public BaseResult<UpdateInstrumentStateResponse> Update(UpdateInstrumentState updateState)
         {
-            CloudRecorder.Record(nameof(Update), updateState);
-            return Reply<UpdateInstrumentStateResponse>(nameof(Update));
+            return Reply<UpdateInstrumentStateResponse>(nameof(Update), updateState);
         }
 
         public BaseResult<UpdateInstConfiguredResult> UpdateConfiguredInstruments(UpdateInstConfiguredRequest request)
         {
-            CloudRecorder.Record(nameof(UpdateConfiguredInstruments), request);
-            return Reply<UpdateInstConfiguredResult>(nameof(UpdateConfiguredInstruments));
+            return Reply<UpdateInstConfiguredResult>(nameof(UpdateConfiguredInstruments), request);
         }
 
         public BaseResult<InstSecurityAdapt> Security_ListInstrumentUsersFromCloud(AdaptUserNameInstrumentToken instrumentToken)
         {
-            CloudRecorder.Record(nameof(Security_ListInstrumentUsersFromCloud), instrumentToken);
-            return Reply<InstSecurityAdapt>(nameof(Security_ListInstrumentUsersFromCloud));
+            return Reply<InstSecurityAdapt>(nameof(Security_ListInstrumentUsersFromCloud), instrumentToken);
         }
 
         public BaseResult<AdaptUserNameInstrumentToken> MigrateIconTokenToAdapt(MigrateInstrumentToken migrateInstrumentToken)
         {
-            CloudRecorder.Record(nameof(MigrateIconTokenToAdapt), migrateInstrumentToken);
-            return Reply<AdaptUserNameInstrumentToken>(nameof(MigrateIconTokenToAdapt));
+            return Reply<AdaptUserNameInstrumentToken>(nameof(MigrateIconTokenToAdapt), migrateInstrumentToken);
         }
 
         public BaseResult<string> AddInstrumentEvent(AddInstrumentEvent instrumentEvent)
         {
-            CloudRecorder.Record(nameof(AddInstrumentEvent), instrumentEvent);
-            return Reply<string>(nameof(AddInstrumentEvent));
+            return Reply<string>(nameof(AddInstrumentEvent), instrumentEvent);
         }
 
         public BaseResult<List<InventoryTargetResponse>> ValidateSerialNumber(List<InventoryTableModel> inventoryTableModels)
         {
-            CloudRecorder.Record(nameof(ValidateSerialNumber), inventoryTableModels);
-            return Reply<List<InventoryTargetResponse>>(nameof(ValidateSerialNumber));
+            return Reply<List<InventoryTargetResponse>>(nameof(ValidateSerialNumber), inventoryTableModels);
         }
 
         public void UpdateInstrumentState(InstrumentStateForDeviceConnect instrumentState)
@@ -91,9 +84,13 @@ namespace Brimerel.Agent.Service.Stubs
             return CloudRecorder.Answer("DeviceConnect");
         }
 
-        /// <summary>The data entry as a result; an entry without IsSuccess counts as success.</summary>
-        private static BaseResult<T> Reply<T>(string call)
+        /// <summary>
+        /// Records the call, then answers the data entry as a result; an entry without IsSuccess
+        /// counts as success.
+        /// </summary>
+        private static BaseResult<T> Reply<T>(string call, object request)
         {
+            CloudRecorder.Record(call, request);
             var entry = CloudRecorder.Answer(call);
             var result = entry?.ToObject<BaseResult<T>>() ?? new BaseResult<T> { IsSuccess = true };
             if (entry != null && entry["IsSuccess"] == null)
