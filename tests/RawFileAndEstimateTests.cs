@@ -43,18 +43,28 @@ namespace Agent.InstrumentConfigReporter.Tests
         [Fact]
         public void LiveChromatogramSendsTheReducedPlotThenOnlyTheNewPointsWithTheRunningMaximum()
         {
-            Guid sequence = Guid.NewGuid(), sample = Guid.NewGuid();
-            var raw = Path.Combine(_run.Env.Folder, sample + ".raw");
             var scans = new[] { (0.01, 100.0), (0.02, 300.0), (0.03, 200.0), (0.04, 900.0), (0.05, 400.0), (0.06, 500.0) };
-            File.WriteAllText(raw, RawFileAndEstimateRuleTests.RawFile(true, scans));
-            var before = _run.Env.CloudCalls("Update").Count;
+            JToken full = null, added = null;
+            // A status push that comes between the full plot and the new scans finds nothing new,
+            // and the push after it starts again with a full plot: such a try is repeated with a
+            // new sample.
+            for (var attempt = 0; attempt < 3 && added == null; attempt++)
+            {
+                Guid sequence = Guid.NewGuid(), sample = Guid.NewGuid();
+                var raw = Path.Combine(_run.Env.Folder, sample + ".raw");
+                File.WriteAllText(raw, RawFileAndEstimateRuleTests.RawFile(true, scans));
+                var before = _run.Env.CloudCalls("Update").Count;
 
-            WriteState("Acquiring", sequence, sample, false, new[] { Sample(sample, "Acquiring", raw, null) },
-                "[{'Event': 'RunStateChanged', 'RunState': 'GettingReady'}, {'Event': 'RunEventNotify', 'RunEvent': 'DataStart'}, {'Event': 'RunStateChanged'}]");
-            var full = WaitForUpdate(before, u => u.SelectToken("RTUpdate.RealTimeChroData.ChroPlotData.Points") is JArray)["RTUpdate"];
-            File.WriteAllText(raw, RawFileAndEstimateRuleTests.RawFile(true, scans.Concat(new[] { (0.07, 50.0), (0.08, 700.0), (0.09, 600.0) }).ToArray()));
-            var added = WaitForUpdate(before, u => u.SelectToken("RTUpdate.RTAddPoints") is JObject)["RTUpdate"];
-            WriteState("WaitToStart", sequence, sample, false, new[] { Sample(sample, "Completed", raw, null) }, "[{'Event': 'RunStateChanged'}]");
+                WriteState("Acquiring", sequence, sample, false, new[] { Sample(sample, "Acquiring", raw, null) },
+                    "[{'Event': 'RunStateChanged', 'RunState': 'GettingReady'}, {'Event': 'RunEventNotify', 'RunEvent': 'DataStart'}, {'Event': 'RunStateChanged'}]");
+                full = WaitForUpdate(before, u => u.SelectToken("RTUpdate.RealTimeChroData.ChroPlotData.Points") is JArray)["RTUpdate"];
+                var grown = _run.Env.CloudCalls("Update").Count;
+                File.WriteAllText(raw, RawFileAndEstimateRuleTests.RawFile(true, scans.Concat(new[] { (0.07, 50.0), (0.08, 700.0), (0.09, 600.0) }).ToArray()));
+                var next = WaitForUpdate(grown, u => u.SelectToken("RTUpdate.RTAddPoints") is JObject || u.SelectToken("RTUpdate.RealTimeChroData.ChroPlotData.Points") is JArray)["RTUpdate"];
+                added = next["RTAddPoints"] is JObject ? next : null;
+                WriteState("WaitToStart", sequence, sample, false, new[] { Sample(sample, "Completed", raw, null) }, "[{'Event': 'RunStateChanged'}]");
+            }
+            Assert.NotNull(added);
 
             Assert.Equal((int)RealTimeChroState.Acquiring, (int)full["RealTimeChroData"]["State"]);
             Assert.Equal(new[] { (0.015, 300.0), (0.035, 900.0), (0.055, 500.0) }, Points(full["RealTimeChroData"]["ChroPlotData"]["Points"]));
