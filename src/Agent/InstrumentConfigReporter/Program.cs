@@ -115,6 +115,8 @@ namespace Agent.InstrumentConfigReporter {
       var notifier = container.Resolve<IProgressNotifier>();
       container.Resolve<ILocalAgentDb>().InitializeInstance();
       container.Resolve<ISignatureDb>().InitializeInstance(notifier);
+      // Detection comes before the settings: the first instrument settings' defaults depend on it.
+      container.Resolve<ICMConfigurationManager>().DetectInstalledSystems();
       container.Resolve<AgentSettingsManager>().LoadSettings();
 
       var migrateTokenUtil = container.Resolve<IAgentMigrateTokenUtil>();
@@ -125,7 +127,6 @@ namespace Agent.InstrumentConfigReporter {
       DataCleanupManager.CleanupOldSqliteRecords();
       DataCleanupManager.CleanupOldSignatureRecords();
 
-      container.Resolve<ICMConfigurationManager>().DetectInstalledSystems();
       container.Resolve<IInstrumentConfigurationBootstrap>().LoadInstrumentSystemType();
       container.Resolve<AgentEndPointListener>().Start();
       var tngDetected = false;
