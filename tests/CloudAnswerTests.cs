@@ -139,7 +139,7 @@ namespace Agent.InstrumentConfigReporter.Tests
             _db.LocalInstrumentConfigurationDal.DeleteAllAndInsert(new[] { new LocalInstrumentConfiguration { Id = "Exploris", InstrumentType = "MS", InstrumentNameDisplay = "Orbitrap Exploris 480", SerialNumber = "SN9" } }.ToList());
             _container.Resolve<IUpdateInstrumentStatusOnCloud>().SendUpdateState(new UpdateInstrumentState
             {
-                RunManagerStatus = new RunManagerStatus { Status = "Running", StatusSummary = RunStateSummary.Running },
+                RunManagerStatus = new RunManagerStatus { Status = "Acquiring", StatusSummary = RunStateSummary.Running },
                 AcqQueue = new AcqQueue { Queue_SamplesCompleted = 2, Queue_SamplesTotal = 5 },
                 UpdateRuntimeEstimate = new UpdateRuntimeEstimate { RuntimeEstimate = new RuntimeEstimate { RemainingExpectedDuration = 2.5 } }
             });

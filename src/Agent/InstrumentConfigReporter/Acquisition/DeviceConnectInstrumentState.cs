@@ -64,7 +64,7 @@ namespace Agent.InstrumentConfigReporter.Acquisition
                 dcInstrumentState.status = !string.IsNullOrEmpty(wellKnownConfiguredMassSpec?.InstrumentNameDisplay) ? updateState.RunManagerStatus == null ?
                                                                                                                 "UNKNOWN" : updateState.DeviceStatuses?.Any(m => m.IsError) == true ?
                                                                                                                 "Error" : FriendlyDisplay.GetInstrumentStatus(updateState.RunManagerStatus.StatusSummary) : "NO INSTRUMENT"; // get the status summary of the instrument
-                dcInstrumentState.processStatusColor = FriendlyDisplay.GetProcessStatusColor(updateState?.RunManagerStatus?.Status);
+                dcInstrumentState.processStatusColor = FriendlyDisplay.GetProcessStatusColor(dcInstrumentState.status);
                 // This replaces the settings username set above, including with null when the
                 // update has no active user.
                 dcInstrumentState.currentOperator = updateState?.ActiveUser;
