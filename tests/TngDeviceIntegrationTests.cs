@@ -150,24 +150,25 @@ namespace Agent.InstrumentConfigReporter.Tests
             {
                 services.Start();
                 Assert.True(container.Resolve<IDIHeartBeat>().Ping());
-                var secure = (TngSecureCommunicationManager)container.Resolve<ISignatureEventSource>();
+                var secure = container.Resolve<ISignatureEventSource>();
+                var manager = (TngSecureCommunicationManager)secure;
                 var events = new List<ServerEventDetail>();
                 secure.OnSignatureEvent += (sender, e) => events.Add(e.ServerEventDetail);
 
                 Assert.True(secure.RegisterForSignature().IsSuccess);
                 var webhook = services.Requests("ddi/v1/tng/webhooks/monitor/signature").Single();
-                Assert.Equal(secure.SignatureId, (string)webhook["Response"]["ID"]);
+                Assert.Equal(manager.SignatureId, (string)webhook["Response"]["ID"]);
                 Assert.Equal("http://127.0.0.1:42830/agent/secure/inst/tng/events/Signature", (string)webhook["Request"]["Callback"]);
                 Assert.InRange(Factory.GetJwtExpireInSeconds(((string)webhook["Authorization"]).Substring("Bearer ".Length)), 3500, 3600);
 
-                Assert.Equal("tng-1", PacketId(secure.GetSystemFullSignature()));
+                Assert.Equal("tng-1", PacketId(manager.GetSystemFullSignature()));
 
                 services.Fire("TNG", "standin/webhooks/SignatureComplete", Packet("tng-2", ("vacuum", 0)));
                 Assert.Equal("SignatureComplete", events.Single().EventName);
                 Assert.Equal("tng-2", PacketId((TngSignatureResponse)events.Single().ServerResponse));
 
                 Assert.True(secure.DeRegisterSignature().IsSuccess);
-                Assert.Equal("DELETE", (string)services.Requests("ddi/v1/tng/webhooks/" + secure.SignatureId).Single()["Method"]);
+                Assert.Equal("DELETE", (string)services.Requests("ddi/v1/tng/webhooks/" + manager.SignatureId).Single()["Method"]);
                 Assert.Empty(services.Fire("TNG", "standin/webhooks/SignatureComplete"));
             }
         }
@@ -278,10 +279,11 @@ namespace Agent.InstrumentConfigReporter.Tests
                 Assert.Null(tng.RegisteredEventsRequested);
                 Assert.Throws<AgentServiceException>(() => tng.GenerateServiceBundle("bundles", "2024-01-01"));
 
-                var secure = (TngSecureCommunicationManager)container.Resolve<ISignatureEventSource>();
+                var secure = container.Resolve<ISignatureEventSource>();
+                var manager = (TngSecureCommunicationManager)secure;
                 Assert.False(secure.RegisterForSignature().IsSuccess);
-                Assert.Null(secure.SignatureId);
-                Assert.Null(secure.GetSystemFullSignature().Data);
+                Assert.Null(manager.SignatureId);
+                Assert.Null(manager.GetSystemFullSignature().Data);
                 Assert.False(secure.DeRegisterSignature().IsSuccess);
             }
         }

@@ -8,5 +8,9 @@ namespace Brimerel.Agent.Service.Contracts.DeviceCommunication
         event EventHandler<ServerEventArgs> OnSignatureEvent;
 
         void InvokeSignatureEvent(string eventName, object eventDetails);
+
+        DeviceServerResult RegisterForSignature();
+
+        DeviceServerResult DeRegisterSignature();
     }
 }
