@@ -203,21 +203,21 @@ namespace Agent.InstrumentConfigReporter.Tests
                 {
                     container.Resolve<ICmSiiIntrumentConfigurationResponse>().InitializeEvent();
                     container.Resolve<IChromeleonAccessorSignature>().InitializeSiiCmWatcher();
-                    const string rescanned = "OnCmSiiConfigurationReceived invoked";
+                    string[] Types() => Rows(container).Select(r => r.Type).ToArray();
 
                     // Two changes at once: one rescan. SII is not configured, so every instrument.
                     WriteInstrumentList("LC-1", "LC-2");
                     WriteSiiConfiguration("LC-2");
-                    WaitFor(() => env.Log.Contains(rescanned), 30);
-                    Assert.Equal(new[] { "Pump", "UV" }, Rows(container).Select(r => r.Type));
+                    WaitFor(() => Types().SequenceEqual(new[] { "Pump", "UV" }), 30);
+                    Assert.Equal(new[] { "Pump", "UV" }, Types());
 
                     // SII configured: its configuration's change rescans, for its instrument only
                     // (the watchers are back on once the scan has returned).
                     Thread.Sleep(2000);
                     env.CreateKey(SIIAccessor.siiConfiguredRegKey);
                     WriteSiiConfiguration("LC-2");
-                    WaitFor(() => Count(env.Log, rescanned) == 2, 30);
-                    Assert.Equal(new[] { "UV" }, Rows(container).Select(r => r.Type));
+                    WaitFor(() => Types().SequenceEqual(new[] { "UV" }), 30);
+                    Assert.Equal(new[] { "UV" }, Types());
                     Assert.Equal(2, Count(env.Log, "LoadConfiguredDevices : isTriggeredFromWatcher : True"));
                 }
             }
