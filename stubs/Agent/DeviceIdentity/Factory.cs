@@ -1,3 +1,4 @@
+// Stand-in for the device identity sign-in service (outside this program): issues an unsigned token with an expiry; see README.md.
 using System;
 using System.Text;
 using System.Threading.Tasks;
