@@ -75,7 +75,7 @@ namespace Agent.InstrumentConfigReporter.Tests
             try
             {
                 File.Delete(_run.StateFile);
-                FoundationRun.WaitFor(() => statuses.Contains(ConnectionStatus.Disconnected), 40);
+                FoundationRun.WaitFor(() => statuses.Contains(ConnectionStatus.Disconnected) && serviceConnected.Contains(false), 40);
                 Assert.Contains(false, serviceConnected);
                 Assert.Equal(reports, _run.Env.CloudCalls("UpdateConfiguredInstruments").Count);
 
