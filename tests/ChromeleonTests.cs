@@ -441,6 +441,7 @@ namespace Agent.InstrumentConfigReporter.Tests
                     Receive(container, Instrument("LC-1", Module("Orbitrap MS", "Orbitrap Exploris 480", "MS-1"), Module("Pump", "P-1", "S-1", "1.5")));
 
                     Assert.Contains("Instrument Plugin not found for foundation instrument name 'Orbitrap Exploris 480'", env.Log);
+                    Assert.Contains(env.CloudCalls("ValidateSerialNumber").First()["Request"], m => (string)m["productModel"] == null);
                     // Without the plugin's information the mass spec has no name and is not stored.
                     Assert.Equal(new[] { "SiiXcalibur" }, Rows(container).Select(r => r.Id));
                     WaitFor(() => env.CloudCalls("AddInstrumentEvent").Count == 2, 5);

@@ -399,17 +399,20 @@ namespace Agent.InstrumentConfigReporter.Tests
             Assert.Single(_run.Db.LocalInstrumentConfigurationHistoryDal.GetInstrumentConfigurationHistoryBySerialNumberAndModel("OE480-2002", "Orbitrap Exploris 480"));
         }
 
-        [Fact]
-        public void AQExactiveSerialNumberIsValidatedWithItsPrefix()
+        [Theory]
+        [InlineData("12345", "SN12345")]
+        [InlineData("", "")]
+        [InlineData(null, null)]
+        public void AQExactiveSerialNumberIsValidatedWithItsPrefixUnlessBlank(string stored, string validated)
         {
-            Store(Row("Q Exactive Plus", "MS", "12345"));
+            Store(Row("Q Exactive Plus", "MS", stored));
             Write(new State { Devices = new[] { Device("Q Exactive Plus", "MS", "Q Exactive Plus - Orbitrap MS"), Device("Vanquish Pump", "LC") } });
 
             Report();
 
             Assert.Contains(_run.Env.CloudCalls("ValidateSerialNumber").Last()["Request"],
-                m => (string)m["productModel"] == "Q Exactive Plus" && (string)m["instrumentSerialNumber"] == "SN12345");
-            Assert.Equal("SN12345", _run.Db.LocalInstrumentConfigurationDal.Get()[0].SerialNumber);
+                m => (string)m["productModel"] == "Q Exactive Plus" && (string)m["instrumentSerialNumber"] == validated);
+            Assert.Equal(validated, _run.Db.LocalInstrumentConfigurationDal.Get()[0].SerialNumber);
         }
 
         [Fact]

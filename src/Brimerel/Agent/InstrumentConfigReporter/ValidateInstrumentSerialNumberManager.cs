@@ -65,12 +65,12 @@ namespace Brimerel.Agent.InstrumentConfigReporter
 
                     }
                     serialNumber = instrument?.SerialNumber;
-                    // A Q Exactive serial number is prefixed with "SN" unless it already starts
-                    // with it in any case. "12345" becomes "SN12345". The prefixed value is
+                    // A Q Exactive serial number is prefixed with "SN" unless it is blank or already
+                    // starts with it in any case. "12345" becomes "SN12345". The prefixed value is
                     // written back to the entry so the response match compares the same string.
-                    if (productModel.Contains(_qExactiveProductModel))
+                    if (productModel != null && productModel.Contains(_qExactiveProductModel))
                     {
-                        if (!serialNumber.StartsWith(_qExactiveProductModelPrefix, StringComparison.OrdinalIgnoreCase))
+                        if (!string.IsNullOrWhiteSpace(serialNumber) && !serialNumber.StartsWith(_qExactiveProductModelPrefix, StringComparison.OrdinalIgnoreCase))
                         {
                             instrument.SerialNumber = String.Concat(_qExactiveProductModelPrefix, serialNumber);
                         }
@@ -95,7 +95,7 @@ namespace Brimerel.Agent.InstrumentConfigReporter
                             inst.SerialNumberFound = false;
                             continue;
                         }
-                        else if(inst != null && inst.InstrumentNameDisplay.Equals("Brimerel SII"))
+                        else if(inst != null && inst.InstrumentNameDisplay == "Brimerel SII")
                         {
                             // A response matches on an exact, case-sensitive equality of both the
                             // reported product model and the serial number. An entry with no
