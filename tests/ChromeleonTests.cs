@@ -391,11 +391,13 @@ namespace Agent.InstrumentConfigReporter.Tests
                 using (var container = Container())
                 {
                     Receive(container, Instrument("LC-1", Module("Pump", "P-1", "S-1"), Module("Autosampler", "A-1")));
-                    container.Resolve<ILocalAgentDb>().SQLiteConnection.Execute("UPDATE InstrumentConfiguration6 SET SerialNumber = 'S-2', ServiceProvider = 'Acme' WHERE Type = 'AS'");
+                    // A stored driver version that is not a dotted version is not compared.
+                    container.Resolve<ILocalAgentDb>().SQLiteConnection.Execute("UPDATE InstrumentConfiguration6 SET SerialNumber = 'S-2', ServiceProvider = 'Acme', DriverVersion = '3' WHERE Type = 'AS'");
 
                     Receive(container, Instrument("LC-1", Module("Autosampler", "A-1"), Module("Column Compartment", "C-1")));
                     Assert.Equal(new[] { ("AS", "S-2", "Acme"), ("Column", null, null) }, Rows(container).Select(r => (r.Type, r.SerialNumber, r.ServiceProvider)));
                     Assert.Contains("CM UpdateLcConfigurationReceived changed list count 2", env.Log);
+                    Assert.Equal(2, Count(env.Log, "CM UpdateMsConfigurationReceived changed list count 0"));
                     Assert.Empty(env.CloudCalls("UpdateConfiguredInstruments"));
                 }
             }

@@ -369,10 +369,14 @@ namespace Agent.InstrumentConfigReporter.Tests
             Assert.Equal(new[] { "Vanquish Pump:3" }, changes.Select(c => c["Id"] + ":" + c["ChangeType"]));
         }
 
-        [Fact]
-        public void ADeviceWhoseDriverVersionIsNowReportedIsChanged()
+        [Theory]
+        [InlineData(null)]
+        [InlineData("0.9")]
+        public void ADeviceReportingANewDriverVersionIsChanged(string storedDriverVersion)
         {
-            Store(Row("Orbitrap Exploris 480", "MS"), Row("Vendor UV Detector", "Detector"));
+            var detector = Row("Vendor UV Detector", "Detector");
+            detector.DriverVersion = storedDriverVersion;
+            Store(Row("Orbitrap Exploris 480", "MS"), detector);
             Write(new State { Devices = new[] { Device("Orbitrap Exploris 480", "MS"), Device("Vendor UV Detector", "Detector") } });
             var logbook = LogbookRows();
 

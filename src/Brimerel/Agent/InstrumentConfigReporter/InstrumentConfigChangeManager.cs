@@ -135,12 +135,13 @@ namespace Brimerel.Agent.InstrumentConfigReporter
                 }
                 else
                 {
-                    // For other types the match needs the same Id and a stored driver version that
-                    // is blank and differs from the current one. lstInstruments keeps any Id from
-                    // being reported as changed more than once.
+                    // For other types the match needs the same Id and a driver version that differs
+                    // from the stored one. SII entries share one Id and are compared by
+                    // CheckInstrumentConfigurationChangesForSiiLatest instead. lstInstruments keeps
+                    // any Id from being reported as changed more than once.
                     if (!lstInstruments.Contains(instConfigFromDb.Id))
                     {
-                        instrument = currentConfiguredInstruments.FirstOrDefault(m => instConfigFromDb.Id == m.Id && (String.IsNullOrWhiteSpace(instConfigFromDb.DriverVersion) && instConfigFromDb.DriverVersion != m.DriverVersion));
+                        instrument = currentConfiguredInstruments.FirstOrDefault(m => instConfigFromDb.Id == m.Id && !m.IsLatestSiiConfigured() && instConfigFromDb.DriverVersion != m.DriverVersion);
                         if (instrument != null)
                         {
                             configChanged = true;
@@ -197,8 +198,8 @@ namespace Brimerel.Agent.InstrumentConfigReporter
 
         /// <summary>
         /// Compares the current SII entries with the stored "SiiXcalibur" rows. Stored rows with a
-        /// driver version below 1.4, or with no version, are skipped; for example "1.3.9" is
-        /// skipped and "1.4" is compared.
+        /// driver version below 1.4, or with no version or one that does not parse, are skipped;
+        /// for example "1.3.9" and "3" are skipped and "1.4" is compared.
         /// </summary>
         public List<InstConfigurationChange> CheckInstrumentConfigurationChangesForSiiLatest(
                 List<LocalInstrumentConfiguration> currentInstConfigSiiLatest)
@@ -209,9 +210,7 @@ namespace Brimerel.Agent.InstrumentConfigReporter
             List<LocalInstrumentConfiguration> InstConfigListFromDb = _localAgentDb.LocalInstrumentConfigurationDal.GetInstrumentId("SiiXcalibur");
             foreach (LocalInstrumentConfiguration instConfigFromDb in InstConfigListFromDb)
             {
-                // new Version throws on a string it cannot parse, such as "1" or "abc", and that
-                // exception is not caught here.
-                if (instConfigFromDb.DriverVersion != null && new Version(instConfigFromDb.DriverVersion).CompareTo(new Version("1.4")) >= 0)
+                if (Version.TryParse(instConfigFromDb.DriverVersion, out Version driverVersion) && driverVersion.CompareTo(new Version("1.4")) >= 0)
                 {
                     bool siiModuleChanged = false;
                     if (instConfigFromDb.SIIModule != null)
