@@ -77,6 +77,7 @@ namespace Agent.InstrumentConfigReporter.Tests
             Assert.Equal("alice", users.GetActiveUser().UserName);
             Assert.Equal("alice", users.GetFirstAdminUser().UserName);
             users.UpdateUserRole("p-2", "Administrators");
+            users.UpdateUserRole("p-2", "Adminstrators");
             Assert.Equal(new[] { "bob" }, users.GetAdminUsers("alice").Select(u => u.UserName));
 
             users.UpdateServiceContactNumber(new UpdateLocalUserContactNumber { UserName = "bob", ContactNumber = "555" });
@@ -147,8 +148,12 @@ namespace Agent.InstrumentConfigReporter.Tests
             Assert.True(bundle.IsUploaded);
 
             var symptoms = new LocalSymptomCodeDal(_db.SQLiteConnection);
-            symptoms.InsertSymptomCodes(new List<SymptomCode> { new SymptomCode { SymptomListId = "L1", SymptomCodes = new List<string> { "a", "b" }, MaterialIds = new List<string> { "M1", "M2" } } });
+            symptoms.InsertSymptomCodes(new List<SymptomCode> { new SymptomCode { SymptomListId = "L1", SymptomCodes = new List<string> { "a", "b" }, MaterialIds = new List<string> { "M1", "M2" } },
+                new SymptomCode { SymptomListId = "L2", SymptomCodes = new List<string> { "say \"hi\"", @"C:\bin" }, MaterialIds = new List<string> { "M4" } },
+                new SymptomCode { SymptomListId = "L3", SymptomCodes = new List<string>(), MaterialIds = new List<string> { "M5" } } });
             Assert.Equal(new[] { "a", "b" }, symptoms.GetSymptomCodesByMaterialId("M2").SymptomCodes);
+            Assert.Equal(new[] { "say \"hi\"", @"C:\bin" }, symptoms.GetSymptomCodesByMaterialId("M4").SymptomCodes);
+            Assert.Empty(symptoms.GetSymptomCodesByMaterialId("M5").SymptomCodes);
             Assert.Null(symptoms.GetSymptomCodesByMaterialId("M3"));
 
             var extensions = new LocalFileExtensionsDal(_db.SQLiteConnection);

@@ -129,9 +129,11 @@ namespace Brimerel.Agent.InstrumentConfigReporter.Dal.SqLite
         public void UpdateUserRole(string userPrincipalId, string newRole)
         {
             LocalInstUserRole userRole;
-            // The TryParse result is ignored; an unparsable or null newRole leaves userRole at the
-            // enum's default value, and that value is still written.
-            System.Enum.TryParse(newRole, true, out userRole);
+            // An unparsable or null newRole leaves the stored role as it is.
+            if (!System.Enum.TryParse(newRole, true, out userRole))
+            {
+                return;
+            }
 
             _sqliteConn.Query<string>(@"
             UPDATE LinkedUser2 SET Role=@UserRole WHERE PrincipalId=@PrincipalId", new { UserRole = userRole, PrincipalId = userPrincipalId }).FirstOrDefault();

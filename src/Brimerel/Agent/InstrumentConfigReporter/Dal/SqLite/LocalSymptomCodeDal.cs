@@ -55,9 +55,9 @@ namespace Brimerel.Agent.InstrumentConfigReporter.Dal.SqLite
                 index++;
             });
             sql += "INSERT INTO SymptomCodeDefinition (SymptomListId, SymptomCodes) VALUES (@SymptomListId, @SymptomCodes);";
-            // Builds the JSON array by hand without escaping, e.g. codes a and b give ["a","b"];
+            // Stored as a JSON array, e.g. codes a and b give ["a","b"] and no codes [];
             // GetSymptomCodesByMaterialId reads it back with JsonConvert.
-            string symptomCodesString = "[\"" + string.Join("\",\"", symptomCode.SymptomCodes) + "\"]";
+            string symptomCodesString = JsonConvert.SerializeObject(symptomCode.SymptomCodes);
             parameters.Add("SymptomListId", symptomCode.SymptomListId);
             parameters.Add("SymptomCodes", symptomCodesString);
             var table = _sqliteConn.Execute(sql, parameters);
