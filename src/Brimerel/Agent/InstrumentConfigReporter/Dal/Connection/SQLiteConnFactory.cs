@@ -76,8 +76,17 @@ namespace Brimerel.Agent.InstrumentConfigReporter.Dal.Connection
             cnn.Open();
 
             // Schema setup runs on every connection, not only when the file is new, so each
-            // statement in SeedDataBase must be safe to run repeatedly.
-            SeedDataBase(cnn);
+            // statement in SeedDataBase must be safe to run repeatedly. A failing statement
+            // closes the connection before the exception goes on.
+            try
+            {
+                SeedDataBase(cnn);
+            }
+            catch
+            {
+                cnn.Dispose();
+                throw;
+            }
 
             return cnn;
         }

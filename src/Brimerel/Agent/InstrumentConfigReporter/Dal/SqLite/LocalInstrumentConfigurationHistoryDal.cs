@@ -86,9 +86,8 @@ namespace Brimerel.Agent.InstrumentConfigReporter.Dal.SqLite
             WarrantyExpirationDate=@WarrantyExpirationDate,ServiceProvider=@ServiceProvider,SerialNumberFound=@SerialNumberFound,
             IsEditable=@IsEditable WHERE SerialNumber = @SerialNumber AND InstrumentNameDisplay=@InstrumentNameDisplay";
 
-            // An UPDATE yields no result set, so this returns 0 rather than a row count or id;
-            // callers cannot tell from it whether a row changed.
-            return _sqliteConn.Query<int>(sqlCommand, localInstrumentConfigurationHistory, buffered: true).FirstOrDefault();
+            // Returns the number of rows updated.
+            return _sqliteConn.Execute(sqlCommand, localInstrumentConfigurationHistory);
 
         }
 

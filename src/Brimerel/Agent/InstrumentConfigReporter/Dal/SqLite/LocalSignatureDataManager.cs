@@ -45,11 +45,13 @@ namespace Brimerel.Agent.InstrumentConfigReporter.Dal.SqLite
         /// </summary>
         public Boolean UpdateCommittedStatus(int packetId)
         {
-            SQLiteCommand cmd = new SQLiteCommand("UPDATE sig_packet SET commited = 'True' WHERE packet_id = " + packetId, _sqliteConn);
-            int status = cmd.ExecuteNonQuery();
-            if(status>0)
-                return true;
-            return false;
+            using (SQLiteCommand cmd = new SQLiteCommand("UPDATE sig_packet SET commited = 'True' WHERE packet_id = " + packetId, _sqliteConn))
+            {
+                int status = cmd.ExecuteNonQuery();
+                if(status>0)
+                    return true;
+                return false;
+            }
         }
 
         /// <summary>
@@ -337,12 +339,13 @@ namespace Brimerel.Agent.InstrumentConfigReporter.Dal.SqLite
                 command.CommandText = @"SELECT packetId, packetContent
                                       FROM signature_packet
                                      WHERE committed <> 1;";
-                SQLiteDataReader reader = command.ExecuteReader();
-
-                while (reader.Read())
+                using (SQLiteDataReader reader = command.ExecuteReader())
                 {
-                    // Dictionary.Add throws if two rows share a packetId.
-                    dictOfPacketIdContent.Add(reader.GetString(0), reader.GetString(1));
+                    while (reader.Read())
+                    {
+                        // Dictionary.Add throws if two rows share a packetId.
+                        dictOfPacketIdContent.Add(reader.GetString(0), reader.GetString(1));
+                    }
                 }
             }
             return dictOfPacketIdContent;
