@@ -372,6 +372,17 @@ namespace Agent.InstrumentConfigReporter.Tests
                 }
             }
 
+            // Chromeleon without its installed-program entry: the modules' own versions, or none.
+            using (var env = new TestEnvironment())
+            {
+                env.CreateKey(ChromeleonKey);
+                using (var container = Container())
+                {
+                    Receive(container, Instrument("LC-1", Module("Pump", "P-1", null, "1.5"), Module("UV", "U-1")));
+                    Assert.Equal(new[] { "1.5", null }, Rows(container).Select(r => r.DriverVersion));
+                }
+            }
+
             // Neither: nothing is scanned.
             using (var env = new TestEnvironment())
             using (var container = Container())

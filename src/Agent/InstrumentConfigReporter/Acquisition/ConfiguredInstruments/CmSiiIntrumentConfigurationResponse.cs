@@ -193,11 +193,9 @@ namespace Agent.InstrumentConfigReporter.Acquisition.ConfiguredInstruments
             }
             if (_cmConfigurationManager.IsCmSystemDetected)
             {
-                // When no program named "Chromeleon" is found, Find returns null and ".Version"
-                // throws. The null-conditional only covers a null result from
-                // CollectBrimerelInstalledPrograms.
+                // When no program named "Chromeleon" is found, the version stays null.
                 siiVersion = _installedSoftwareManager.CollectBrimerelInstalledPrograms()
-                ?.InstalledBrimerelPrograms.Find(m => m.SoftwareName == "Chromeleon").Version;
+                ?.InstalledBrimerelPrograms.Find(m => m.SoftwareName == "Chromeleon")?.Version;
             }
             return siiVersion;
         }
