@@ -117,6 +117,16 @@ namespace Agent.InstrumentConfigReporter.Tests
         }
 
         [Fact]
+        public void ASequenceStartedWithoutSamplesIsLoggedAsStarted()
+        {
+            EmptyQueue();
+            var seq = Sequence("Seq Empty");
+            Write(new State { Sequences = { seq }, Queue = { seq.Id }, Events = new object[] { new { Event = "RunEventNotify", RunEvent = RunEvent.SequenceStart, SequenceId = seq.Id } } });
+
+            Assert.Equal(0, (int)WaitForSequenceEvent(seq, AddSequenceEventType.Started)["SampleCountTotal"]);
+        }
+
+        [Fact]
         public void ASecondQueuedSequenceIsPendingNumberedNextAndHoldsBackTheCompletionOfTheFirst()
         {
             EmptyQueue();

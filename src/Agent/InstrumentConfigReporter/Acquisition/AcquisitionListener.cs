@@ -891,8 +891,9 @@ namespace Agent.InstrumentConfigReporter.Acquisition
                     sequenceId = sequenceIds[0];
                 }
             }
-            // The AcquireX marker is read from user text slot 19 of the sequence's first sample.
-            var experimentname = _acquisitionClient.GetSequence(sequenceId).AcquisitionSamples[0].UserText[19];
+            // The AcquireX marker is read from user text slot 19 of the sequence's first sample. A
+            // sequence not readable yet or without samples has none.
+            var experimentname = _acquisitionClient.GetSequence(sequenceId)?.AcquisitionSamples.FirstOrDefault()?.UserText[19];
 
             if (!string.IsNullOrWhiteSpace(experimentname))
             {
