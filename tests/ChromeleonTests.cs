@@ -409,6 +409,12 @@ namespace Agent.InstrumentConfigReporter.Tests
                     Assert.Equal(new[] { ("AS", "S-2", "Acme"), ("Column", null, null) }, Rows(container).Select(r => (r.Type, r.SerialNumber, r.ServiceProvider)));
                     Assert.Contains("CM UpdateLcConfigurationReceived changed list count 2", env.Log);
                     Assert.Equal(2, Count(env.Log, "CM UpdateMsConfigurationReceived changed list count 0"));
+
+                    // A mass spec module makes the mass spec path carry values over too: each LC
+                    // module still keeps only its own stored serial and service provider.
+                    Receive(container, Instrument("LC-1", Module("Orbitrap MS", "Orbitrap Exploris 480"), Module("Autosampler", "A-1"),
+                        Module("Column Compartment", "C-1"), Module("UV", "U-1")));
+                    Assert.Equal(new[] { ("AS", "S-2", "Acme"), ("Column", null, null), ("UV", null, null) }, Rows(container).Select(r => (r.Type, r.SerialNumber, r.ServiceProvider)));
                     Assert.Empty(env.CloudCalls("UpdateConfiguredInstruments"));
                 }
             }

@@ -353,8 +353,10 @@ namespace Agent.InstrumentConfigReporter.Acquisition.ConfiguredInstruments
                     {
                         // Matching is by display name and type. Equals is called on the stored
                         // value, so a stored row with a null InstrumentNameDisplay or
-                        // InstrumentType throws and ends this update.
-                        var res = db.Find(i => (i.InstrumentNameDisplay.Equals(item?.InstrumentNameDisplay) && i.InstrumentType.Equals(item?.InstrumentType)));
+                        // InstrumentType throws and ends this update. SII rows all share one
+                        // display name and type; UpdateLcConfigurationReceived matches them by
+                        // module instead.
+                        var res = db.Find(i => i.Id != "SiiXcalibur" && (i.InstrumentNameDisplay.Equals(item?.InstrumentNameDisplay) && i.InstrumentType.Equals(item?.InstrumentType)));
                         if (res != null)
                         {
                             // A serial number from the scan always wins. The stored value fills in
