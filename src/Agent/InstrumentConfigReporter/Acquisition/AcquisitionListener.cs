@@ -36,7 +36,8 @@ namespace Agent.InstrumentConfigReporter.Acquisition
         /// <summary>
         /// This list is static, so every listener instance in the process shares it. Entries are
         /// keyed by the sequence id string, and the SingleOrDefault lookups expect at most one
-        /// entry per id.
+        /// entry per id. The sequence tasks and the run event handler use it from different
+        /// threads, so every lookup and change locks it.
         /// </summary>
         private static readonly List<AddSequenceActivityEventDetail> _previoulySeenSequences = new List<AddSequenceActivityEventDetail>();
         private Guid _existingSampleId;
@@ -601,14 +602,20 @@ namespace Agent.InstrumentConfigReporter.Acquisition
 
         public List<AddSequenceActivityEventDetail> GetPendingOrActiveSequenceList()
         {
-            return _previoulySeenSequences
-                .Where(s => s.AddSequenceEventType != AddSequenceEventType.Terminated && s.AddSequenceEventType != AddSequenceEventType.Completed).ToList();
+            lock (_previoulySeenSequences)
+            {
+                return _previoulySeenSequences
+                    .Where(s => s.AddSequenceEventType != AddSequenceEventType.Terminated && s.AddSequenceEventType != AddSequenceEventType.Completed).ToList();
+            }
         }
 
         public List<AddSequenceActivityEventDetail> GetCompletedSequenceList()
         {
-            return _previoulySeenSequences.Where(s => s.AddSequenceEventType == AddSequenceEventType.Completed)
-                .ToList();
+            lock (_previoulySeenSequences)
+            {
+                return _previoulySeenSequences.Where(s => s.AddSequenceEventType == AddSequenceEventType.Completed)
+                    .ToList();
+            }
         }
 
         private void RecordSequenceActivityEvents(Guid sequenceId, RunEvent? runEventType, bool isSequenceQueuedEvent)
@@ -706,36 +713,39 @@ namespace Agent.InstrumentConfigReporter.Acquisition
 
             // An existing entry is updated in place. Only first sightings are added, and only
             // those get an anonymous number.
-            AddSequenceActivityEventDetail seenSequence = _previoulySeenSequences.SingleOrDefault(s => s.SequenceId == sequence.Id.ToString());
-            if (seenSequence != null)
+            lock (_previoulySeenSequences)
             {
-                seenSequence.AddSequenceEventType = instrumentEvent.DetailSequence.AddSequenceEventType;
-                seenSequence.SampleCountTotal = sampleCountTotal;
-                seenSequence.SampleCountCompleted = sampleCountCompleted;
-                _progressNotifier.RaiseNotifyVerbose("VerboseAcquisition", "UpdateRecordSequenceActivityEvents-" + sequenceId + "-" + instrumentEvent.DetailSequence.AddSequenceEventType);
-            }
-            else
-            {
-                if (instSettings.AnonymousSampleMode)
+                AddSequenceActivityEventDetail seenSequence = _previoulySeenSequences.SingleOrDefault(s => s.SequenceId == sequence.Id.ToString());
+                if (seenSequence != null)
                 {
-                    // Anonymous numbers continue from the last anonymous entry still in the list.
-                    // For example, if the last entry has number 3, the new one gets 4. If no such
-                    // entry exists, numbering starts at 1, which also happens after the list is
-                    // cleared.
-                    AddSequenceActivityEventDetail lastSequence = _previoulySeenSequences.FindLast(x => x.IsAnonymousSampleMode && x.AnonymousSequenceNumber != null && x.AnonymousSequenceNumber > 0);
-                    if (lastSequence == null)
-                    {
-                        instrumentEvent.DetailSequence.AnonymousSequenceNumber = 1;
-                    }
-                    else
-                    {
-                        instrumentEvent.DetailSequence.AnonymousSequenceNumber = lastSequence.AnonymousSequenceNumber + 1;
-                    }
-                    instrumentEvent.DetailSequence.IsAnonymousSampleMode = instSettings.AnonymousSampleMode;
-                    instrumentEvent.DetailSequence.SequenceName = "Sequence (Anonymous)";
+                    seenSequence.AddSequenceEventType = instrumentEvent.DetailSequence.AddSequenceEventType;
+                    seenSequence.SampleCountTotal = sampleCountTotal;
+                    seenSequence.SampleCountCompleted = sampleCountCompleted;
+                    _progressNotifier.RaiseNotifyVerbose("VerboseAcquisition", "UpdateRecordSequenceActivityEvents-" + sequenceId + "-" + instrumentEvent.DetailSequence.AddSequenceEventType);
                 }
-                _previoulySeenSequences.Add(instrumentEvent.DetailSequence);
-                _progressNotifier.RaiseNotifyVerbose("VerboseAcquisition", "AddRecordSequenceActivityEvents-" + sequenceId + "-" + instrumentEvent.DetailSequence.AddSequenceEventType);
+                else
+                {
+                    if (instSettings.AnonymousSampleMode)
+                    {
+                        // Anonymous numbers continue from the last anonymous entry still in the list.
+                        // For example, if the last entry has number 3, the new one gets 4. If no such
+                        // entry exists, numbering starts at 1, which also happens after the list is
+                        // cleared.
+                        AddSequenceActivityEventDetail lastSequence = _previoulySeenSequences.FindLast(x => x.IsAnonymousSampleMode && x.AnonymousSequenceNumber != null && x.AnonymousSequenceNumber > 0);
+                        if (lastSequence == null)
+                        {
+                            instrumentEvent.DetailSequence.AnonymousSequenceNumber = 1;
+                        }
+                        else
+                        {
+                            instrumentEvent.DetailSequence.AnonymousSequenceNumber = lastSequence.AnonymousSequenceNumber + 1;
+                        }
+                        instrumentEvent.DetailSequence.IsAnonymousSampleMode = instSettings.AnonymousSampleMode;
+                        instrumentEvent.DetailSequence.SequenceName = "Sequence (Anonymous)";
+                    }
+                    _previoulySeenSequences.Add(instrumentEvent.DetailSequence);
+                    _progressNotifier.RaiseNotifyVerbose("VerboseAcquisition", "AddRecordSequenceActivityEvents-" + sequenceId + "-" + instrumentEvent.DetailSequence.AddSequenceEventType);
+                }
             }
 
             _localAgentDb.BufferedMessageDal.InsertMessage(instrumentEvent);
@@ -744,9 +754,12 @@ namespace Agent.InstrumentConfigReporter.Acquisition
             // is already buffered, so it goes out with a later synchronize.
             if (instrumentEvent.DetailSequence.AddSequenceEventType == AddSequenceEventType.Completed)  //"Waiting for other users' sequences to finish..."
             {
-                if (_previoulySeenSequences.Count(p => p.AddSequenceEventType == AddSequenceEventType.Pending) > 0)
+                lock (_previoulySeenSequences)
                 {
-                    return;
+                    if (_previoulySeenSequences.Count(p => p.AddSequenceEventType == AddSequenceEventType.Pending) > 0)
+                    {
+                        return;
+                    }
                 }
             }
 
@@ -761,7 +774,10 @@ namespace Agent.InstrumentConfigReporter.Acquisition
             // lists are empty until new events arrive.
             if (currentSequenceIds.Length == 0)
             {
-                _previoulySeenSequences.Clear();
+                lock (_previoulySeenSequences)
+                {
+                    _previoulySeenSequences.Clear();
+                }
                 return;
             }
 
@@ -772,7 +788,11 @@ namespace Agent.InstrumentConfigReporter.Acquisition
                 if(sequenceId != currentSequenceIds.FirstOrDefault()) //it is possilbe that is not in run queue (e.g. is just submitted or idle) - therfore we need the !=
                 {
                     _progressNotifier.RaiseNotifyVerbose("VerboseAcquisition", "InsideFirst-" + sequenceId);
-                    AddSequenceActivityEventDetail seenSequence = _previoulySeenSequences.SingleOrDefault(s => s.SequenceId == sequenceId.ToString());
+                    AddSequenceActivityEventDetail seenSequence;
+                    lock (_previoulySeenSequences)
+                    {
+                        seenSequence = _previoulySeenSequences.SingleOrDefault(s => s.SequenceId == sequenceId.ToString());
+                    }
                     if (seenSequence == null) //could have already been started etc.
                     {
                         _progressNotifier.RaiseNotifyVerbose("VerboseAcquisition", "InsideSecond-" + sequenceId);
@@ -832,8 +852,6 @@ namespace Agent.InstrumentConfigReporter.Acquisition
                 return;
             }
 
-            var seenSequence = _previoulySeenSequences.SingleOrDefault(s => s.SequenceId == sequenceId.ToString());
-
             if (sequence.AcquisitionSamples.Count >= 0)
             {
                 var sampleCountTotal = sequence.AcquisitionSamples.Count;
@@ -856,15 +874,20 @@ namespace Agent.InstrumentConfigReporter.Acquisition
                     }
                 };
 
-                if (seenSequence != null)
+                // The lookup and the update or add are one step, so no id is added twice.
+                lock (_previoulySeenSequences)
                 {
-                    seenSequence.AddSequenceEventType = instrumentEvent.DetailSequence.AddSequenceEventType;
-                    seenSequence.SampleCountTotal = sampleCountTotal;
-                    seenSequence.SampleCountCompleted = sampleCountCompleted;
-                }
-                else
-                {
-                    _previoulySeenSequences.Add(instrumentEvent.DetailSequence);
+                    var seenSequence = _previoulySeenSequences.SingleOrDefault(s => s.SequenceId == sequenceId.ToString());
+                    if (seenSequence != null)
+                    {
+                        seenSequence.AddSequenceEventType = instrumentEvent.DetailSequence.AddSequenceEventType;
+                        seenSequence.SampleCountTotal = sampleCountTotal;
+                        seenSequence.SampleCountCompleted = sampleCountCompleted;
+                    }
+                    else
+                    {
+                        _previoulySeenSequences.Add(instrumentEvent.DetailSequence);
+                    }
                 }
                 _localAgentDb.BufferedMessageDal.InsertMessage(instrumentEvent);
                 _localAgentDb.SynchronizeManager.TrySynchronize();
