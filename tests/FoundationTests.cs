@@ -471,6 +471,24 @@ namespace Agent.InstrumentConfigReporter.Tests
             Assert.Equal(logbook, LogbookRows());
         }
 
+        [Fact]
+        public void AReportAskedForWhileOneRunsIsRefusedUntilThatOneEnds()
+        {
+            // Without devices a report asks again for 18 seconds.
+            Write(new State { Devices = new object[0] });
+            var reporter = _run.Container.Resolve<IInstrumentConfigurationReporter>();
+            var (before, retries, refused) = (_reportsDone, Count("No devices configured"), Count("ReportConfiguredInstruments already running"));
+
+            reporter.ReportConfiguredFromStartup();
+            FoundationRun.WaitFor(() => Count("No devices configured") > retries);
+            reporter.ReportConfiguredFromStartup();
+            FoundationRun.WaitFor(() => Count("ReportConfiguredInstruments already running") > refused);
+            reporter.ReportConfiguredFromStartup();
+            FoundationRun.WaitFor(() => _reportsDone > before, 60);
+
+            Assert.Equal(refused + 2, Count("ReportConfiguredInstruments already running"));
+        }
+
         // Job 4: the status push on the timer.
 
         [Fact]

@@ -40,6 +40,7 @@ namespace Agent.InstrumentConfigReporter.Acquisition.ConfiguredInstruments
         private IProgressNotifier _progressNotifier;
         private readonly IAlmanacStateManager _almanacStateManager;
         private bool _isRunning;
+        private readonly object _runLock = new object();
         private readonly IAdaptGwClient _adaptGwClient;
         private const string EventSource = "ServiceInventoryManager";
         private bool _isOnServerConnectionEventSubscribed;
@@ -133,26 +134,29 @@ namespace Agent.InstrumentConfigReporter.Acquisition.ConfiguredInstruments
         {            
             Task.Factory.StartNew(() =>
             {
+                var isThisRun = false;
                 try
                 {
-                    // _isRunning is checked and then set without a lock, so two tasks started
-                    // close together can both get past this check.
-                    if (_isRunning)
+                    // _isRunning is checked and set under one lock, so only one report runs at a
+                    // time.
+                    lock (_runLock)
                     {
-                        _progressNotifier.RaiseNotify("Acquisition",
-                            "ReportConfiguredInstruments already running");
-                        return;
-                    }
-                    // No report is made when Chromeleon is installed; _isRunning is not set yet,
-                    // so the finally block clears a flag this call never set.
-                    if (ICAgentSettingsInstance.IsChromeleonInstalled)
-                    {
-                        _progressNotifier.RaiseNotify("Acquisition",
-                            "ReportConfiguredInstruments called : System running on Chromeleon");
-                        return;
-                    }
+                        if (_isRunning)
+                        {
+                            _progressNotifier.RaiseNotify("Acquisition",
+                                "ReportConfiguredInstruments already running");
+                            return;
+                        }
+                        // No report is made when Chromeleon is installed.
+                        if (ICAgentSettingsInstance.IsChromeleonInstalled)
+                        {
+                            _progressNotifier.RaiseNotify("Acquisition",
+                                "ReportConfiguredInstruments called : System running on Chromeleon");
+                            return;
+                        }
 
-                    _isRunning = true;
+                        _isRunning = isThisRun = true;
+                    }
                     if (_iSIIAccessor.isSiiConfigured)
                     {
                         _progressNotifier.RaiseNotify("Acquisition",
@@ -246,7 +250,11 @@ namespace Agent.InstrumentConfigReporter.Acquisition.ConfiguredInstruments
                 }
                 finally
                 {
-                    _isRunning = false;
+                    // Only the run that set the flag clears it.
+                    if (isThisRun)
+                    {
+                        _isRunning = false;
+                    }
                 }
             });
         }
