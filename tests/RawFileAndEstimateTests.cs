@@ -211,7 +211,7 @@ namespace Agent.InstrumentConfigReporter.Tests
         }
 
         [Fact]
-        public void MaxPerBinKeepsTheMaximumOfEachBinAtItsMidpointLeavingTheFirstPointOut()
+        public void MaxPerBinKeepsTheMaximumOfEachBinAtItsMidpoint()
         {
             var reduced = new ReducedChroPlotData();
 
@@ -220,7 +220,7 @@ namespace Agent.InstrumentConfigReporter.Tests
 
             Assert.Equal(3 / 240.0, reduced.SampleRateTimeBinMinutes, 10);
             Assert.Equal(new[] { 0.0075, 0.025 }, reduced.Times.Select(t => Math.Round(t, 6)));
-            Assert.Equal(new double[] { 30, 7 }, reduced.Intensities);
+            Assert.Equal(new double[] { 999, 7 }, reduced.Intensities);
         }
 
         [Theory]

@@ -170,11 +170,11 @@ namespace Agent.InstrumentConfigReporter.Acquisition
         private void EndAsyncEvent(IAsyncResult iar)
         {
             var ar = iar as System.Runtime.Remoting.Messaging.AsyncResult;
-            var invokedMethod = ar.AsyncDelegate as EventHandler;
 
             try
             {
-                invokedMethod?.EndInvoke(iar);
+                (ar.AsyncDelegate as EventHandler)?.EndInvoke(iar);
+                (ar.AsyncDelegate as EventHandler<AcquisitionSample>)?.EndInvoke(iar);
             }
             catch (Exception ex)
             {
@@ -376,12 +376,12 @@ namespace Agent.InstrumentConfigReporter.Acquisition
             // will be missed causing failure of SII, issuing the following loop to establish the connections.
             for (int retryCount = 0; (instList == null || instList.Length == 0) && retryCount < 6; retryCount++)
             {
-                _progressNotifier.RaiseNotify("Acquisition", string.Concat("No devices configured trying for the ", retryCount.ToOrdinal(), 1, " time"), ProgressNotifyColor.Warning);
+                _progressNotifier.RaiseNotify("Acquisition", string.Concat("No devices configured trying for the ", (retryCount + 1).ToOrdinal(), " time"), ProgressNotifyColor.Warning);
                 Thread.Sleep(3000);
                 instList = _acquisitionClient.GetDeviceStatus();
             }
 
-            foreach (var inst in instList)
+            foreach (var inst in instList ?? new DeviceStatusInfo[0])
             {
                 // if device name is same and instrument type is diff, then use "instType" in "Service" entries of XML as instrument type
                 string instType = inst.DeviceType.ToString();

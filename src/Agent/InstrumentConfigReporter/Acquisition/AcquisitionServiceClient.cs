@@ -265,7 +265,8 @@ namespace Agent.InstrumentConfigReporter.Acquisition
         // connect and create monitor
         protected virtual void Connect()
         {
-            if (_disposed)
+            // Without Init there is no event queue for the monitor's events.
+            if (_disposed || !_initialized)
                 return;
 
             // Guards against re-entry; callers already hold serverLock, so this only matters for
@@ -399,9 +400,7 @@ namespace Agent.InstrumentConfigReporter.Acquisition
             {
                 return null;
             }
-            // Calls through the field rather than svc, so the server used can differ from the one
-            // checked if a reconnect happens in between.
-            return server.GetSample(InstrumentName, sequenceId, sampleId);
+            return svc.GetSample(InstrumentName, sequenceId, sampleId);
 		}
         /// <summary>
         /// Pause
@@ -414,7 +413,7 @@ namespace Agent.InstrumentConfigReporter.Acquisition
                 LogErrors(_ErrorAcqServiceUnavailable);
                 return;
             }
-            server.Pause(this.InstrumentName);
+            svc.Pause(this.InstrumentName);
 		}
         /// <summary>
         /// Resume
@@ -427,7 +426,7 @@ namespace Agent.InstrumentConfigReporter.Acquisition
                 LogErrors(_ErrorAcqServiceUnavailable);
                 return;
             }
-            server.Resume(this.InstrumentName);
+            svc.Resume(this.InstrumentName);
         }
 
         /// <summary>
@@ -441,7 +440,7 @@ namespace Agent.InstrumentConfigReporter.Acquisition
                 LogErrors(_ErrorAcqServiceUnavailable);
                 return;
             }
-            server.StopRun(this.InstrumentName);
+            svc.StopRun(this.InstrumentName);
         }
 
 

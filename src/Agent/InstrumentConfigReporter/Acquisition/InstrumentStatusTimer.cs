@@ -151,14 +151,14 @@ namespace Agent.InstrumentConfigReporter.Acquisition
                 return;
             }
 
+            // Set before the timer is disposed, so a running tick that checks it afterwards
+            // leaves the timer alone.
+            _disposed = true;
+
             if (disposing)
             {
-                // Calls that come after this see _disposed and do nothing, so Change is never
-                // called on a disposed timer, except by a tick that is already running.
                 _instrumentTimer?.Dispose();
             }
-
-            _disposed = true;
 
         }
        

@@ -31,9 +31,7 @@ namespace Agent.InstrumentConfigReporter.Acquisition
             // minutes.
             double maxTimeUsedForSampleRate = maxExpTimeSomeDeviceMayExceed < 10 ? 1 : (maxExpTimeSomeDeviceMayExceed - (maxExpTimeSomeDeviceMayExceed % 10)) / 10;  //Make time intervals an integer.
             double sampleRateTimeBin = (1.0 / 240.0) * maxTimeUsedForSampleRate;
-            // The loop starts at index 1, so the first point's intensity never enters a bin
-            // maximum.
-            for (int time = 1; time < readChroResult.ChromatogramData.TimesArray.Length; time++)
+            for (int time = 0; time < readChroResult.ChromatogramData.TimesArray.Length; time++)
             {
                 var thisTime = readChroResult.ChromatogramData.TimesArray[time];
                 if (readChroResult.ChromatogramData.IntensitiesArray[time] > currentHighestIntensity)

@@ -15,9 +15,11 @@ namespace Agent.InstrumentConfigReporter.Acquisition
     {
         private string _rawFileName;
         private IRawDataPlus _rawFileReader;
+        private readonly IAcquistionEventSource _eventSource;
 
         public RawfileChroDataReader(IAcquistionEventSource eventSource)
         {
+            _eventSource = eventSource;
             eventSource.SampleStart += OnSampleStart;
             eventSource.SampleComplete += OnSampleComplete;
         }
@@ -59,6 +61,8 @@ namespace Agent.InstrumentConfigReporter.Acquisition
 
         public void Dispose()
         {
+            _eventSource.SampleStart -= OnSampleStart;
+            _eventSource.SampleComplete -= OnSampleComplete;
             DisposeReader();
         }
 

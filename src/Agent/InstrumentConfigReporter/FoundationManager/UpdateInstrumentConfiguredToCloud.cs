@@ -104,10 +104,9 @@ namespace Agent.InstrumentConfigReporter.FoundationManager
                 return;
             }
 
-            // Only a local clock ahead of the server by more than 5 minutes triggers this; a clock
-            // behind gives a negative difference and raises no warning. Example: local 12:07,
-            // server 12:00 gives 7 minutes and warns.
-            if (DateTime.UtcNow - apiClientResult.Result.ServerDateTimeUTC > TimeSpan.FromMinutes(5))
+            // A local clock ahead of or behind the server by more than 5 minutes triggers this.
+            // Example: local 12:07, server 12:00 gives 7 minutes and warns.
+            if ((DateTime.UtcNow - apiClientResult.Result.ServerDateTimeUTC).Duration() > TimeSpan.FromMinutes(5))
             {
                 _progressNotifier.RaiseNotify("Agent", "Local is clock off by more than 5 minutes. Please check that Windows PC time is set correctly", Brimerel.Agent.Service.Model.Util.ProgressNotifyColor.Yellow);
             }

@@ -126,6 +126,7 @@ namespace Agent.InstrumentConfigReporter.Acquisition.ConfiguredInstruments
                     {
                         _progressNotifier.RaiseNotifyLogOnly(eventSource, $"Killing the existing process from StartChromeleonProcess: {DateTime.UtcNow}");
                         processToKill.Kill();
+                        processToKill.Dispose();
                     }
                     var newAppPath = "C:\\Program Files\\Brimerel\\InstConnectAgent\\InstrumentAgentService\\CM-Monitor\\ChromeleonInstrumentConfigurationMonitor.exe";
                     // When the executable is absent, startup is skipped with no log entry. The
@@ -138,7 +139,7 @@ namespace Agent.InstrumentConfigReporter.Acquisition.ConfiguredInstruments
                             UseShellExecute = true,
                             Verb = "runas"
                         };
-                        Process.Start(startInfo);
+                        Process.Start(startInfo)?.Dispose();
                         _progressNotifier.RaiseNotifyLogOnly(eventSource, $"ChromeleonInstrumentConfigurationMonitor.exe process started from StartChromeleonProcess: {DateTime.UtcNow}");
                     }
                 }
