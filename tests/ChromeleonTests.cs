@@ -322,6 +322,14 @@ namespace Agent.InstrumentConfigReporter.Tests
                     reader.Modules.Select(m => (m.Label, m.Model, m.Serial, m.MaterialID, m.Version)));
                 Assert.ThrowsAny<IOException>(() => reader.ReadFile("missing.json"));
                 Assert.Equal(2, reader.Modules.Count);
+
+                // Two declaration facets with another facet between them: the UV is the detector's
+                // component in the second, and no module is listed twice.
+                var second = new DeclarationSignatureItem { Declaring = { Declared("detector", "Detector", "D-1", null, null, "uv") } };
+                packet = new SignaturePacket { Graph = { new Signature { Id = "declaration", Facet = new List<Facet> { declaration, plain.Facet[0], second } } } };
+                File.WriteAllText("declaration.json", JsonConvert.SerializeObject(packet));
+                reader.ReadFile("declaration.json");
+                Assert.Equal(new[] { "Pump", "Detector" }, reader.Modules.Select(m => m.Label));
             }
         }
 

@@ -48,18 +48,14 @@ namespace Agent.InstrumentConfigReporter.Chromeleon_SII
                         }
                     }
                 }
-                // This filter runs inside the facet loop over the shared map, so an id listed by
-                // one facet can be added again while processing a later facet.
-                var filteredList = list.Where(x => x.Value == false);
-                foreach (var modListItem in filteredList)
+            }
+            var filteredList = list.Where(x => x.Value == false);
+            foreach (var modListItem in filteredList)
+            {
+                var declarationComponent = FindDeclarationComponent(Packet.Facet.OfType<DeclarationSignatureItem>(), modListItem.Key);
+                if (declarationComponent != null)
                 {
-                    // Looks up only in the current facet; ids declared by an earlier facet are not
-                    // found and are skipped.
-                    var declarationComponent = FindDeclarationComponent(baseItem, modListItem.Key);
-                    if (declarationComponent != null)
-                    {
-                        cleanedItems.Add(declarationComponent);
-                    }
+                    cleanedItems.Add(declarationComponent);
                 }
             }
             Modules = cleanedItems;
@@ -84,9 +80,9 @@ namespace Agent.InstrumentConfigReporter.Chromeleon_SII
             }
         }
 
-        private DeclarationComponentItem FindDeclarationComponent(DeclarationSignatureItem baseItem, string searchForId)
+        private DeclarationComponentItem FindDeclarationComponent(IEnumerable<DeclarationSignatureItem> baseItems, string searchForId)
         {
-            return baseItem.Declaring.FirstOrDefault(x => x.Id.Equals(searchForId));
+            return baseItems.SelectMany(x => x.Declaring).FirstOrDefault(x => x.Id.Equals(searchForId));
         }
     }
 }
