@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using Agent.InstrumentConfigReporter.Chromeleon_SII;
 using Autofac;
 using Dapper;
@@ -219,6 +220,27 @@ namespace Agent.InstrumentConfigReporter.Tests
                     WaitFor(() => Types().SequenceEqual(new[] { "UV" }), 30);
                     Assert.Equal(new[] { "UV" }, Types());
                     Assert.Equal(2, Count(env.Log, "LoadConfiguredDevices : isTriggeredFromWatcher : True"));
+                }
+            }
+        }
+
+        [Fact]
+        public void ALoadAskedForWhileOneRunsIsTurnedAwayAndLeavesItRunningAlone()
+        {
+            using (new TestEnvironment())
+            {
+                WriteInstrumentList("LC-1");
+                WriteDeclaration("LC-1", Declared("pump", "Pump", "P-1"));
+                using (var container = Program.BuildContainer())
+                {
+                    // Two changes at once: one load runs, the other returns at once, and so does a
+                    // third while the first still runs.
+                    var accessor = container.Resolve<IChromeleonAccessorSignature>();
+                    var loads = new[] { Task.Run(() => accessor.LoadConfiguredDevices(true)), Task.Run(() => accessor.LoadConfiguredDevices(true)) };
+                    var turnedAway = loads[Task.WaitAny(loads)];
+                    Assert.Empty(turnedAway.Result);
+                    Assert.Empty(accessor.LoadConfiguredDevices(true));
+                    Assert.Equal("LC-1", loads.Single(l => l != turnedAway).Result.Single().InstrumentName);
                 }
             }
         }

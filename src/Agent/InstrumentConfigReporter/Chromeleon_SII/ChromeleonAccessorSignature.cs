@@ -201,6 +201,7 @@ namespace Agent.InstrumentConfigReporter.Chromeleon_SII
         public List<ChromeleonInstrument> LoadConfiguredDevices(bool isTriggeredFromWatcher = false)
         {
             var instrumentsList = new List<ChromeleonInstrument>();
+            var holdsGuard = false;
             try
             {
                 // Acts as a simple reentrancy guard: a call made while another load is running
@@ -209,6 +210,7 @@ namespace Agent.InstrumentConfigReporter.Chromeleon_SII
                 if (!_isRunning)
                 {
                     _isRunning = true;
+                    holdsGuard = true;
                     // The 20 second wait happens on every load, including from LoadConfiguration
                     // and watcher events.
                     Thread.Sleep(20000); // Wait for sometime so that agent gets a positive registry query update
@@ -295,8 +297,12 @@ namespace Agent.InstrumentConfigReporter.Chromeleon_SII
             }
             finally
             {
-                // Clears the guard on every exit path, including the early returns.
-                _isRunning = false;
+                // The call that set the guard clears it on every exit path, including the early
+                // returns; a rejected call leaves it to the running one.
+                if (holdsGuard)
+                {
+                    _isRunning = false;
+                }
             }
         }
         #endregion
