@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Agent.InstrumentConfigReporter.PluginLogic;
 using Autofac;
 using Brimerel.Adapt.Signature.Contracts.Model;
 using Brimerel.Adapt.Signature.Contracts.Signature;
@@ -141,6 +142,20 @@ namespace Agent.InstrumentConfigReporter.Tests
                     Assert.Equal("dev-7", (string)manifest["metadata"]["deviceId"]);
                     Assert.Contains("/agent/inst/tng/events/SessionComplete", manifest["routes"].Select(r => (string)r["route"]));
                 }
+            }
+        }
+
+        [Fact]
+        public void APluginWhoseStartupFailedIsStartedAgainAtTheNextRequest()
+        {
+            using (new TestEnvironment())
+            using (var container = Program.BuildContainer())
+            {
+                var plugins = container.Resolve<PluginLoader>();
+                File.WriteAllText("VendorDetector.offline", "");
+                Assert.Null(plugins.RequestInstrumentSystemInfo("Vendor UV Detector", "Detector").Item1);
+                File.Delete("VendorDetector.offline");
+                Assert.Equal("VUV-1001", plugins.RequestInstrumentSystemInfo("Vendor UV Detector", "Detector").Item1?.SerialNumber);
             }
         }
 

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using Brimerel.Agent.PluginInterface;
 using Brimerel.Agent.PluginInterface.Model;
 
@@ -7,7 +8,8 @@ namespace Vendor.Detector
     /// <summary>
     /// An instrument vendor's plugin, built as a vendor builds one against the agent's plugin
     /// interface: the test build compiles it into Plugins/Vendor/Vendor.Detector.plugin.dll next to
-    /// the module. It reads the system information of the vendor's UV detector.
+    /// the module. It reads the system information of the vendor's UV detector, once started; its
+    /// startup fails while a file VendorDetector.offline is in the working directory.
     /// </summary>
     [IInstrumentPlugin("VendorDetector")]
     public class VendorDetectorPlugin : IInstrumentPlugin
@@ -21,13 +23,24 @@ namespace Vendor.Detector
 
         public bool IsStarted { get; set; }
 
+        private bool _connected;
+
         public void Startup(PluginServices pluginServices)
         {
+            if (File.Exists("VendorDetector.offline"))
+            {
+                throw new IOException("Vendor UV detector is offline");
+            }
+            _connected = true;
             pluginServices.ProgressNotifier.RaiseNotify("VendorDetector", "started for " + pluginServices.FoundationInstrumentName);
         }
 
         public InstrumentSystemInfo RequestInstrumentSystemInfo(string foundationInstrumentName)
         {
+            if (!_connected)
+            {
+                return null;
+            }
             return new InstrumentSystemInfo
             {
                 SerialNumber = "VUV-1001",

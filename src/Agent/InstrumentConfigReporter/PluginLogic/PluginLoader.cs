@@ -66,15 +66,15 @@ namespace Agent.InstrumentConfigReporter.PluginLogic
                         try
                         {
                             targetPlugin.Startup(pluginServices);
+                            // Set only when Startup returned, so a failed plugin is started again
+                            // on the next request.
+                            targetPlugin.IsStarted = true;
                             PluginProgressNotifier.Instance.RaiseNotify(instrumentType, "Instrument plugin started");
                         }
                         catch (Exception ex)
                         {
                             apiLogMessage = "Error during plugin startup: " + ex.Message;
                         }
-                        // Set even when Startup threw, so a failed plugin is not restarted, except
-                        // for SII.
-                        targetPlugin.IsStarted = true;
                     }
 
                     try
@@ -91,8 +91,8 @@ namespace Agent.InstrumentConfigReporter.PluginLogic
                         apiLogMessage = $"uncaught exception in targetPlugin.RequestInstrumentSystemInfo: {ex}";
                     }
 
-                    // A null result overwrites any earlier message, including a caught exception.
-                    if (instrumentSystemInfo == null)
+                    // A null result without an earlier message means the plugin has no answer.
+                    if (instrumentSystemInfo == null && apiLogMessage == null)
                     {
                         apiLogMessage = $"Plugin method RequestInstrumentMetadata() not implemented for foundation instrument name '{foundationInstrumentName}'";
                     }
