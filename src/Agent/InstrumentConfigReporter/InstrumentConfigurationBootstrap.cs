@@ -144,7 +144,7 @@ namespace Agent.InstrumentConfigReporter {
         #region xcalibur system detection
 
         // These keys are all under the 32-bit registry view.
-        RegistryKey currentConfiguredInstruments = Registry.LocalMachine.OpenSubKey(CM_CurrentConfig);
+        using RegistryKey currentConfiguredInstruments = Registry.LocalMachine.OpenSubKey(CM_CurrentConfig);
         if (currentConfiguredInstruments != null && currentConfiguredInstruments?.SubKeyCount > 0) {
           installedSystemDetails.IsSystemInstalled = false;
           installedSystemDetails.ErrorDetectingSystem = "Xcalibur System Detected with devices configured, CM not configured";
@@ -157,7 +157,7 @@ namespace Agent.InstrumentConfigReporter {
         #region CM system detection
         _progressNotifier.RaiseNotifyLogOnly(EventSource,
           $"No Devices found in CurrentConfig registryKey, Checking /XCalibur/Devices/SIIXcalibur RegistryKey");
-        RegistryKey siiXcaliburRegKey = Registry.LocalMachine.OpenSubKey(CM_SIIXcaliburPath);
+        using RegistryKey siiXcaliburRegKey = Registry.LocalMachine.OpenSubKey(CM_SIIXcaliburPath);
 
         if(siiXcaliburRegKey != null) {
           installedSystemDetails.IsSystemInstalled = false;
@@ -168,7 +168,7 @@ namespace Agent.InstrumentConfigReporter {
           return installedSystemDetails;
         }
         else {
-          RegistryKey chromeleonRegKey = Registry.LocalMachine.OpenSubKey(CM_ClientKeyPath);
+          using RegistryKey chromeleonRegKey = Registry.LocalMachine.OpenSubKey(CM_ClientKeyPath);
           if (chromeleonRegKey != null) {
             installedSystemDetails.IsSystemInstalled = true;
             _progressNotifier.RaiseNotifyLogOnly(EventSource,
