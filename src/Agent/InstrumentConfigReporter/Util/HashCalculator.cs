@@ -12,7 +12,7 @@ namespace Agent.InstrumentConfigReporter.Util {
       //Parse String to UTF8
       byte[] stringBytes = Encoding.UTF8.GetBytes(s);
 
-      var sha1 = SHA1.Create();
+      using var sha1 = SHA1.Create();
       var hashBytes = sha1.ComputeHash(stringBytes);
 
       return HexStringFromBytes(hashBytes);
