@@ -53,8 +53,8 @@ namespace Agent.InstrumentConfigReporter.Chromeleon_SII
         }
 
         /// <summary>
-        /// This constructor stores the given paths, but Initialize and LoadConfiguredDevices read
-        /// the static defaults, so these arguments do not change which files are watched or read.
+        /// The given folder and file names are the ones Initialize watches and LoadConfiguredDevices
+        /// reads.
         /// </summary>
         public ChromeleonAccessorSignature(string instrumentsPath, string instrumentListFilename, string declarationFilename)
         {
@@ -71,11 +71,11 @@ namespace Agent.InstrumentConfigReporter.Chromeleon_SII
         {
             // A watcher is created only if the folder exists at construction; a folder that
             // appears later is not picked up here.
-            if (Directory.Exists(CMInstrumentConfigurationPath))
+            if (Directory.Exists(InstrumentsPath))
             {
                 InstrumentListWatcher = new FileSystemWatcher();
-                InstrumentListWatcher.Path = CMInstrumentConfigurationPath;
-                InstrumentListWatcher.Filter = CMInstrumentListFilename;
+                InstrumentListWatcher.Path = InstrumentsPath;
+                InstrumentListWatcher.Filter = InstrumentListFilename;
             }
 
             if (Directory.Exists(@"C:\ProgramData\Brimerel\SiiApplication\Xcalibur"))
@@ -220,7 +220,7 @@ namespace Agent.InstrumentConfigReporter.Chromeleon_SII
                     // the list is reported; otherwise only the one matching it, ignoring case.
                     var configuredInstrugment = _sIIAccessor.ReadConfiguredInstrument();
 
-                    var instrumentListJsonPath = $"{CMInstrumentConfigurationPath}\\{CMInstrumentListFilename}";
+                    var instrumentListJsonPath = $"{InstrumentsPath}\\{InstrumentListFilename}";
                     if (!File.Exists(instrumentListJsonPath))
                     {
                         // Subscribers are notified even with an empty list, so a removed list
@@ -261,7 +261,7 @@ namespace Agent.InstrumentConfigReporter.Chromeleon_SII
                             // declaration file throws and ends the whole load through the catch
                             // below.
                             _chromeleonDeclaration.ReadFile(
-                               $"{CMInstrumentConfigurationPath}\\{device}\\Signatures\\{CMInstrumentDeclarationFilename}");
+                               $"{InstrumentsPath}\\{device}\\Signatures\\{DeclarationFilename}");
                             var instrument = new ChromeleonInstrument(device);
 
                             // A null device name still gets its modules read but is left out of
