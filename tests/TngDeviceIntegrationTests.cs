@@ -112,6 +112,27 @@ namespace Agent.InstrumentConfigReporter.Tests
         }
 
         [Fact]
+        public void TngManagerSendsItsRequestsToTheUrlTheHeartbeatSwitchesTo()
+        {
+            using (var env = new TestEnvironment())
+            using (var services = new DeviceServices(env, new JObject()))
+            using (var container = StartProgram(env, "3.1.0"))
+            {
+                // TNG answers on its plain URL only: the secure manager starts on the secure URL, and the
+                // heartbeat's version 3.4.0 switches it to the plain one.
+                services.Write(new JObject { ["TNG"] = new JObject { ["SoftwareVersion"] = "3.4.0", ["Urls"] = new JArray(ConfigurationManager.AppSettings["TNGUrl"]) } });
+                var tng = TngManager(container);
+                Assert.IsType<TngSecureCommunicationManager>(tng);
+                Assert.False(tng.Register(DeviceCommunicationEventType.ServiceBundleEvent, "SessionComplete").IsSuccess);
+
+                services.Start();
+                WaitUntil(() => tng.RegisteredEventsRequested.Count == 0);
+                Assert.Equal("http://127.0.0.1:42830/agent/inst/tng/events/SessionComplete",
+                    (string)services.Requests("system/client/registration/register").Single()["Request"]["EndPoint"]);
+            }
+        }
+
+        [Fact]
         public void TngEventRegistrationAndServiceBundleEventsComeBackThroughTheAgentEndpoint()
         {
             using (var env = new TestEnvironment())
@@ -407,7 +428,7 @@ namespace Agent.InstrumentConfigReporter.Tests
                 Write(data);
             }
 
-            /// <summary>Writes the data file (the stand-in reads it again on every request).</summary>
+            /// <summary>Writes the data file (the stand-in reads it again on every request); a section without Urls gets the test's.</summary>
             public void Write(JObject data)
             {
                 var urls = new Dictionary<string, string[]>
@@ -416,7 +437,7 @@ namespace Agent.InstrumentConfigReporter.Tests
                 };
                 foreach (var section in data.Properties().Where(p => urls.ContainsKey(p.Name)))
                 {
-                    section.Value["Urls"] = new JArray(urls[section.Name]);
+                    section.Value["Urls"] = section.Value["Urls"] ?? new JArray(urls[section.Name]);
                 }
                 File.WriteAllText(Path.Combine(_folder, "device-services.json"), data.ToString());
             }

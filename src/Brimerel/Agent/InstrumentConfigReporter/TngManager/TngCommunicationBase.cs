@@ -22,7 +22,7 @@ namespace Brimerel.Agent.InstrumentConfigReporter.TngManager
         private readonly IProgressNotifier _progressNotifier;
         private IDIHeartBeat _diHeartBeat;
         private readonly IDIClientFactory _diClientFactory;
-        public readonly DIClient _dIClient;
+        public DIClient _dIClient;
 
         public const string EventSourceTNG = "TngCommunicationBase";
 
@@ -68,8 +68,6 @@ namespace Brimerel.Agent.InstrumentConfigReporter.TngManager
 
             //Periodically check if TNG service is running
             _tngCommuncationBasePingTimer = new System.Threading.Timer(new TimerCallback(RunDeviceTimer), null, _dueTime, _period);
-
-            _dIClient = _diClientFactory.CreateDIClient(BaseUri);
         }
 
         private  void RunDeviceTimer(object state)
@@ -93,6 +91,7 @@ namespace Brimerel.Agent.InstrumentConfigReporter.TngManager
                 BaseUri = ConfigurationManager.AppSettings["TNGSecureUrl"];
                 AgentEndPoint = "https://127.0.0.1:42828";
             }
+            _dIClient = _diClientFactory.CreateDIClient(BaseUri);
         }
         /// <summary>
         /// Check for any Events that are registered and get the communication started.
