@@ -41,7 +41,7 @@ namespace Brimerel.Agent.InstrumentConfigReporter.TngManager
             // is scheduled only by RenewTokenTimer itself.
             _tokenTimer = new System.Threading.Timer(new TimerCallback(RenewTokenTimer), null, -1, -1);
             // This renews the token synchronously, so Headers holds an Authorization entry before
-            // the constructor returns.
+            // the constructor returns unless the fetch fails (then it is tried again in a minute).
             RenewTokenTimer(null);
         }
 
@@ -51,26 +51,35 @@ namespace Brimerel.Agent.InstrumentConfigReporter.TngManager
             _progressNotifier.RaiseNotify("RenewTokenTimer function : ", "", ProgressNotifyColor.Silver, null);
             lock (Headers)
             {
-                // Blocks on the async fetch inside the lock, so no request reads Headers while the
-                // old token is being replaced; a failure here throws out of the timer callback or
-                // the constructor.
-                var value = Factory.GetJsonWebTokenAsync().Result;
-                _progressNotifier.RaiseNotify("RenewTokenTimer function : Jwt Token fetched", "", ProgressNotifyColor.Silver, null);
-                if (Headers.Count > 0)
+                // After a failed fetch, or a token valid for 60 s or less, the next renewal is in a minute.
+                var nextRenewalSeconds = 60;
+                try
                 {
-                    // Only one Authorization header is kept; removing first avoids sending both
-                    // the old and the new bearer token.
-                    Headers.RemoveAll(x => x.Name == AuthorizationHeaderName);
+                    // Blocks on the async fetch inside the lock, so no request reads Headers while the
+                    // old token is being replaced; a failure is logged, not thrown out of the timer
+                    // callback or the constructor.
+                    var value = Factory.GetJsonWebTokenAsync().Result;
+                    _progressNotifier.RaiseNotify("RenewTokenTimer function : Jwt Token fetched", "", ProgressNotifyColor.Silver, null);
+                    if (Headers.Count > 0)
+                    {
+                        // Only one Authorization header is kept; removing first avoids sending both
+                        // the old and the new bearer token.
+                        Headers.RemoveAll(x => x.Name == AuthorizationHeaderName);
+                    }
+                    Headers.Add(new HeaderValue(AuthorizationHeaderName, String.Format(AuthorizationHeaderValue, value)));
+                    var expireDurationSeconds = Factory.GetJwtExpireInSeconds(value);
+                    // The next renewal is scheduled 60 seconds before expiry, e.g. a token valid for
+                    // 3600 s is renewed after 3540 s (3,540,000 ms).
+                    if (expireDurationSeconds > 60)
+                    {
+                        nextRenewalSeconds = expireDurationSeconds - 60;
+                    }
                 }
-                Headers.Add(new HeaderValue(AuthorizationHeaderName, String.Format(AuthorizationHeaderValue, value)));
-                var expireDurationSeconds = Factory.GetJwtExpireInSeconds(value);
-                // The next renewal is scheduled 60 seconds before expiry, e.g. a token valid for
-                // 3600 s is renewed after 3540 s (3,540,000 ms). At 60 s or less no renewal is
-                // scheduled and the token is not renewed again.
-                if (expireDurationSeconds > 60)
+                catch (Exception ex)
                 {
-                    _tokenTimer.Change((expireDurationSeconds - 60) * 1000, -1);
+                    _progressNotifier.RaiseNotify("RenewTokenTimer Exception : TngSecureCommunicationManager", ex.Message, ProgressNotifyColor.Red, null);
                 }
+                _tokenTimer.Change(nextRenewalSeconds * 1000, -1);
             }
         }
 

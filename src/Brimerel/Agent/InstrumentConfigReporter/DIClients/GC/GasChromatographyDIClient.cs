@@ -129,23 +129,33 @@ namespace Brimerel.Agent.InstrumentConfigReporter.DIClients.GC
             _progressNotifier.RaiseNotify("RenewTokenTimer function : ", "");
             lock (Headers)
             {
-                //tenant and resource will pickup defaults if not given
+                // After a failed fetch, or a token valid for 60 s or less, the timer is re-armed for a minute.
+                int nextRenewalSeconds = 60;
+                try
+                {
+                    //tenant and resource will pickup defaults if not given
 
-                string jwt = Factory.GetJsonWebTokenAsync().Result;
-                _progressNotifier.RaiseNotify("RenewTokenTimer function : Jwt Token fetched", "");
-                if (Headers.Count > 0)
-                {
-                    Headers.RemoveAll((x) => x.Name == "Authorization");
+                    string jwt = Factory.GetJsonWebTokenAsync().Result;
+                    _progressNotifier.RaiseNotify("RenewTokenTimer function : Jwt Token fetched", "");
+                    if (Headers.Count > 0)
+                    {
+                        Headers.RemoveAll((x) => x.Name == "Authorization");
+                    }
+                    Headers.Add(new HeaderValue("Authorization", $"Bearer {jwt}"));
+                    // Example: 3600 s until expiry re-arms the timer for 3540 s, which renews 60 s
+                    // early.
+                    int timeUntilNext = Factory.GetJwtExpireInSeconds(jwt);
+                    //have it be the expiration time - 1 minute
+                    if (timeUntilNext > 60)
+                    {
+                        nextRenewalSeconds = timeUntilNext - 60; //60 seconds left on jwt now - do again at 59 seconds early
+                    }
                 }
-                Headers.Add(new HeaderValue("Authorization", $"Bearer {jwt}"));
-                // Example: 3600 s until expiry re-arms the timer for 3540 s, which renews 60 s
-                // early. At 60 s or less the timer is not re-armed and renewal stops.
-                int timeUntilNext = Factory.GetJwtExpireInSeconds(jwt);
-                //have it be the expiration time - 1 minute
-                if (timeUntilNext > 60)
+                catch (Exception ex)
                 {
-                    _tokenTimer.Change((timeUntilNext - 60) * 1000, Timeout.Infinite); //60 seconds left on jwt now - do again at 59 seconds early
+                    _progressNotifier.RaiseNotifyLogOnly(EventSourceGC, $"RenewTokenTimer: {ex.Message}");
                 }
+                _tokenTimer.Change(nextRenewalSeconds * 1000, Timeout.Infinite);
             }
         }
 
