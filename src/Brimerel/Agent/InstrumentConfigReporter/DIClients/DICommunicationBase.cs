@@ -199,8 +199,8 @@ namespace Brimerel.Agent.InstrumentConfigReporter.DIClients
         }
 
         /// <summary>
-        /// Returns a response with null Data when the service does not answer Ping. Any other
-        /// failure is rethrown as a new Exception, so callers must handle both outcomes.
+        /// Returns a response with null Data when the service does not answer Ping or the request
+        /// fails. Any other failure is rethrown as a new Exception, so callers must handle both outcomes.
         /// </summary>
         public TngSignatureResponse GetSystemFullSignature(List<HeaderValue> Headers)
         {
@@ -214,6 +214,10 @@ namespace Brimerel.Agent.InstrumentConfigReporter.DIClients
                 }
                 //Get Full Signature Packet on Startup 
                 var Result = SendGetRequest<object>(@"" + $"{baseSecureurl}monitor/signature", Headers);
+                if (!Result.IsSuccess)
+                {
+                    return new TngSignatureResponse() { Data = null };
+                }
                 // The untyped response is written back to JSON and read again as SignaturePacket,
                 // which converts the loosely typed result into the typed model.
                 string signaturedata = _serializhelper.SearializeJson(Result.Result, Newtonsoft.Json.Formatting.None);
@@ -263,8 +267,8 @@ namespace Brimerel.Agent.InstrumentConfigReporter.DIClients
         string diEventLogger = "DI Event Logger";
 
         /// <summary>
-        /// Alive means discover/device returned a non-null result. A thrown exception returns the
-        /// last known IsAlive value, not false.
+        /// Alive means discover/device returned a non-null result. A thrown exception means not
+        /// alive.
         /// </summary>
         public bool Ping()
         {
@@ -281,7 +285,7 @@ namespace Brimerel.Agent.InstrumentConfigReporter.DIClients
             catch (Exception ex)
             {
                 _progressNotifier.RaiseNotifyLogOnly(Instrument, $"Ping: {ex.Message}");
-                // After a fault this can still report true from an earlier successful ping.
+                IsAlive = false;
                 return IsAlive;
             }
         }
@@ -294,7 +298,7 @@ namespace Brimerel.Agent.InstrumentConfigReporter.DIClients
                 // "discover/device" is resolved against the raw instrument URL.
                 BaseResult<SystemInformationDI> Result = SendGetRequest<SystemInformationDI>("discover/device", null, _basePath);
                 _progressNotifier?.RaiseNotifyLogOnly(Instrument, $"SystemInformationDI " + Instrument + " : Base Path - " + _basePath);
-                _progressNotifier?.RaiseNotifyLogOnly(Instrument, $"SystemInformationDI {Instrument} : Unable to get system information from DI Client, ret IsSuccess :  {Result.IsSuccess} ");
+                _progressNotifier?.RaiseNotifyLogOnly(Instrument, $"SystemInformationDI {Instrument} : Unable to get system information from DI Client, ret IsSuccess :  {Result?.IsSuccess} ");
 
                 if (Result != null && (!Result.IsSuccess))
                 {
@@ -306,7 +310,7 @@ namespace Brimerel.Agent.InstrumentConfigReporter.DIClients
                     IsAlive = true;
                     _progressNotifier?.RaiseNotifyLogOnly(Instrument, $"SystemInformationDI  {Instrument} : IsAlive : {IsAlive}");
                 }
-                return Result.Result;
+                return Result?.Result;
             }
             catch (Exception ex)
             {

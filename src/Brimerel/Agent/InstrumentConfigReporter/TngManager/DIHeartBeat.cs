@@ -39,7 +39,7 @@ namespace Brimerel.Agent.InstrumentConfigReporter.TngManager
             catch (Exception ex)
             {
                 _progressNotifier.RaiseNotifyLogOnly(EventSourceDI, $"Ping: {ex.Message}");
-               
+                IsAlive = false;
             }
             return IsAlive;
         }
@@ -76,7 +76,7 @@ namespace Brimerel.Agent.InstrumentConfigReporter.TngManager
                     _progressNotifier?.RaiseNotifyLogOnly(EventSourceDI, $"SystemInformationTNG: IsAlive : {IsAlive}");
                 }
 
-                return result.Result;
+                return result?.Result;
 
             }
             catch (Exception ex)

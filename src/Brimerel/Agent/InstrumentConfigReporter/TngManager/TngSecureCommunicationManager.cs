@@ -196,12 +196,17 @@ namespace Brimerel.Agent.InstrumentConfigReporter.TngManager
                 var converter = new Adapt.Signature.Contracts.SerializationHelper.JsonHelper();
                 if (!_diHeartBeat.IsAlive)
                 {
-                    // When the heartbeat is down, a response with null Data is returned rather
-                    // than an exception.
+                    // When the heartbeat is down (or the request fails, below), a response with
+                    // null Data is returned rather than an exception.
                     return new TngSignatureResponse() { Data = null };
                 }
 
-                var result = _dIClient.SendGetRequestH<Object>(secureUrl + "monitor/signature", Headers).Result;
+                var response = _dIClient.SendGetRequestH<Object>(secureUrl + "monitor/signature", Headers);
+                if (!response.IsSuccess)
+                {
+                    return new TngSignatureResponse() { Data = null };
+                }
+                var result = response.Result;
                 // The untyped result is serialized back to JSON and read again, so it ends up as a
                 // SignaturePacket.
                 var jsonResult = converter.SearializeJson(result);
