@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Configuration;
+using System.Linq;
 using System.Net;
 using System.Security.Cryptography.X509Certificates;
 
@@ -136,12 +137,16 @@ namespace Brimerel.Agent.InstrumentConfigReporter.TngManager
                         RegisteredEventsRequested = new List<RegisteredEvents>();
                     }
 
-                    RegisteredEventsRequested.Add(
-                   new RegisteredEvents
-                   {
-                       DeviceCommunicationEventType = eventType,
-                       Topic = topic
-                   });
+                    // An event already buffered (the reconnect loop registers it again) is not added twice.
+                    if (!RegisteredEventsRequested.Any(r => r.DeviceCommunicationEventType == eventType && r.Topic == topic))
+                    {
+                        RegisteredEventsRequested.Add(
+                       new RegisteredEvents
+                       {
+                           DeviceCommunicationEventType = eventType,
+                           Topic = topic
+                       });
+                    }
 
                     return new DeviceServerResult(result: false, statusCode: 400, errorMessage: "TNG Service DI not alive, buffering request", message: null);
                 }

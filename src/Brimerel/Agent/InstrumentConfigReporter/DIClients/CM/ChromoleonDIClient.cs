@@ -77,9 +77,10 @@ namespace Brimerel.Agent.InstrumentConfigReporter.DIClients.CM
                 _progressNotifier.RaiseNotifyLogOnly(EventSourceCM, "CMDIRegistration Ping successful");
                 if (!_isRegistered)
                 {
+                    // Set first, so a tick that comes while the sequence still runs does not start it again.
+                    _isRegistered = true;
                     _progressNotifier.RaiseNotifyLogOnly(EventSourceCM, "Calling RegisterGCDIOnStartup");
                     RegisterCMDIOnStartup();
-                    _isRegistered = true;
                 }
             }
         }

@@ -83,10 +83,10 @@ namespace Brimerel.Agent.InstrumentConfigReporter.DIClients.GC
                 _progressNotifier.RaiseNotifyLogOnly(EventSourceGC, "GCDIRegistration Ping successful");
                 if (!_isRegistered)
                 {
+                    // Set first, so a tick that comes while the sequence still runs does not start it again.
+                    _isRegistered = true;
                     _progressNotifier.RaiseNotifyLogOnly(EventSourceGC, "Calling RegisterGCDIOnStartup");
                     RegisterGCDIOnStartup();
-                    // GC webApi registered successfully
-                    _isRegistered = true;
                 }
             }
         }
