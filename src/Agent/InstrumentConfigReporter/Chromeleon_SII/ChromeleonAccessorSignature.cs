@@ -37,6 +37,7 @@ namespace Agent.InstrumentConfigReporter.Chromeleon_SII
         private readonly IProgressNotifier _progressNotifier;
         private const string eventSource = "ChromeleonAccessorSignature";
         bool _isRunning;
+        private readonly object _loadLock = new object();
         private readonly ILocalAgentDb _localAgentDb;
         public event EventHandler<List<ChromeleonInstrument>> OnCmSiiConfigurationReceived;
 
@@ -205,12 +206,15 @@ namespace Agent.InstrumentConfigReporter.Chromeleon_SII
             try
             {
                 // Acts as a simple reentrancy guard: a call made while another load is running
-                // returns an empty list at once. The flag is not synchronized, so two threads can
-                // still pass it together.
-                if (!_isRunning)
+                // returns an empty list at once. The flag is checked and set under a lock, so two
+                // threads cannot pass it together.
+                lock (_loadLock)
                 {
+                    holdsGuard = !_isRunning;
                     _isRunning = true;
-                    holdsGuard = true;
+                }
+                if (holdsGuard)
+                {
                     // The 20 second wait happens on every load, including from LoadConfiguration
                     // and watcher events.
                     Thread.Sleep(20000); // Wait for sometime so that agent gets a positive registry query update

@@ -12,10 +12,11 @@ namespace Agent.InstrumentConfigReporter.Util {
       //Parse String to UTF8
       byte[] stringBytes = Encoding.UTF8.GetBytes(s);
 
-      using var sha1 = SHA1.Create();
-      var hashBytes = sha1.ComputeHash(stringBytes);
+      using (var sha1 = SHA1.Create()) {
+        var hashBytes = sha1.ComputeHash(stringBytes);
 
-      return HexStringFromBytes(hashBytes);
+        return HexStringFromBytes(hashBytes);
+      }
     }
 
     /// <summary>
