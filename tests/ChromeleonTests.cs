@@ -118,7 +118,7 @@ namespace Agent.InstrumentConfigReporter.Tests
             }
             container.Resolve<AgentSettingsManager>().LoadSettings();
             container.Resolve<ICMConfigurationManager>().DetectInstalledSystems();
-            container.Resolve<ISIIAccessor>().IsSiiConfigured();
+            container.Resolve<ISIIAccessor>().RefreshSiiConfigured();
             return container;
         }
 
@@ -313,11 +313,11 @@ namespace Agent.InstrumentConfigReporter.Tests
                 var sii = container.Resolve<ISIIAccessor>();
                 WriteSiiConfiguration("http://localhost/ChromeleonLocal/Instruments/LC-2");
                 Assert.Equal("", sii.ReadConfiguredInstrument());
-                Assert.False(sii.isSiiConfigured);
+                Assert.False(sii.IsSiiConfigured);
 
                 env.CreateKey(SIIAccessor.siiConfiguredRegKey);
                 Assert.Equal("LC-2", sii.ReadConfiguredInstrument());
-                Assert.True(sii.isSiiConfigured);
+                Assert.True(sii.IsSiiConfigured);
             }
         }
 

@@ -93,10 +93,10 @@ namespace Agent.InstrumentConfigReporter.Chromeleon_SII
         /// </summary>
         public void SiiRegistryWatcherChanged()
         {
-            _sIIAccessor.IsSiiConfigured();
-            _progressNotifier?.RaiseNotifyLogOnly(eventSource, $"SiiRegistryWatcherChanged : SIIConfigured : {_sIIAccessor.isSiiConfigured}");
+            _sIIAccessor.RefreshSiiConfigured();
+            _progressNotifier?.RaiseNotifyLogOnly(eventSource, $"SiiRegistryWatcherChanged : SIIConfigured : {_sIIAccessor.IsSiiConfigured}");
 
-            if (_sIIAccessor.isSiiConfigured)
+            if (_sIIAccessor.IsSiiConfigured)
             {
                 if ((SiiConfigurationWatcher == null) &&
                       Directory.Exists(@"C:\ProgramData\Brimerel\SiiApplication\Xcalibur"))

@@ -3,13 +3,13 @@ namespace Agent.InstrumentConfigReporter.Chromeleon_SII
     public interface ISIIAccessor
     {
         /// <summary>
-        /// Refreshes the isSiiConfigured property and returns nothing.
+        /// Refreshes the IsSiiConfigured property.
         /// </summary>
-        void IsSiiConfigured();
+        void RefreshSiiConfigured();
 
         string ReadConfiguredInstrument();
 
-        bool isSiiConfigured { get; }
+        bool IsSiiConfigured { get; }
 
     }
 }

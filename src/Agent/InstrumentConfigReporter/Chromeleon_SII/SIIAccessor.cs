@@ -14,7 +14,7 @@ namespace Agent.InstrumentConfigReporter.Chromeleon_SII
     [ExcludeFromCodeCoverage]
     public class SIIAccessor : ISIIAccessor
     {
-        public bool isSiiConfigured { get; set; }
+        public bool IsSiiConfigured { get; set; }
 
         private readonly IProgressNotifier _progressNotifier;
         private const string eventSource = "SIIAccessor";
@@ -30,17 +30,17 @@ namespace Agent.InstrumentConfigReporter.Chromeleon_SII
         /// <summary>
         /// Configured means only that the registry key exists; its values are not read.
         /// </summary>
-        public void IsSiiConfigured()
+        public void RefreshSiiConfigured()
         {
             using (var key = Registry.LocalMachine.OpenSubKey(siiConfiguredRegKey))
             {
                 if (key != null)
                 {
-                    isSiiConfigured = true;
+                    IsSiiConfigured = true;
                     return;
                 }
             }
-            isSiiConfigured = false;
+            IsSiiConfigured = false;
             return;
         }
 
@@ -49,10 +49,10 @@ namespace Agent.InstrumentConfigReporter.Chromeleon_SII
             string instrumentName = string.Empty;
             try
             {
-                IsSiiConfigured();
+                RefreshSiiConfigured();
                 _progressNotifier.RaiseNotifyLogOnly(eventSource, $"ReadConfiguredInstrument called for SII");
                 var configFile = $"{ConfigurationFilePath}\\{ConfigurationFilename}";
-                if (File.Exists(configFile) && isSiiConfigured)
+                if (File.Exists(configFile) && IsSiiConfigured)
                 {
                     var xmlDocument = new XmlDocument();
                     // Without a resolver, external entities and DTDs referenced by the file are

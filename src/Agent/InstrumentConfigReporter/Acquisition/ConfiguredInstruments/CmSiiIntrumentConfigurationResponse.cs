@@ -180,7 +180,7 @@ namespace Agent.InstrumentConfigReporter.Acquisition.ConfiguredInstruments
         private string GetVersion()
         {
             string siiVersion = null;
-            if (_sIIAccessor.isSiiConfigured)
+            if (_sIIAccessor.IsSiiConfigured)
             {
 
                 using (RegistryKey siiKey = Registry.LocalMachine.OpenSubKey(siiRegKey))
@@ -216,9 +216,9 @@ namespace Agent.InstrumentConfigReporter.Acquisition.ConfiguredInstruments
 
             // Both flags are checked here. Further down, UpdateMsConfigurationReceived checks the
             // CM flag again on its own, so an SII-only system still runs the LC path.
-            if (!_cmConfigurationManager.IsCmSystemDetected && !_sIIAccessor.isSiiConfigured)
+            if (!_cmConfigurationManager.IsCmSystemDetected && !_sIIAccessor.IsSiiConfigured)
             {
-                _progressNotifier.RaiseNotifyLogOnly(eventSource, $"CM Detected : {_cmConfigurationManager.IsCmSystemDetected}, SII Detected : {_sIIAccessor.isSiiConfigured}. Not executing logic, Returning from  e_OnCmSiiConfigurationReceived");
+                _progressNotifier.RaiseNotifyLogOnly(eventSource, $"CM Detected : {_cmConfigurationManager.IsCmSystemDetected}, SII Detected : {_sIIAccessor.IsSiiConfigured}. Not executing logic, Returning from  e_OnCmSiiConfigurationReceived");
                 return;
             }
 

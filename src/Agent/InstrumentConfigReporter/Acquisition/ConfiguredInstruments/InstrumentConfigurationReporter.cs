@@ -78,8 +78,8 @@ namespace Agent.InstrumentConfigReporter.Acquisition.ConfiguredInstruments
                 _isOnServerConnectionEventSubscribed = true;
                 if (initialConnectionCheck)
                 {
-                    // The SII state is refreshed first because the report reads isSiiConfigured.
-                    _iSIIAccessor.IsSiiConfigured();
+                    // The SII state is refreshed first because the report reads IsSiiConfigured.
+                    _iSIIAccessor.RefreshSiiConfigured();
                     ReportConfiguredInstrumentsAsync();
                 }
             }
@@ -92,7 +92,7 @@ namespace Agent.InstrumentConfigReporter.Acquisition.ConfiguredInstruments
         {
             try
             {
-                _iSIIAccessor.IsSiiConfigured();
+                _iSIIAccessor.RefreshSiiConfigured();
                 ReportConfiguredInstrumentsAsync();
             }
             catch (Exception ex)
@@ -157,7 +157,7 @@ namespace Agent.InstrumentConfigReporter.Acquisition.ConfiguredInstruments
 
                         _isRunning = isThisRun = true;
                     }
-                    if (_iSIIAccessor.isSiiConfigured)
+                    if (_iSIIAccessor.IsSiiConfigured)
                     {
                         _progressNotifier.RaiseNotify("Acquisition",
                             "ReportConfiguredInstruments called as SII is Configured");
