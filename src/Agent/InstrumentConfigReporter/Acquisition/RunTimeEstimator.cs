@@ -161,8 +161,7 @@ namespace Agent.InstrumentConfigReporter.Acquisition
                 // Zero when no DataStart was recorded for this sample.
                 acqQueueSample.SampleRunTimeEstimate.MeasuredRunTime = sampleMeasurement?.MeasuredOrCurrentRunTime() ?? 0;
 
-                // This literal matches DefaultEstimateWhenNoHistory.
-                var methodRunTime = historicalMethodRuntime?.MedianRuntime ?? 10f;
+                var methodRunTime = historicalMethodRuntime?.MedianRuntime ?? DefaultEstimateWhenNoHistory;
 
                 // When measured time is within 1 minute of the expected time, or past it, the
                 // expected time is padded. Example: expected 10, measured 12 gives 10 + 2 + 1 =
