@@ -261,8 +261,6 @@ namespace Agent.InstrumentConfigReporter.Acquisition
                 // A repeated start for the same id adds a second entry, but lookups use
                 // FirstOrDefault and see only the first one.
                 _sampleRunTimeMeasurements.Add(measurement);
-
-                int countRecords = _sampleRunTimeMeasurements.Count(m => m.Id == acqSampleId);
             }
             catch (Exception ex)
             {
