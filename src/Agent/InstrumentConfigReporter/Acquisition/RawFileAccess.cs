@@ -153,13 +153,11 @@ namespace Agent.InstrumentConfigReporter.Acquisition
             if (userLabelIndex < 0)
                 return null;
 
-            var userText = new UserLabelText
+            return new UserLabelText
             {
                 Index = userLabelIndex,
                 UserText = raw.SampleInformation.UserText.Length - 1 < userLabelIndex ? null : raw.SampleInformation.UserText[userLabelIndex]
             };
-
-            return userText;
 
         }
 

@@ -78,15 +78,13 @@ namespace Agent.InstrumentConfigReporter.FoundationManager
 
             // OrderByDescending on a bool puts true first, so mass spectrometers lead the list;
             // the sort is stable, so the stored order is kept within each group.
-            var requestedData = new UpdateInstConfiguredRequest
+            return new UpdateInstConfiguredRequest
             {
                 Configured = allConfigured.OrderByDescending(m => m.InstrumentType == InstrumentRegistryNames.InstType_MassSpec).ToList(),
                 FirstMassSpecImageName = img,
                 MSSerialNumber = knownConfiguredInstruments.EffectiveMSSerialNumber,
                 IsLandscape = isLandscape
             };
-
-            return requestedData;
         }
 
         /// <summary>

@@ -302,9 +302,8 @@ namespace Agent.InstrumentConfigReporter.Acquisition.ConfiguredInstruments
                                 configSii.Description = moduleModels?.ModelNo;
                                 configSii.SIIModule = moduleModels?.ModelNo;
                                 configSii.IsEditable = !string.IsNullOrWhiteSpace(moduleModels?.SerialNo) ? false : true;
-                                var currConfiguration = configSii;
-                                listOfLocalInstrumentConfigurationEntitySii.Add(currConfiguration);
-                                listOfConfiguredMs.Add(currConfiguration);
+                                listOfLocalInstrumentConfigurationEntitySii.Add(configSii);
+                                listOfConfiguredMs.Add(configSii);
                             }
                         }
                     }

@@ -15,7 +15,7 @@ namespace Agent.InstrumentConfigReporter.Dal.SqLiteModels
         /// </summary>
         public static LocalMethodRunTime ToMethodRunTime(this LocalMethodRuntimeVm localMethodRuntime)
         {
-            var ret = new LocalMethodRunTime()
+            return new LocalMethodRunTime()
             {
                 MongoId = localMethodRuntime.MongoId,
                 MethodKey = localMethodRuntime.MethodKey,
@@ -30,7 +30,6 @@ namespace Agent.InstrumentConfigReporter.Dal.SqLiteModels
                     }
                 }
             };
-            return ret;
         }
 
         /// <summary>
