@@ -230,26 +230,26 @@ namespace Agent.InstrumentConfigReporter.Acquisition.ConfiguredInstruments
                     List<LocalInstrumentConfiguration> listOfConfiguredMs = new List<LocalInstrumentConfiguration>();
                     List<LocalInstrumentConfiguration> listOfLocalInstrumentConfigurationEntitySii = new List<LocalInstrumentConfiguration>();
                     var siiVersion = GetVersion();
-                    foreach (var chromeleonInterface in cmSiiInstConfigs)
+                    foreach (var chromeleonInstrument in cmSiiInstConfigs)
                     {
-                        foreach (var moduleModels in chromeleonInterface.Modules)
+                        foreach (var module in chromeleonInstrument.Modules)
                         {
                             // Module names are matched by substring and are case-sensitive. Any
                             // name containing "MS", for example "DMS", is treated as a mass
                             // spectrometer.
-                            if (moduleModels.ModuleName.Contains("Mass Spectrographic") || moduleModels.ModuleName.Contains("MS") || moduleModels.ModuleName.Contains("Mass"))
+                            if (module.ModuleName.Contains("Mass Spectrographic") || module.ModuleName.Contains("MS") || module.ModuleName.Contains("Mass"))
                             {
                                 String localInstConfigTypeMs = "MS";
                                 LocalInstrumentConfiguration configMS = new LocalInstrumentConfiguration
                                 {
-                                    ConfiguredInstrument = chromeleonInterface.InstrumentName,
-                                    InstKey = LocalInstrumentConfiguration.FormatKey(localInstConfigTypeMs, moduleModels?.ModelNo),
-                                    Id = moduleModels?.ModelNo,
+                                    ConfiguredInstrument = chromeleonInstrument.InstrumentName,
+                                    InstKey = LocalInstrumentConfiguration.FormatKey(localInstConfigTypeMs, module?.ModelNo),
+                                    Id = module?.ModelNo,
                                     InstrumentType = localInstConfigTypeMs,
                                     InstrumentTypeDisplay = "MS",
                                 };
 
-                                var msDeviceMetadata = PluginLoader.Instance.RequestInstrumentSystemInfo(moduleModels?.ModelNo, localInstConfigTypeMs);
+                                var msDeviceMetadata = PluginLoader.Instance.RequestInstrumentSystemInfo(module?.ModelNo, localInstConfigTypeMs);
                                 // Item1 is the system info and Item2 is the error text. When there
                                 // is no metadata, the record is still added with an empty serial
                                 // number and is marked editable.
@@ -269,7 +269,7 @@ namespace Agent.InstrumentConfigReporter.Acquisition.ConfiguredInstruments
                                     configMS.Description = instanceSystemInfo?.Description;
                                     configMS.SIIModule = instanceSystemInfo?.Module;
                                     configMS.InstrumentNameDisplay = !string.IsNullOrWhiteSpace(FriendlyDisplay.GetInstrumentDescriptionDisplay(instanceSystemInfo?.Description)) ? FriendlyDisplay.GetInstrumentDescriptionDisplay(instanceSystemInfo?.Description) : instanceSystemInfo?.ModelName;
-                                    _progressNotifier.RaiseNotifyLogOnly(eventSource, "Fetched metadata for " + moduleModels?.ModelNo + ": Serial number " + configMS?.SerialNumber + ", instrumentNameDisplay " + configMS?.InstrumentNameDisplay);
+                                    _progressNotifier.RaiseNotifyLogOnly(eventSource, "Fetched metadata for " + module?.ModelNo + ": Serial number " + configMS?.SerialNumber + ", instrumentNameDisplay " + configMS?.InstrumentNameDisplay);
                                 }
                                 else
                                 {
@@ -283,25 +283,25 @@ namespace Agent.InstrumentConfigReporter.Acquisition.ConfiguredInstruments
                             {
                                 LocalInstrumentConfiguration configSii = new LocalInstrumentConfiguration
                                 {
-                                    ConfiguredInstrument = chromeleonInterface?.InstrumentName,
+                                    ConfiguredInstrument = chromeleonInstrument?.InstrumentName,
                                     InstrumentType = "LC",
                                 };
-                                configSii.InstKey = LocalInstrumentConfiguration.FormatKey("LC", moduleModels?.ModuleName);
+                                configSii.InstKey = LocalInstrumentConfiguration.FormatKey("LC", module?.ModuleName);
                                 // Every LC record shares the Id "SiiXcalibur". The
                                 // delete-and-insert and GetInstrumentId calls use this Id to
                                 // separate LC rows from MS rows.
                                 configSii.Id = "SiiXcalibur";
-                                configSii.InstrumentTypeDisplay = FriendlyDisplay.GetSiiTypeWhenUnkown("Unknown", moduleModels?.ModuleName) + " {" + moduleModels?.ModelNo + "}";
+                                configSii.InstrumentTypeDisplay = FriendlyDisplay.GetSiiTypeWhenUnkown("Unknown", module?.ModuleName) + " {" + module?.ModelNo + "}";
                                 configSii.InstrumentNameDisplay = "Brimerel SII";
                                 // The module's own driver version is preferred. The change check
                                 // compares this value with a Version of 1.4, so it has to parse as
                                 // a dotted version number.
-                                configSii.DriverVersion = !string.IsNullOrWhiteSpace(moduleModels?.DriverVersion) ? moduleModels?.DriverVersion : siiVersion;
-                                configSii.SerialNumber = moduleModels?.SerialNo;
-                                configSii.Type = FriendlyDisplay.GetSiiTypeWhenUnkown("Unknown", moduleModels?.ModuleName);
-                                configSii.Description = moduleModels?.ModelNo;
-                                configSii.SIIModule = moduleModels?.ModelNo;
-                                configSii.IsEditable = !string.IsNullOrWhiteSpace(moduleModels?.SerialNo) ? false : true;
+                                configSii.DriverVersion = !string.IsNullOrWhiteSpace(module?.DriverVersion) ? module?.DriverVersion : siiVersion;
+                                configSii.SerialNumber = module?.SerialNo;
+                                configSii.Type = FriendlyDisplay.GetSiiTypeWhenUnkown("Unknown", module?.ModuleName);
+                                configSii.Description = module?.ModelNo;
+                                configSii.SIIModule = module?.ModelNo;
+                                configSii.IsEditable = !string.IsNullOrWhiteSpace(module?.SerialNo) ? false : true;
                                 listOfLocalInstrumentConfigurationEntitySii.Add(configSii);
                                 listOfConfiguredMs.Add(configSii);
                             }
@@ -345,7 +345,7 @@ namespace Agent.InstrumentConfigReporter.Acquisition.ConfiguredInstruments
                 // The stored rows are read before the local database is rewritten. They are used
                 // to carry over serial numbers and service provider values that the user or the
                 // cloud entered earlier but the scan does not report.
-                var db = _localAgentDb.LocalInstrumentConfigurationDal.Get();
+                var storedConfigurations = _localAgentDb.LocalInstrumentConfigurationDal.Get();
                 if (lstWithConfigChanges.Count > 0)
                 {
                     // read database again to check if collected from Adapt and add to currentlyconfigs to keep service provider values and missing serial numbers
@@ -356,7 +356,7 @@ namespace Agent.InstrumentConfigReporter.Acquisition.ConfiguredInstruments
                         // InstrumentType throws and ends this update. SII rows all share one
                         // display name and type; UpdateLcConfigurationReceived matches them by
                         // module instead.
-                        var res = db.Find(i => i.Id != "SiiXcalibur" && (i.InstrumentNameDisplay.Equals(item?.InstrumentNameDisplay) && i.InstrumentType.Equals(item?.InstrumentType)));
+                        var res = storedConfigurations.Find(i => i.Id != "SiiXcalibur" && (i.InstrumentNameDisplay.Equals(item?.InstrumentNameDisplay) && i.InstrumentType.Equals(item?.InstrumentType)));
                         if (res != null)
                         {
                             // A serial number from the scan always wins. The stored value fills in
