@@ -31,13 +31,13 @@ namespace Agent.InstrumentConfigReporter.Acquisition
             // minutes.
             double maxTimeUsedForSampleRate = maxExpTimeSomeDeviceMayExceed < 10 ? 1 : (maxExpTimeSomeDeviceMayExceed - (maxExpTimeSomeDeviceMayExceed % 10)) / 10;  //Make time intervals an integer.
             double sampleRateTimeBin = (1.0 / 240.0) * maxTimeUsedForSampleRate;
-            for (int time = 0; time < readChroResult.ChromatogramData.TimesArray.Length; time++)
+            for (int index = 0; index < readChroResult.ChromatogramData.TimesArray.Length; index++)
             {
-                var thisTime = readChroResult.ChromatogramData.TimesArray[time];
-                if (readChroResult.ChromatogramData.IntensitiesArray[time] > currentHighestIntensity)
-                    currentHighestIntensity = readChroResult.ChromatogramData.IntensitiesArray[time];
+                var thisTime = readChroResult.ChromatogramData.TimesArray[index];
+                if (readChroResult.ChromatogramData.IntensitiesArray[index] > currentHighestIntensity)
+                    currentHighestIntensity = readChroResult.ChromatogramData.IntensitiesArray[index];
 
-                bool isLastPoint = (time == (readChroResult.ChromatogramData.TimesArray.Length-1));
+                bool isLastPoint = (index == (readChroResult.ChromatogramData.TimesArray.Length-1));
                 if ((thisTime - previousBinStartTime) >= sampleRateTimeBin || isLastPoint)
                 {
                     intensities.Add(currentHighestIntensity);
@@ -48,7 +48,7 @@ namespace Agent.InstrumentConfigReporter.Acquisition
                     // The next bin starts at the following sample, so the sample that closed a bin
                     // is not counted in the next one.
                     if (!isLastPoint)
-                        previousBinStartTime = readChroResult.ChromatogramData.TimesArray[time+1];
+                        previousBinStartTime = readChroResult.ChromatogramData.TimesArray[index+1];
                 }
             }
             reducedChroPlotData.Times = times.ToArray();
