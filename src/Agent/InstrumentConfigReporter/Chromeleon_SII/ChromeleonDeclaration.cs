@@ -31,7 +31,7 @@ namespace Agent.InstrumentConfigReporter.Chromeleon_SII
             var cleanedItems = new List<DeclarationComponentItem>();
             // Maps each id to whether it appears as a component; a later component reference turns
             // an earlier false entry true, never the reverse.
-            var list = new Dictionary<string, bool>();
+            var isComponentById = new Dictionary<string, bool>();
             var helper = new JsonHelper();
             Packet = helper.Deserialize<SignaturePacket>(File.ReadAllText(filename));
             foreach (var item in Packet.Facet)
@@ -41,15 +41,15 @@ namespace Agent.InstrumentConfigReporter.Chromeleon_SII
                 {
                     foreach (var declaring in baseItem.Declaring)
                     {
-                        AddComponent(list, declaring.Id, false);
+                        AddComponent(isComponentById, declaring.Id, false);
                         foreach (var component in declaring.Components)
                         {
-                            AddComponent(list, component, true);
+                            AddComponent(isComponentById, component, true);
                         }
                     }
                 }
             }
-            var filteredList = list.Where(x => x.Value == false);
+            var filteredList = isComponentById.Where(x => x.Value == false);
             foreach (var modListItem in filteredList)
             {
                 var declarationComponent = FindDeclarationComponent(Packet.Facet.OfType<DeclarationSignatureItem>(), modListItem.Key);
