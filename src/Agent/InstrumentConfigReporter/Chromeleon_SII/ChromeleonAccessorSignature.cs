@@ -222,7 +222,7 @@ namespace Agent.InstrumentConfigReporter.Chromeleon_SII
 
                     // An empty name means no SII instrument is selected, and every instrument in
                     // the list is reported; otherwise only the one matching it, ignoring case.
-                    var configuredInstrugment = _sIIAccessor.ReadConfiguredInstrument();
+                    var configuredInstrument = _sIIAccessor.ReadConfiguredInstrument();
 
                     var instrumentListJsonPath = $"{InstrumentsPath}\\{InstrumentListFilename}";
                     if (!File.Exists(instrumentListJsonPath))
@@ -258,7 +258,7 @@ namespace Agent.InstrumentConfigReporter.Chromeleon_SII
 
                     foreach (var device in configuredInstrumentsFromCm)
                     {
-                        if (string.IsNullOrEmpty(configuredInstrugment) || configuredInstrugment.Equals(device, StringComparison.InvariantCultureIgnoreCase))
+                        if (string.IsNullOrEmpty(configuredInstrument) || configuredInstrument.Equals(device, StringComparison.InvariantCultureIgnoreCase))
                         {
                             // The shared declaration object is reloaded for each device, so its
                             // Modules must be read before the next device is processed. A missing
