@@ -101,12 +101,12 @@ namespace Agent.InstrumentConfigReporter {
         Version foundationLowerVersion = new Version("3.1.63.0"); 
         if (foundationVersion < foundationLowerVersion) {
           _progressNotifier.RaiseNotifyLogOnly(EventSource,
-            $"Incorrect Foundation version found. Version installed:{foundationVersion}, Version required: {"3.1.64.11"} ({"3.1 no SP"}) or above.");
+            $"Incorrect Foundation version found. Version installed:{foundationVersion}, Version required: 3.1.64.11 (3.1 no SP) or above.");
           // IsSystemInstalled stays true and the detected version is kept, but the error text
           // makes IsFoundationInstalled return false.
           installedSystemDetails.IsSystemInstalled = true;
           installedSystemDetails.Version = foundationVersion; //version detected important to check for edge case such as very low version 
-          installedSystemDetails.ErrorDetectingSystem = $"Lower Foundation Version Found:{foundationVersion}, Required version: {"3.1.64.11"} ({"3.1 no SP"}) or above.";
+          installedSystemDetails.ErrorDetectingSystem = $"Lower Foundation Version Found:{foundationVersion}, Required version: 3.1.64.11 (3.1 no SP) or above.";
           return installedSystemDetails;
         }
         else
