@@ -16,15 +16,15 @@ namespace Brimerel.Agent.InstrumentConfigReporter.Dal.SqLite
     {
         private const string MsPassPhrase = "<PASSPHRASE>";
 
-        private readonly SQLiteConnection _localAgentDb;
+        private readonly SQLiteConnection _sqliteConn;
 
         public LocalInstrumentRegistrationDal()
         {
         }
 
-        public LocalInstrumentRegistrationDal(SQLiteConnection localAgentDb)
+        public LocalInstrumentRegistrationDal(SQLiteConnection sqliteConn)
         {
-            _localAgentDb = localAgentDb;
+            _sqliteConn = sqliteConn;
         }
 
         /// <summary>
@@ -49,7 +49,7 @@ namespace Brimerel.Agent.InstrumentConfigReporter.Dal.SqLite
         /// </summary>
         private int Insert(LocalInstrumentRegistration reg)
         {
-            var pr = FeatureToggle.TfcPlatform == TfcInstrumentPlatform.BRIMEREL_FISHER
+            var sql = FeatureToggle.TfcPlatform == TfcInstrumentPlatform.BRIMEREL_FISHER
                 ? @" 
                     DELETE FROM InstrumentRegistration3;
                     INSERT INTO InstrumentRegistration3
@@ -61,7 +61,7 @@ namespace Brimerel.Agent.InstrumentConfigReporter.Dal.SqLite
                     ( DeviceId,                        MasterToken, RegisteredByUserName, RegisteredByPrincipalId, InstrumentName) VALUES
                     (@DeviceId,                       @MasterToken,@RegisteredByUserName,@RegisteredByPrincipalId,@InstrumentName)";
 
-            return _localAgentDb.Execute(pr, reg);
+            return _sqliteConn.Execute(sql, reg);
         }
 
         public LocalInstrumentRegistration Get()
@@ -72,7 +72,7 @@ namespace Brimerel.Agent.InstrumentConfigReporter.Dal.SqLite
                 ? "SELECT * FROM InstrumentRegistration3"
                 : "SELECT * FROM InstrumentRegistration2";
 
-            var reg = _localAgentDb.Query<LocalInstrumentRegistration>(query, buffered: true).FirstOrDefault();
+            var reg = _sqliteConn.Query<LocalInstrumentRegistration>(query, buffered: true).FirstOrDefault();
 
             if (reg != null)
             {
@@ -89,11 +89,11 @@ namespace Brimerel.Agent.InstrumentConfigReporter.Dal.SqLite
         /// </summary>
         public LocalInstrumentRegistration GetIconInstrumentRegistration()
         {
-            const string pr = "SELECT * FROM InstrumentRegistration2";
+            const string sql = "SELECT * FROM InstrumentRegistration2";
 
             LocalInstrumentRegistration reg;
             try
-            { reg = _localAgentDb.Query<LocalInstrumentRegistration>(pr, buffered: true).FirstOrDefault(); }
+            { reg = _sqliteConn.Query<LocalInstrumentRegistration>(sql, buffered: true).FirstOrDefault(); }
             catch (SQLiteException)
             { reg = null; }
 
@@ -109,11 +109,11 @@ namespace Brimerel.Agent.InstrumentConfigReporter.Dal.SqLite
         {
             // With no WHERE clause this renames every row, which is the single registration row
             // Insert keeps.
-            var pr = FeatureToggle.TfcPlatform == TfcInstrumentPlatform.BRIMEREL_FISHER
+            var sql = FeatureToggle.TfcPlatform == TfcInstrumentPlatform.BRIMEREL_FISHER
                 ? "UPDATE InstrumentRegistration3 SET InstrumentName=@InstrumentName"
                 : "UPDATE InstrumentRegistration2 SET InstrumentName=@InstrumentName";
 
-            return _localAgentDb.Execute(pr, new {InstrumentName = instrumentName});
+            return _sqliteConn.Execute(sql, new {InstrumentName = instrumentName});
         }
 
         public int Delete()
@@ -122,21 +122,21 @@ namespace Brimerel.Agent.InstrumentConfigReporter.Dal.SqLite
             // the delete below.
             if (FeatureToggle.TfcPlatform == TfcInstrumentPlatform.ICON)
             {
-                _localAgentDb.Execute("INSERT INTO zArchive_InstrumentRegistration2  SELECT * FROM InstrumentRegistration2");
+                _sqliteConn.Execute("INSERT INTO zArchive_InstrumentRegistration2  SELECT * FROM InstrumentRegistration2");
             }
 
             //if: in tfc platform then delete new IR3 table and leave old IR2 table untouched
-            var pr = FeatureToggle.TfcPlatform == TfcInstrumentPlatform.BRIMEREL_FISHER
+            var sql = FeatureToggle.TfcPlatform == TfcInstrumentPlatform.BRIMEREL_FISHER
                 ? "DELETE FROM InstrumentRegistration3"
                 : "DELETE FROM InstrumentRegistration2";
 
-            return _localAgentDb.Execute(pr);
+            return _sqliteConn.Execute(sql);
         }
 
         public int DeleteInstrumentRegistration2()
         {
-            const string pr = "DELETE FROM InstrumentRegistration2";
-            return _localAgentDb.Execute(pr);
+            const string sql = "DELETE FROM InstrumentRegistration2";
+            return _sqliteConn.Execute(sql);
         }
     }
 }
