@@ -15,7 +15,7 @@ namespace Brimerel.Agent.InstrumentConfigReporter.Dal.SqLite
         /// Each instance creates its own factory, so the connection comes from the local signatures
         /// database.
         /// </summary>
-        private readonly ISQLiteConnFactory sqLiteConn = new LocalSignaturesSqLiteConnFactory();
+        private readonly ISQLiteConnFactory _connFactory = new LocalSignaturesSqLiteConnFactory();
 
         /// <summary>
         /// Gets the sqLite connection.
@@ -38,7 +38,7 @@ namespace Brimerel.Agent.InstrumentConfigReporter.Dal.SqLite
         {
             // The connection and the manager exist only after this call. Dispose before it would
             // dereference a null connection.
-            SQLiteConnection = sqLiteConn.CreateSQLiteConnection();
+            SQLiteConnection = _connFactory.CreateSQLiteConnection();
             SignatureDataManager = new LocalSignatureDataManager(SQLiteConnection, progressNotifier);
         }
 
