@@ -301,7 +301,7 @@ namespace Brimerel.Agent.InstrumentConfigReporter.Dal.SqLite
         /// </summary>
         public List<string> GetSigPacketsForServiceBundle(int incidentDateYYYYMMDD)
         {
-            var listOfPacketIds = new List<string>();
+            var listOfPacketContents = new List<string>();
             int day = incidentDateYYYYMMDD % 100;
             int month = (incidentDateYYYYMMDD / 100) % 100;
             int year = incidentDateYYYYMMDD / 10000;
@@ -322,13 +322,12 @@ namespace Brimerel.Agent.InstrumentConfigReporter.Dal.SqLite
                 {
                     while (reader.Read())
                     {
-                        // The list holds packet contents, not IDs, despite its name.
-                        listOfPacketIds.Add((string)reader.GetString(0));
+                        listOfPacketContents.Add(reader.GetString(0));
                     }
                 }
                 reader.Close();
             }
-            return listOfPacketIds;
+            return listOfPacketContents;
         }
 
         public Dictionary<string, string> GetUnCommittedRecords()
