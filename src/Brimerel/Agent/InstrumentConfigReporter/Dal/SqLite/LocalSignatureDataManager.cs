@@ -117,7 +117,7 @@ namespace Brimerel.Agent.InstrumentConfigReporter.Dal.SqLite
                 {
                     while (reader.Read())
                     {
-                        deviceId = Int32.Parse(reader["Id"].ToString());;
+                        deviceId = Int32.Parse(reader["Id"].ToString());
                     }
                 }
                 return deviceId;
@@ -134,7 +134,7 @@ namespace Brimerel.Agent.InstrumentConfigReporter.Dal.SqLite
                     command.Parameters.AddWithValue("@packetId", sigPacketId ?? string.Empty);
                     command.ExecuteNonQuery();
                 }
-                return true; ;
+                return true;
             }catch(Exception e)
             {
                 _progressNotifier.RaiseNotifyLogOnly(localSignatureDataManager, "Error in local db while updating signature packet id = " + sigPacketId + " Exception message = " + e.Message +" ");
