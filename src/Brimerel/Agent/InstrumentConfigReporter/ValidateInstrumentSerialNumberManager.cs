@@ -24,7 +24,7 @@ namespace Brimerel.Agent.InstrumentConfigReporter
         private readonly ISymptomCodeManager _symptomCodeManager;
         private readonly IInstrumentConfigurationHistoryManager _instrumentConfigurationHistoryManager;
         private const string _qExactiveProductModel = "Q Exactive";
-        private const string _qExactiveProductModelPrefix = "SN";
+        private const string _qExactiveSerialNumberPrefix = "SN";
         public ValidateInstrumentSerialNumberManager(ILocalAgentDb localAgentDb, IAdaptGwClient adaptGwClient, IProgressNotifier progressNotifier,
                    IUpdateInstrumentConfiguredToCloud updateInstrumentConfiguredToCloud, ISymptomCodeManager symptomCodeManager,
                    IInstrumentConfigurationHistoryManager instrumentConfigurationHistoryManager)
@@ -70,9 +70,9 @@ namespace Brimerel.Agent.InstrumentConfigReporter
                     // written back to the entry so the response match compares the same string.
                     if (productModel != null && productModel.Contains(_qExactiveProductModel))
                     {
-                        if (!string.IsNullOrWhiteSpace(serialNumber) && !serialNumber.StartsWith(_qExactiveProductModelPrefix, StringComparison.OrdinalIgnoreCase))
+                        if (!string.IsNullOrWhiteSpace(serialNumber) && !serialNumber.StartsWith(_qExactiveSerialNumberPrefix, StringComparison.OrdinalIgnoreCase))
                         {
-                            instrument.SerialNumber = String.Concat(_qExactiveProductModelPrefix, serialNumber);
+                            instrument.SerialNumber = String.Concat(_qExactiveSerialNumberPrefix, serialNumber);
                         }
                     }
                     instrumentDetailList.Add(new InventoryTableModel
