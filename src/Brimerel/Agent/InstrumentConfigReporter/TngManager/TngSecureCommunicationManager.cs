@@ -39,7 +39,7 @@ namespace Brimerel.Agent.InstrumentConfigReporter.TngManager
 
             // Not armed here (a due time 0 could fire before _tokenTimer is assigned); each firing
             // is scheduled only by RenewTokenTimer itself.
-            _tokenTimer = new System.Threading.Timer(new TimerCallback(RenewTokenTimer), null, -1, -1);
+            _tokenTimer = new System.Threading.Timer(new TimerCallback(RenewTokenTimer), null, Timeout.Infinite, Timeout.Infinite);
             // This renews the token synchronously, so Headers holds an Authorization entry before
             // the constructor returns unless the fetch fails (then it is tried again in a minute).
             RenewTokenTimer(null);
@@ -79,7 +79,7 @@ namespace Brimerel.Agent.InstrumentConfigReporter.TngManager
                 {
                     _progressNotifier.RaiseNotify("RenewTokenTimer Exception : TngSecureCommunicationManager", ex.Message, ProgressNotifyColor.Red, null);
                 }
-                _tokenTimer.Change(nextRenewalSeconds * 1000, -1);
+                _tokenTimer.Change(nextRenewalSeconds * 1000, Timeout.Infinite);
             }
         }
 
