@@ -30,7 +30,7 @@ namespace Brimerel.Agent.InstrumentConfigReporter.TngManager
         public string SignatureSecret { get; set; }
 
         public TngSecureCommunicationManager(IProgressNotifier progressNotifier, IDIHeartBeat diHeartBeat, IDIClientFactory diClientFactory)
-            : base("TNGClient", progressNotifier, diHeartBeat, diClientFactory)
+            : base(ServiceId, progressNotifier, diHeartBeat, diClientFactory)
         {
             this._progressNotifier = progressNotifier;
             this._diHeartBeat = diHeartBeat;
