@@ -26,13 +26,13 @@ namespace Brimerel.Agent.InstrumentConfigReporter.Util
         /// <returns></returns>
         public static string Encrypt(string plainTextToEncrypt, string passPhrase)
         {
-            byte[] c;
+            byte[] keyBytes;
             byte[] randomBytes = Generate256BitsOfRandomEntropy();
             byte[] initialVectorBytes = Generate256BitsOfRandomEntropy();
             byte[] plainTextBytes = Encoding.UTF8.GetBytes(plainTextToEncrypt);
             using (var password = new Rfc2898DeriveBytes(passPhrase, randomBytes, DerivationIterations))
             {
-                c = password.GetBytes(Keysize / 8);
+                keyBytes = password.GetBytes(Keysize / 8);
 
                 using (var symmetricKey = new RijndaelManaged())
                 {
@@ -40,7 +40,7 @@ namespace Brimerel.Agent.InstrumentConfigReporter.Util
                     symmetricKey.Mode = CipherMode.CBC;
                     symmetricKey.Padding = PaddingMode.PKCS7;
 
-                    using (ICryptoTransform encryptor = symmetricKey.CreateEncryptor(c, initialVectorBytes))
+                    using (ICryptoTransform encryptor = symmetricKey.CreateEncryptor(keyBytes, initialVectorBytes))
                     {
                         using (MemoryStream memoryStream = new MemoryStream())
                         {
@@ -69,7 +69,7 @@ namespace Brimerel.Agent.InstrumentConfigReporter.Util
         /// <returns></returns>
         public static string Decrypt(string encryptedString, string passPhrase)
         {
-            byte[] c;
+            byte[] keyBytes;
             byte[] cipherTextBytes = Convert.FromBase64String(encryptedString);
             byte[] randomBytes = cipherTextBytes.Take(Keysize / 8).ToArray();
             byte[] initialVectorBytes = cipherTextBytes.Skip(Keysize / 8).Take(Keysize / 8).ToArray();
@@ -77,7 +77,7 @@ namespace Brimerel.Agent.InstrumentConfigReporter.Util
 
             using (var password = new Rfc2898DeriveBytes(passPhrase, randomBytes, DerivationIterations))
             {
-                c = password.GetBytes(Keysize / 8);
+                keyBytes = password.GetBytes(Keysize / 8);
 
                 using (var symmetricKey = new RijndaelManaged())
                 {
@@ -85,7 +85,7 @@ namespace Brimerel.Agent.InstrumentConfigReporter.Util
                     symmetricKey.Mode = CipherMode.CBC;
                     symmetricKey.Padding = PaddingMode.PKCS7;
 
-                    using (ICryptoTransform decryptor = symmetricKey.CreateDecryptor(c, initialVectorBytes))
+                    using (ICryptoTransform decryptor = symmetricKey.CreateDecryptor(keyBytes, initialVectorBytes))
                     {
                         using (MemoryStream memoryStream = new MemoryStream(cipherTextBytesArray))
                         {
