@@ -42,11 +42,10 @@ namespace Brimerel.Agent.InstrumentConfigReporter.Dal.SqLite
             msg.LocalId = Guid.NewGuid().ToString();
             // The insert and last_insert_rowid run as one batch, so the returned value is the new
             // row's rowid.
-            var result = _sqliteConn.Query<int>(@"INSERT INTO BufferedMessage2
+            return _sqliteConn.Query<int>(@"INSERT INTO BufferedMessage2
             ( LocalId, MessageType, SerializedObj, ObjSchemaVersion,IsSynchronizedToCloud) VALUES 
             (@LocalId,@MessageType,@SerializedObj,@ObjSchemaVersion,@IsSynchronizedToCloud);
             select last_insert_rowid()", msg).First();
-            return result;
         }
 
         public List<Brimerel.Agent.Service.Model.SqliteModel.BufferedMessage> GetNonSynchronizedMessages()

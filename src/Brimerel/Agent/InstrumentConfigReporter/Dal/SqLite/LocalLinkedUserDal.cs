@@ -33,8 +33,7 @@ namespace Brimerel.Agent.InstrumentConfigReporter.Dal.SqLite
         }
         public LocalLinkedUser GetServiceContactInfo()
         {
-            var result = _sqliteConn.Query<LocalLinkedUser>("SELECT * FROM LinkedUser2 WHERE IsServiceContactNumber=1").FirstOrDefault();
-            return result;
+            return _sqliteConn.Query<LocalLinkedUser>("SELECT * FROM LinkedUser2 WHERE IsServiceContactNumber=1").FirstOrDefault();
         }
         /// <summary>
         /// Falls back to the first row of any kind when no row has IsActive=1, so this returns null
@@ -51,13 +50,11 @@ namespace Brimerel.Agent.InstrumentConfigReporter.Dal.SqLite
         }
         public LocalLinkedUser GetServiceContactUser()
         {
-            var result = _sqliteConn.Query<LocalLinkedUser>("SELECT * FROM LinkedUser2 WHERE IsServiceContactNumber=1").FirstOrDefault();
-            return result;
+            return _sqliteConn.Query<LocalLinkedUser>("SELECT * FROM LinkedUser2 WHERE IsServiceContactNumber=1").FirstOrDefault();
         }
         public List<LocalLinkedUser> GetUsersWithContactNumber()
         {
-            var result = _sqliteConn.Query<LocalLinkedUser>("SELECT * FROM LinkedUser2 WHERE IsServiceContactNumber = 1").ToList();
-            return result;
+            return _sqliteConn.Query<LocalLinkedUser>("SELECT * FROM LinkedUser2 WHERE IsServiceContactNumber = 1").ToList();
         }
         /// <summary>
         /// Only ContactNumber is selected, so every other property of the returned object keeps its

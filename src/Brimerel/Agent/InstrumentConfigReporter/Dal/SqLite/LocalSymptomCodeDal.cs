@@ -60,8 +60,7 @@ namespace Brimerel.Agent.InstrumentConfigReporter.Dal.SqLite
             string symptomCodesString = JsonConvert.SerializeObject(symptomCode.SymptomCodes);
             parameters.Add("SymptomListId", symptomCode.SymptomListId);
             parameters.Add("SymptomCodes", symptomCodesString);
-            var table = _sqliteConn.Execute(sql, parameters);
-            return table;
+            return _sqliteConn.Execute(sql, parameters);
         }
 
         /// <summary>
