@@ -38,7 +38,7 @@ namespace Brimerel.Agent.InstrumentConfigReporter.Dal.SqLite
         {
             var localInstSettings = GetLocalInstSettings();
 
-            var isAlmanacEnabledValue = (string)null;
+            string isAlmanacEnabledValue = null;
 
             if (localInstSettings == null)
             {
