@@ -213,7 +213,7 @@ namespace Brimerel.Agent.InstrumentConfigReporter.DIClients
                     return new TngSignatureResponse() { Data = null };
                 }
                 //Get Full Signature Packet on Startup 
-                var Result = SendGetRequest<object>(@"" + $"{baseSecureurl}monitor/signature", Headers);
+                var Result = SendGetRequest<object>($"{baseSecureurl}monitor/signature", Headers);
                 if (!Result.IsSuccess)
                 {
                     return new TngSignatureResponse() { Data = null };
