@@ -206,7 +206,7 @@ namespace Brimerel.Agent.InstrumentConfigReporter.DIClients
         {
             try
             {
-                JsonHelper _serializhelper = new JsonHelper();
+                JsonHelper jsonHelper = new JsonHelper();
                 //Try to check DI System
                 if (!Ping())
                 {
@@ -220,8 +220,8 @@ namespace Brimerel.Agent.InstrumentConfigReporter.DIClients
                 }
                 // The untyped response is written back to JSON and read again as SignaturePacket,
                 // which converts the loosely typed result into the typed model.
-                string signaturedata = _serializhelper.SearializeJson(Result.Result, Newtonsoft.Json.Formatting.None);
-                var FullSignature = _serializhelper.Deserialize<SignaturePacket>(signaturedata);
+                string signaturedata = jsonHelper.SearializeJson(Result.Result, Newtonsoft.Json.Formatting.None);
+                var FullSignature = jsonHelper.Deserialize<SignaturePacket>(signaturedata);
 
                 _progressNotifier.RaiseNotifyLogOnly(Instrument, "GetSystemFullSignature  : Full Signature Received");
 
