@@ -214,7 +214,7 @@ namespace Brimerel.Agent.InstrumentConfigReporter.FoundationManager
     public RunManagerStatus GetRunManagerStatus(out RunState runState, out AcquisitionSample sampleOut)
     {
       RunStateInfo runStateInfo = _acquisitionClient.GetRunStateInfo();
-      InstrumentInfo iinfo = _acquisitionClient.GetInstrumentInfo();
+      InstrumentInfo instrumentInfo = _acquisitionClient.GetInstrumentInfo();
       RunManagerStatus status = new RunManagerStatus();
       // The sample and sequence are fetched using the ids in the run state. When nothing is active
       // these may return null, and each field below then falls back to null.
@@ -232,7 +232,7 @@ namespace Brimerel.Agent.InstrumentConfigReporter.FoundationManager
       status.SequenceId = runStateInfo.SequenceId.ToString();
       status.SampleName = sample?.SampleName;
       status.SampleId = sample?.SampleId;
-      status.Instrument = iinfo.Name;
+      status.Instrument = instrumentInfo.Name;
       status.Sequence = seq?.Name;
       status.InstMethodFullPath = sample?.InstrumentMethodFileName;
       status.Instmethod = FormatHelper.FileNameFromFullPath(status.InstMethodFullPath);
