@@ -141,11 +141,11 @@ namespace Brimerel.Agent.InstrumentConfigReporter.Dal.SqLite
         private void RenameTableToArchive()
         {
             // used to give it a date in the table name but dates with dash don't work
-            int someId = System.DateTime.Now.Millisecond;
+            int archiveSuffix = System.DateTime.Now.Millisecond;
 
             // The suffix is the current millisecond, 0 to 999, so two renames within a run may
             // collide on the same archive name and throw.
-            _localAgentDb.SQLiteConnection.Execute($"ALTER TABLE InstrumentRegistration RENAME TO InstrumentRegistration_archive_{someId}");
+            _localAgentDb.SQLiteConnection.Execute($"ALTER TABLE InstrumentRegistration RENAME TO InstrumentRegistration_archive_{archiveSuffix}");
         }
 
         /// <summary>
