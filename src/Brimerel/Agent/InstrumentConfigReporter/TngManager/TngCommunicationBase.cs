@@ -104,13 +104,13 @@ namespace Brimerel.Agent.InstrumentConfigReporter.TngManager
 
                 if (RegisteredEventsRequested.Count > 0)
                 {
-                    for (int res = RegisteredEventsRequested.Count - 1; res >= 0; res--)
+                    for (int i = RegisteredEventsRequested.Count - 1; i >= 0; i--)
                     {
-                        var result = Register(RegisteredEventsRequested[res].DeviceCommunicationEventType,
-                                            RegisteredEventsRequested[res].Topic);
+                        var result = Register(RegisteredEventsRequested[i].DeviceCommunicationEventType,
+                                            RegisteredEventsRequested[i].Topic);
                         if (result.IsSuccess)
                         {
-                            RegisteredEventsRequested.Remove(RegisteredEventsRequested[res]);
+                            RegisteredEventsRequested.Remove(RegisteredEventsRequested[i]);
                         }
                     }
                 }
