@@ -1,7 +1,5 @@
-using System;
 using System.Collections.Generic;
 using Brimerel.Agent.Service.Model.SqliteModel;
-using Brimerel.Adapt.BaseModel;
 using Brimerel.ICSCommon.Model.Inst;
 
 namespace Brimerel.Agent.Service.Contracts.SqLite
@@ -10,8 +8,8 @@ namespace Brimerel.Agent.Service.Contracts.SqLite
     public interface ILocalBufferedMessageDal
     {
         int InsertMessage(AddInstrumentEvent addInstEvent);
-        List<Brimerel.Agent.Service.Model.SqliteModel.BufferedMessage> GetNonSynchronizedMessages();
-        void UpdateSynchronizedStatus(List<Brimerel.Agent.Service.Model.SqliteModel.BufferedMessage> msgs);
+        List<BufferedMessage> GetNonSynchronizedMessages();
+        void UpdateSynchronizedStatus(List<BufferedMessage> msgs);
         void DeleteAll();
     }
 }

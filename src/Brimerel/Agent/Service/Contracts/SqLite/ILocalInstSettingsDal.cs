@@ -1,7 +1,3 @@
-using System;
-using Brimerel.Agent.InstrumentConfigReporter.Dal.SqLiteModels;
-using Brimerel.Adapt.BaseModel;
-using Brimerel.Agent.Service.Model.SqliteModel;
 using Brimerel.Agent.Service.Model.Util;
 
 namespace Brimerel.Agent.Service.Contracts.SqLite

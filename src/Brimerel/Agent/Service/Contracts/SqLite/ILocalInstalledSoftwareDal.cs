@@ -7,7 +7,7 @@ namespace Brimerel.Agent.Service.Contracts.SqLite
     public interface ILocalInstalledSoftwareDal
     {
         int DeleteAll();
-        int ReplaceAll(List<Brimerel.Agent.Service.Model.SqliteModel.LocalInstalledSoftware> localInstalledSoftware);
-        List<Brimerel.Agent.Service.Model.SqliteModel.LocalInstalledSoftware> Get();
+        int ReplaceAll(List<LocalInstalledSoftware> localInstalledSoftware);
+        List<LocalInstalledSoftware> Get();
     }
 }

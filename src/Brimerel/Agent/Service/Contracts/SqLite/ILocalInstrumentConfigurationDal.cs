@@ -11,12 +11,12 @@ namespace Brimerel.Agent.Service.Contracts.SqLite
         LocalInstrumentConfiguration GetFirstMassSpec();
         LocalInstrumentConfiguration GetAutopopulatedLcPump();
         LocalInstrumentConfiguration GetGCModules();
-        int DeleteAllAndInsert(List<Brimerel.Agent.Service.Model.General.LocalInstrumentConfiguration> data);
+        int DeleteAllAndInsert(List<LocalInstrumentConfiguration> data);
         int DeleteInstrumentType(string instrumentType);
         int DeleteInstrumentExceptId(string InstId);
-        int DeleteAndInsertInstrumentExceptId(List<Brimerel.Agent.Service.Model.General.LocalInstrumentConfiguration> data, string InstId);
+        int DeleteAndInsertInstrumentExceptId(List<LocalInstrumentConfiguration> data, string InstId);
         int DeleteInstrumentById(string InstId);
-        int DeleteAndInsertInstrumentById(List<Brimerel.Agent.Service.Model.General.LocalInstrumentConfiguration> data, string InstId);
+        int DeleteAndInsertInstrumentById(List<LocalInstrumentConfiguration> data, string InstId);
         int UpdateSerialNumberAndServiceProvider();
     }
 }

@@ -1,6 +1,4 @@
-using Brimerel.Agent.Service.Model.General;
 using Brimerel.Agent.Service.Model.SqliteModel;
-using Brimerel.Agent.Service.Model.Util;
 
 namespace Brimerel.Agent.Service.Contracts.SqLite
 {

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Brimerel.Agent.Service.Model.General;
 using Brimerel.Agent.Service.Model.SqliteModel;
 
 namespace Brimerel.Agent.Service.Contracts.SqLite

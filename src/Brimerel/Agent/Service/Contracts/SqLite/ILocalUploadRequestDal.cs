@@ -1,5 +1,4 @@
 using Brimerel.Agent.Service.Model.SqliteModel;
-using System;
 
 namespace Brimerel.Agent.Service.Contracts.SqLite
 {

@@ -1,7 +1,4 @@
-using System;
-using Brimerel.Agent.InstrumentConfigReporter.Dal.SqLiteModels;
 using Brimerel.Agent.Service.Model.Util;
-using BaseModel = Brimerel.Adapt.BaseModel;
 
 namespace Brimerel.Agent.Service.Contracts.SqLite
 {
