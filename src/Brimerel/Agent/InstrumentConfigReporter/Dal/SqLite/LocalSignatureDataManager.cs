@@ -146,7 +146,7 @@ namespace Brimerel.Agent.InstrumentConfigReporter.Dal.SqLite
         /// Only the first Signature in the graph is stored: the loop returns after one pass. A
         /// graph with no Signature writes nothing and returns (true, null).
         /// </summary>
-        public (Boolean test, string sigPacketId) InsertSigDataIntoDB(SignaturePacket signaturePacket, int committed, int deviceId,string uploadError = "none", int retries = 0, Boolean aborted = false)
+        public (Boolean succeeded, string sigPacketId) InsertSigDataIntoDB(SignaturePacket signaturePacket, int committed, int deviceId,string uploadError = "none", int retries = 0, Boolean aborted = false)
         {
             string sigPacketId = null;
             // Matches on the runtime type name "Signature", the result of stripping the "adapt:"

@@ -10,7 +10,7 @@ namespace Brimerel.Agent.Service.Contracts.SqLite
         Boolean UpdateCommittedStatus(int packetId);
         int InsertDeviceDataIntoDB(string deviceModel, string deviceType,string deviceSerialNumber);
         Boolean UpdateCommittedFlag(string sigPacketId, int committedFlag);
-        (Boolean test, string sigPacketId) InsertSigDataIntoDB(SignaturePacket signaturePacket, int committed, int deviceId,string uploadError = "none", int retries = 0, Boolean aborted = false);
+        (Boolean succeeded, string sigPacketId) InsertSigDataIntoDB(SignaturePacket signaturePacket, int committed, int deviceId,string uploadError = "none", int retries = 0, Boolean aborted = false);
         void DeleteOldSigData(int dataRetentionWindowInDays= -60);
         List<string> GetSigPacketsForServiceBundle(int incidentDateYYYYMMDD);
         Dictionary<string, string> GetUnCommittedRecords();
